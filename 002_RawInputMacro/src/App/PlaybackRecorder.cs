@@ -81,14 +81,14 @@ sealed class PlaybackRecorder
             if (!recording) return;
             // A new repetition, or a return to the start node, begins a fresh trace.
             if (step.Repetition != repetition ||
-                (step.Kind == PlaybackStepKind.Node && step.NodeId == startNode && visitedNodes.Count > 0))
+                (step.Kind == PlaybackStepKind.NodeEntered && step.NodeId == startNode && visitedNodes.Count > 0))
             {
                 // Clear resets repetition to zero, so the step's repetition is stored again on the
                 // next line.
                 Clear();
                 repetition = step.Repetition;
             }
-            if (step.Kind == PlaybackStepKind.Node)
+            if (step.Kind == PlaybackStepKind.NodeEntered)
             {
                 currentNode = step.NodeId;
                 visitedNodes.Add(step.NodeId);

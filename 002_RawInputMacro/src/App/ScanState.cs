@@ -10,8 +10,8 @@ namespace App;
 internal sealed record ScanState(
     string Current,
     string Failed,
-    IReadOnlySet<string> Names,
-    IReadOnlyList<F> Items,
+    ISet<string> Names,
+    IReadOnlyList<PortLink> Items,
     bool IsLocked,
     int Depth)
 {
@@ -24,7 +24,10 @@ internal sealed record ScanState(
         Current: null,
         Failed: null,
         Names: new HashSet<string>(),
-        Items: Array.Empty<F>(),
+        Items: Array.Empty<PortLink>(),
         IsLocked: false,
         Depth: 0);
 }
+
+/// <summary>One output taken during playback: the node, its port and the node it led to.</summary>
+internal sealed record PortLink(string NodeId, string Port, string NextNodeId);

@@ -143,15 +143,6 @@ public static class ScreenSnipper
             Activate();
         }
 
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
-        {
-            // Refuses the suggested DPI resize when the form spans monitors with different
-            // scaling, then restores full coverage.
-            e.Cancel = true;
-            base.OnDpiChanged(e);
-            Bounds = _virtualScreen;
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics graphics = e.Graphics;

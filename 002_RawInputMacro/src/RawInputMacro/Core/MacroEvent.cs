@@ -18,6 +18,14 @@ namespace RawInputMacro.Core;
 [JsonDerivedType(typeof(AdvancedImageCheckEvent), "advancedImageCheck")]
 public abstract class MacroEvent
 {
+	/// <summary>
+	/// Output ports of an advanced image check: branch A continues on the default output, branch B
+	/// leaves on its own port.
+	/// </summary>
+	public const string KindImageCheck = MacroNode.DefaultOutput;
+
+	public const string KindImageCheckAlt = "branchB";
+
 	public abstract string Describe();
 
 	/// <summary>

@@ -117,7 +117,7 @@ public sealed class MacroPlayer : IDisposable
         // A dedicated thread, not the thread pool: input timing must not fight for a pool thread.
         _task = Task.Factory.StartNew(
             () => Run(snapshot, options, cancellationToken),
-            cancellationToken,
+            CancellationToken.None,
             TaskCreationOptions.LongRunning,
             TaskScheduler.Default);
     }
@@ -458,7 +458,7 @@ public sealed class MacroPlayer : IDisposable
         if (outcome.ErrorDetail is not null)
         {
             return new PlaybackResult(
-                PlaybackOutcome.CallFailed,
+                PlaybackOutcome.MacroCallFailed,
                 null,
                 null,
                 null,

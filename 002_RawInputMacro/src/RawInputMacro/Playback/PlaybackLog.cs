@@ -4,6 +4,8 @@
  */
 namespace RawInputMacro.Playback;
 
+public enum PlaybackStepKind { NodeEntered, OutputTaken }
+
 public sealed record PlaybackStep(
     PlaybackStepKind Kind,
     string NodeId,

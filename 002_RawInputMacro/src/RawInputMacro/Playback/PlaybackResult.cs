@@ -2,6 +2,8 @@ using RawInputMacro.Core;
 
 namespace RawInputMacro.Playback;
 
+public enum PlaybackOutcome { Completed, Cancelled, Failed, ImageCheckFailed, IpCheckFailed, AdvancedCheckFailed, MacroCallFailed, RecoveryFailed }
+
 /// Outcome of a playback run. (Pure data container.)
 public sealed record PlaybackResult(
     PlaybackOutcome Outcome,

@@ -57,7 +57,7 @@ public sealed class ImageCheckDialog : Form
     private readonly Button _testButton = new ActionButton { Location = new Point(12, 444), Size = new Size(170, 32), TabIndex = 6, Text = UiStrings.ImageCheckTest };
     private readonly Label _testResult = new() { Location = new Point(192, 446), Size = new Size(296, 32), ForeColor = ThemeManager.GetTheme().TextSecondary, Text = UiStrings.ImageCheckTestHint };
     private readonly Button _okButton = new ActionButton { State = global::App.ButtonState.Primary, Location = new Point(264, 490), Size = new Size(110, 30), TabIndex = 7 };
-    private readonly Button _cancelButton = new ActionButton { Location = new Point(378, 490), Size = new Size(110, 30), TabIndex = 8, Text = UiStrings.Cancel, DialogResult = DialogResult.Cancel };
+    private readonly Button _cancelButton = new ActionButton { Location = new Point(378, 490), Size = new Size(110, 30), TabIndex = 8, Text = UiStrings.Cancel(), DialogResult = DialogResult.Cancel };
 
     /// <param name="check">The event to edit (stored via <see cref="ApplyTo"/> on OK).</param>
     /// <param name="isNew">True when the check is new.</param>

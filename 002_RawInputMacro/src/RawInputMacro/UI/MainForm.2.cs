@@ -275,7 +275,7 @@ public partial class MainForm : Form
                 if (!recovered)
                     MessageBox.Show(this, result.Error?.Message ?? UiStrings.UnknownPlaybackFailure(), UiStrings.PlaybackFailedTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 break;
-            case PlaybackOutcome.CheckFailed:
+            case PlaybackOutcome.ImageCheckFailed:
                 SetStatusText(UiStrings.PlaybackStoppedByCheck() + attempted + UiStrings.Separator() + BuildFailureMessage(result));
                 if (!recovered)
                     MessageBox.Show(this, BuildImageCheckReport(result), UiStrings.ImageCheckFailedTitle(), MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -566,7 +566,7 @@ namespace RawInputMacro.UI
             PlaybackGuard.SetHandler(OnCanvasContextRequested);
             // Each step the player reaches is forwarded to the input lock attached to the canvas
             // above.
-            macroPlayer.StepReached += InputLock.OnStepReached;
+            macroPlayer.StepReached += InputLock.Record;
         }
 
         private void OnNodeActivated(string nodeId)
