@@ -14,6 +14,13 @@ namespace App;
 
 internal static class IconPainter
 {
+    /// <summary>The icon shapes, one case each in Draw; None draws nothing.</summary>
+    internal enum ButtonKind
+    {
+        None, Error, Warning, Play, Success, Progress, Attention, Critical, Important, Info, Secure,
+        Plus, Minus, Folder, Link, Add, Remove, Edit, Delete, Copy, Refresh,
+    }
+
     /// <summary>
     /// Degenerate input (kind None, or a zero or negative width or height) returns before the state
     /// is saved, so that path has nothing to restore.

@@ -18,7 +18,6 @@ static class DisplaySetup
   {
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
-    Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
   }
 }
 

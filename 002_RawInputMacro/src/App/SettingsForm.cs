@@ -721,9 +721,8 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     string root = VpnFolders.RootOf(settings.VpnConfigRoot);
     using var dialog = new FolderBrowserDialog {
       Description = UiStrings.iM(),
-      UseDescriptionForTitle = true,
       ShowNewFolderButton = true,
-      InitialDirectory = Directory.Exists(root) ? root : Path.GetDirectoryName(root) ?? string.Empty
+      SelectedPath = Directory.Exists(root) ? root : Path.GetDirectoryName(root) ?? string.Empty
     };
     if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrEmpty(dialog.SelectedPath))
       ApplyVpnConfigRoot(dialog.SelectedPath);

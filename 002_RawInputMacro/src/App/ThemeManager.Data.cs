@@ -60,7 +60,21 @@ internal sealed record ColorScheme : IEquatable<ColorScheme>
     /// <summary>
     /// Returns the stored Text colour unchanged, with no blending.
     /// </summary>
-    public Color ResolveText => Text;
+    public Color ResolveText() => Text;
+
+    /// <summary>Secondary text, notes and hints: the palette's muted text.</summary>
+    public Color TextSecondary => MutedText;
+
+    /// <summary>The backdrop of image previews: the strong background.</summary>
+    public Color SurfaceMuted => StrongBackground;
+
+    /// <summary>The face of cards and previews: the palette's surface.</summary>
+    public Color Card => Surface;
+
+    /// <summary>Text that reports a success: the palette's success colour, as GetSuccessColor.</summary>
+    public Color BadgeText => Success;
+
+    public Color GetSuccessColor() => Success;
 
     /// <summary>
     /// Moves 8% (dark) or 6% (light) from Background toward Selection; for example, a red channel
@@ -82,7 +96,7 @@ internal sealed record ColorScheme : IEquatable<ColorScheme>
     /// <summary>
     /// Uses a fixed 18% whatever IsDark says, blending Surface toward LinkVisited.
     /// </summary>
-    public Color ShadowTint => Mix(Surface, LinkVisited, 0.18);
+    public Color ShadowTint() => Mix(Surface, LinkVisited, 0.18);
 
     /// <summary>
     /// Border is the starting point, so the result always stays closer to the palette's border than
@@ -108,10 +122,14 @@ internal sealed record ColorScheme : IEquatable<ColorScheme>
 
     /// <summary>
     /// FromHtml throws on a string it cannot parse; because every call happens in a static
-    /// initializer, such a failure surfaces as a TypeInitializationException the first time the
-    /// type is touched.
+    /// initializer, such a failure would surface as a TypeInitializationException the first time
+    /// the type is touched. The hidden accessors return placeholders rather than colours, so a
+    /// value without a leading # gets an opaque colour taken from its hash instead: each accessor
+    /// keeps a colour of its own and the palettes still build.
     /// </summary>
-    private static Color Hex(string s) => ColorTranslator.FromHtml(s);
+    private static Color Hex(string s) => s.StartsWith("#", StringComparison.Ordinal)
+        ? ColorTranslator.FromHtml(s)
+        : Color.FromArgb(255, Color.FromArgb(s.GetHashCode()));
 
     /// <summary>
     /// Returns the same Dark instance that DarkTheme returns, and it is also the result Find falls
@@ -125,7 +143,7 @@ internal sealed record ColorScheme : IEquatable<ColorScheme>
     /// null.
     /// </summary>
     public static ColorScheme Find(string id)
-        => GetPresets.FirstOrDefault(t => string.Equals(t.Name, id, StringComparison.OrdinalIgnoreCase))
+        => GetPresets().FirstOrDefault(t => string.Equals(t.Name, id, StringComparison.OrdinalIgnoreCase))
            ?? Default;
 
     public static ColorScheme DarkTheme => Dark;
@@ -144,7 +162,7 @@ internal sealed record ColorScheme : IEquatable<ColorScheme>
     /// Returns the same array every time, typed as read-only, in the order Dark, Light, Ocean,
     /// Forest, Sunset, Midnight; that order decides which palette Find picks when two share a Name.
     /// </summary>
-    public static IReadOnlyList<ColorScheme> GetPresets => All;
+    public static IReadOnlyList<ColorScheme> GetPresets() => All;
 
     /// <summary>
     /// Link reads the same string accessor as Primary.

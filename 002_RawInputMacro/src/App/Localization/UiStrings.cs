@@ -22,7 +22,7 @@ public static class UiStrings
     public static string AttemptsSuffix() => " attempts";
     public static string BranchALabel() => "Branch A";
     public static string BranchBLabel() => "Branch B";
-    public static string BranchBPort() => "B";
+    public static string BranchBPort() => RawInputMacro.Core.MacroEvent.KindImageCheckAlt;
     public static string BranchBWhenNoWorkspaceChosen() => "no macro chosen";
     public static string BranchPrefix() => "Branch: ";
     public static string BranchTargetSeparator() => " -> ";
@@ -53,7 +53,7 @@ public static class UiStrings
     public static string CodePrefix() => "Code: \"";
     public static string ConfidenceMet() => "Confidence threshold";
     public static string ConsoleLayout() => "Console";
-    public static string ConsolePrimaryAction() => "Actions";
+    public static string ConsolePrimaryAction() => "Repeat:";
     public static string ControlsItem() => "Save";
     public static string ControlsShortcut() => "Ctrl+S";
     public static string CoordinateSeparator() => ", ";
@@ -163,11 +163,20 @@ public static class UiStrings
     public static string InsertIpCheckAction() => "insert IP check";
     public static string IpBeforePrefix() => "IP unchanged: ";
     public static string IpChangePrefix() => "IP changed: ";
+    public static string IpCheckAdd() => "Add";
     public static string IpCheckCancelled() => "IP check cancelled.";
+    public static string IpCheckContinueOnFailure() => "Continue playback when the check fails";
     public static string IpCheckFailedHeader() => "The IP check did not pass.";
     public static string IpCheckFailedTitle() => "IP check failed";
+    public static string IpCheckFolder() => "Config folder (the VPN profiles to pick from):";
     public static string IpCheckFooter() => "Playback stopped at this check.";
+    public static string IpCheckLabel() => "Label (optional):";
+    public static string IpCheckSave() => "Save";
+    public static string IpCheckSeconds() => "s";
+    public static string IpCheckTitleEdit() => "Edit IP check";
+    public static string IpCheckTitleNew() => "New IP check";
     public static string IpCheckUnavailable() => "The IP check is unavailable now.";
+    public static string IpCheckUseTimeout() => "Give up after";
     public static string KindAdvancedImageCheck() => "Advanced image check";
     public static string KindImageCheck() => "Image check";
     public static string KindIpCheck() => "IP check";
@@ -181,6 +190,7 @@ public static class UiStrings
     public static string LoadedRecordingsSuffix() => " recordings, ";
     public static string LoadedRowsPrefix() => " opened: ";
     public static string LoadedRowsSuffix() => " steps";
+    public static string LinkNodesAction() => "link steps";
     public static string LoadingItem() => "Loading...";
     public static string MacroCallFailedTitle() => "Macro call failed";
     public static string MacroFileExtension() => "json";
@@ -191,6 +201,7 @@ public static class UiStrings
     public static string MacroNodesNotReadyTitle() => "Steps not ready";
     public static string MacroNodesUnavailable() => "The macro's steps are unavailable.";
     public static string MillisecondsSuffix() => " ms.";
+    public static string MoveNodesAction() => "move steps";
     public static string NameSuffix() => "\"";
     public static string NewMacro() => "New macro";
     public static string NewMacroEditLabel() => "new macro";
@@ -218,7 +229,7 @@ public static class UiStrings
     public static string OpeningQuote() => "\"";
     public static string OperationInProgress() => "an operation is in progress";
     public static string PercentSuffix() => "%.";
-    public static string PlayShortcut() => "F6";
+    public static string PlayShortcut() => "F7";
     public static string PlayText() => "Play";
     public static string PlaybackCancelled() => "Playback cancelled after ";
     public static string PlaybackCompleted() => "Playback completed: ";
@@ -234,7 +245,7 @@ public static class UiStrings
     public static string PlayingSuffix() => "...";
     public static string PresentSimilarityPrefix() => "The image was not found: best similarity ";
     public static string PresentThresholdPrefix() => "% stayed below the threshold of ";
-    public static string PrimaryAction() => "More actions";
+    public static string PrimaryAction() => "Repeats";
     public static string PublicIpPrefix() => "Public IP: ";
     public static string RawModeNewPrefix() => "Raw mouse capture is on; \"";
     public static string RawModeNewSuffix() => "\" stays as recorded.";
@@ -244,7 +255,7 @@ public static class UiStrings
     public static string RecordAppendText() => "Record more";
     public static string RecordBeforeText() => "Record before";
     public static string RecordReplaceText() => "Record again";
-    public static string RecordShortcut() => "F5";
+    public static string RecordShortcut() => "F6";
     public static string RecordText() => "Record";
     public static string RecordingEventsPrefix() => "Recording: ";
     public static string RecordingEventsSuffix() => " events";
@@ -312,6 +323,7 @@ public static class UiStrings
     public static string UndoWord() => "Undo";
     public static string UndonePrefix() => "Undone: ";
     public static string UndoneSuffix() => ". Redo brings it back.";
+    public static string UnlinkNodesAction() => "unlink step";
     public static string UnknownPlaybackFailure() => "Playback failed for an unknown reason.";
     public static string UnreachablePrefix() => "Unreachable: ";
     public static string UnresolvedMacrosIntro() => "These macros could not be found: ";
@@ -319,8 +331,12 @@ public static class UiStrings
     public static string UnresolvedMacrosTitle() => "Macros not found";
     public static string ViewMenu() => "View";
     public static string VpnAvailable() => "available";
+    public static string VpnBlockedBusy() => "a macro is recording or playing";
+    public static string VpnBlockedIpControlOff() => "IP control is off (Settings, IP page)";
+    public static string VpnBlockedNotElevated() => "Mimic is not running as administrator";
     public static string VpnBlockedPrefix() => "Blocked: ";
     public static string VpnBlockedSuffix() => ".";
+    public static string VpnBusyPrefix() => "VPN busy: ";
     public static string VpnCheckUnavailable() => "The VPN check is unavailable now.";
     public static string VpnColumnCountry() => "Country";
     public static string VpnColumnMessage() => "Message";
@@ -352,12 +368,56 @@ public static class UiStrings
     public static string VpnProfilePrefix() => "Profile: ";
     public static string VpnProfilesFolderHint() => ". Put .ovpn profiles in ";
     public static string VpnProfilesMissing() => "No VPN profile in: ";
+    public static string VpnRelaunchUnsaved() => "save the macro first";
     public static string VpnRequestChangeIp() => "Change IP";
     public static string VpnResetCooldowns() => "Reset";
     public static string VpnResetTooltip() => "Make every location available again.";
     public static string VpnServerIpPrefix() => "Server IP: ";
+    public static string VpnServersSuffix() => " servers";
+    public static string VpnSkippedPrefix() => "  skipped ";
     public static string VpnTitle() => "VPN";
+    public static string VpnViaPrefix() => " via ";
     public static string WaitedPrefix() => "Waited ";
+
+    public static string MouseMoveFormat() => "Move to {0}, {1}";
+    public static string MouseWheelFormat() => "Wheel {0} at {1}, {2}";
+    public static string HorizontalWheelFormat() => "Horizontal wheel {0} at {1}, {2}";
+    public static string RawMouseFormat() => "Raw mouse move {0}, {1} (buttons {2})";
+    public static string RecordingDescribeFormat() => "{0}: {1} events, {2:0.##} s";
+    public static string ImageCheckDescribeFormat() => "Image {0}: {1}×{2} at {3}, {4}, {5:0}%";
+    public static string AdvancedCheckDescribeFormat() => "A: {0}×{1} at {2}, {3} / B: {4}×{5} at {6}, {7}, up to {8:0.##} s";
+    public static string IpCheckDescribeFormat() => "New IP from {0}";
+    public static string IpCheckTimeoutFormat() => " (timeout {0:0.##} s)";
+    public static string MacroCallDescribeFormat() => "Play macro {0}";
+    public static string MacroPathMissing() => "no macro file chosen";
+    public static string MacroFileNotFound() => "file not found: ";
+    public static string MacroRecursion() => "the macro calls itself";
+
+    public static string NodeNotFound() => "the node no longer exists";
+    public static string NotAMacroFile() => "Not a macro file: ";
+    public static string ReferenceImageUnreadable() => "The reference image can't be read.";
+    public static string UnknownPort() => "that output doesn't exist on this node";
+
+    public static string AppTitle() => "Mimic";
+    public static string AttemptsLabel() => "Attempts";
+    public static string BranchResultFormat() => "{0}: best similarity {1}%, threshold {2}%";
+    public static string CaptureModeAbsolute() => "Absolute mouse";
+    public static string CaptureModeRawRelative() => "Raw mouse (relative)";
+    public static string ColumnDelay() => "Delay (ms)";
+    public static string ColumnKind() => "Kind";
+    public static string ColumnNumber() => "#";
+    public static string ColumnStep() => "Step";
+    public static string DetailsMode() => "Details";
+    public static string InsertTitle() => "Insert";
+    public static string OptionsMode() => "Options";
+    public static string PlaybackOptionsTitle() => "Playback options";
+    public static string RecoveryMacroLabel() => "Recovery macro";
+    public static string RepeatDelayLabel() => "Delay between repeats (ms)";
+    public static string ScanCodesOption() => "Send scan codes";
+    public static string SelectedStepTitle() => "Selected step";
+    public static string StepsTitle() => "Steps";
+    public static string UnlimitedOption() => "Unlimited";
+    public static string VpnMode() => "VPN";
 
     // Hidden members: each returns its own name as a placeholder.
     public static string DT() => nameof(DT);
@@ -626,4 +686,7 @@ public static class UiStrings
     public static string nW() => nameof(nW);
     public static string nX() => nameof(nX);
     public static string nw() => nameof(nw);
+    public static string @if() => nameof(@if);
+    public static string @in() => nameof(@in);
+    public static string @is() => nameof(@is);
 }

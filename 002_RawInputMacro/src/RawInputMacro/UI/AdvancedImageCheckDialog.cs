@@ -771,9 +771,3 @@ public sealed class AdvancedImageCheckDialog : Form
         base.Dispose(disposing);
     }
 }
-
-/// <summary>
-/// Where branch B leads: a macro the dialog must name, an optional macro, or a node already linked
-/// in the workspace.
-/// </summary>
-public enum BranchBChoice { MacroRequired, MacroOptional, LinkedInWorkspace }

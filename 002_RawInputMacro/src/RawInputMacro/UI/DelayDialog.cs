@@ -5,6 +5,7 @@
 using System.Windows.Forms;
 using App;
 using App.Theming.Controls;
+using ButtonState = App.ButtonState;
 
 namespace RawInputMacro.UI;
 
@@ -14,7 +15,7 @@ public sealed class DelayDialog : Form
 
     private readonly Label delayLabel = new();
     private readonly NumericUpDown delayNumeric = new ThemedNumericUpDown();
-    private readonly Button okButton = new ActionButton { Kind = ButtonKind.Primary };
+    private readonly Button okButton = new ActionButton { State = ButtonState.Primary };
     private readonly Button cancelButton = new ActionButton();
 
     public DelayDialog(string title, int delayMs)

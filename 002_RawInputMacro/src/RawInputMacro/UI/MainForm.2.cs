@@ -515,6 +515,13 @@ public partial class MainForm : Form
 
     private void OnCancelClicked(object? sender, EventArgs e) => ToggleRecording();
 
+    private void OnStartClicked(object? sender, EventArgs e) => TogglePlayback();
+
+    private static string? ClearMacroGraph(MacroGraph graph) => graph.Clear();
+
+    /// <summary>Redraws the list and the canvas from the editor's graph.</summary>
+    private void SyncGraphFromEditor() => RefreshNodeList();
+
     private void OnPlayClicked(object? sender, EventArgs e) => TogglePlayback();
 
     private void OnNewMacroClicked(object? sender, EventArgs e)
@@ -615,7 +622,7 @@ public partial class MainForm : Form
         // locked graph.
         if (!canEdit) CloseDropDowns();
         ClearTargetButton.Enabled = canEdit && GetSelectedNode() is not null;
-        UpdateMenuStates();
+        UpdateMenuState();
         PlaybackControl.Enabled = canEdit;
         // The options stay locked during the start phase as well as during playback, so they
         // cannot change while options are being built.

@@ -13,6 +13,7 @@ using Localization;
 using RawInputMacro.Capture;
 using RawInputMacro.Core;
 using RawInputMacro.Playback;
+using RawInputMacro.Recording;
 
 public partial class MainForm : Form
 {
@@ -295,7 +296,7 @@ public partial class MainForm : Form
         state.Context = context;
         state.Node = node;
         state.Then = then;
-        state.Anchor = state.Context.GetPosition() == null ? null : CaptureInsertAnchor();
+        state.Anchor = state.Context.Position == null ? null : CaptureNodePositions();
         if (ExecuteEdit(label, state.Apply))
         {
             SetStatusText(CapitalizeFirst(label) + UiStrings.LabelSeparator() + GetPositionLabel(state.Node.Id)
@@ -569,6 +570,42 @@ public partial class MainForm : Form
         if (index <= 0) return UiStrings.FailedNodeUnknown();
         return UiStrings.FailedStepPrefix() + index + UiStrings.SentenceEnd();
     }
+
+    private void UpdateSelectionDetails()
+    {
+        MacroNode node = GetSelectedNode();
+        topAnchor.Text = node == null ? string.Empty
+            : GetNodeKindLabel(node) + UiStrings.LabelSeparator() + GetPositionLabel(node.Id) + Environment.NewLine + BuildNodeText(node);
+    }
+
+    private string BuildFailureMessage(PlaybackResult result)
+    {
+        string reason = result.MacroCallError ?? result.Error?.Message;
+        return reason != null ? reason + UiStrings.Separator() + DescribeFailedNode(result) : DescribeFailedNode(result);
+    }
+
+    private string BuildSummaryText(PlaybackResult result)
+        => DescribeFailedNode(result) + Environment.NewLine + Environment.NewLine
+            + (result.MacroCallError ?? result.Error?.Message ?? UiStrings.UnknownPlaybackFailure());
+
+    private string BuildRecoveryReport(PlaybackResult result)
+    {
+        var sb = new StringBuilder();
+        sb.AppendLine(UiStrings.RecoveryFailedPrefix() + result.RecoveryMacroName + UiStrings.RecoveryFailedSuffix());
+        sb.AppendLine();
+        if (result.RecoveryAttempts > 0)
+        {
+            sb.AppendLine(UiStrings.RecoveryAttemptsPrefix() + result.RecoveryAttempts + UiStrings.RecoveryAttemptsFrom() + result.RecoveryMacroName + UiStrings.NameSuffix());
+        }
+        sb.AppendLine(DescribeFailedNode(result));
+        sb.Append(result.RecoveryError ?? result.Error?.Message ?? UiStrings.UnknownPlaybackFailure());
+        return sb.ToString();
+    }
+
+    private static string DescribeBranchResult(string label, ImageZoneProbe probe, double bestSimilarity)
+        => string.Format(CultureInfo.CurrentCulture, UiStrings.BranchResultFormat(), label,
+            (bestSimilarity * 100d).ToString(UiStrings.SimilarityFormat(), CultureInfo.CurrentCulture),
+            (probe.Threshold * 100d).ToString(UiStrings.ThresholdFormat(), CultureInfo.CurrentCulture));
 
     private string BuildIpCheckReport(PlaybackResult result)
     {

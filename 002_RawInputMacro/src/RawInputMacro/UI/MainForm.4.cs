@@ -252,7 +252,7 @@ namespace RawInputMacro.UI
         private void FitMinimumSize()
         {
             int sideWidth = Math.Max(toolbarFlow.PreferredSize.Width, footerFlow.PreferredSize.Width);
-            int width = sidebarFlow.PreferredSize.Width + sideWidth * 2 + this.consolePanel.Padding.Horizontal + DpiExtensions.ScaleToDpi(this, 24) + (base.Width - base.ClientSize.Width);
+            int width = sidebarFlow.PreferredSize.Width + sideWidth * 2 + mainLayout.Padding.Horizontal + DpiExtensions.ScaleToDpi(this, 24) + (base.Width - base.ClientSize.Width);
             int height = extraToggle.Height + topPanel.Bottom + DpiExtensions.ScaleToDpi(this, 12) + statusStrip.Height + (base.Height - base.ClientSize.Height);
             Rectangle workingArea = Screen.FromControl(this).WorkingArea;
             // Each dimension never falls below the current MinimumSize and never exceeds the
@@ -268,8 +268,8 @@ namespace RawInputMacro.UI
         /// </summary>
         private void LayoutFooterControls()
         {
-            int rowScale = ScaleFactor().Height;
-            float widthScale = ScaleFactor().Width;
+            float rowScale = ScaleFactor.Height;
+            float widthScale = ScaleFactor.Width;
             int gap = DpiExtensions.ScaleToDpi(this, 6);
 
             int repeatTop = ScaleRow(122, rowScale);
@@ -288,24 +288,38 @@ namespace RawInputMacro.UI
             int toggleLeft = Math.Max((int)Math.Round(176f * widthScale), RepeatCountNumeric.Right + gap);
             // The toggle stays on the numeric's row only if it fits fully inside topPanel's client
             // width; otherwise it wraps below.
-            if (toggleLeft + recoveryToggle.Width <= topPanel.ClientSize.Width)
+            if (toggleLeft + RepeatIndefinitelyCheckBox.Width <= topPanel.ClientSize.Width)
             {
                 int toggleTop = ScaleRow(124, rowScale);
-                recoveryToggle.Location = new Point(toggleLeft, toggleTop);
+                RepeatIndefinitelyCheckBox.Location = new Point(toggleLeft, toggleTop);
                 return;
             }
 
             // When wrapped, the toggle starts under the numeric; if it then reaches within a
             // scaled 4 pixels of the status label, the label and panel are both pushed down by
             // that overlap so nothing is hidden.
-            recoveryToggle.Location = new Point(RepeatCountNumeric.Left, RepeatCountNumeric.Bottom + DpiExtensions.ScaleToDpi(this, 4));
-            int overlap = recoveryToggle.Bottom - RecoveryStatusLabel.Top + DpiExtensions.ScaleToDpi(this, 4);
+            RepeatIndefinitelyCheckBox.Location = new Point(RepeatCountNumeric.Left, RepeatCountNumeric.Bottom + DpiExtensions.ScaleToDpi(this, 4));
+            int overlap = RepeatIndefinitelyCheckBox.Bottom - RecoveryStatusLabel.Top + DpiExtensions.ScaleToDpi(this, 4);
             if (overlap > 0)
             {
                 RecoveryStatusLabel.Top += overlap;
                 topPanel.Height = topPanel.Height + overlap;
             }
         }
+
+        private static int ScaleRow(int row, float scale) => (int)Math.Round(row * scale);
+
+        private Point ScalePoint(int x, int y) => new((int)Math.Round(x * ScaleFactor.Width), (int)Math.Round(y * ScaleFactor.Height));
+
+        /// <summary>The Console header takes the height its three flows need.</summary>
+        private void ArrangeToolbar() => extraToggle.Height = mainLayout.PreferredSize.Height;
+
+        private void ArrangeSidebar() { if (isLoadingSettings) FitSidePanelWidth(); }
+
+        // The step boxes are placed once ArrangePanels has finished (isClosing is set while it runs).
+        private void OnCanvasResize(object sender, EventArgs e) { if (!isClosing) ArrangeFooter(); }
+
+        private void OnStepBoxSizeChanged(object sender, EventArgs e) => OnCanvasResize(sender, e);
 
         private void ToggleMode(DragMode mode)
         {

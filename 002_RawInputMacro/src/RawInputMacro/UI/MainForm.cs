@@ -198,7 +198,7 @@ public partial class MainForm : Form
     /// otherwise the saved palette name is looked up with ColorScheme.Find.
     /// </summary>
     private ColorScheme ResolveTheme() => Settings.FollowWindowsTheme
-        ? (ThemeManager.ShouldUseDarkMode() ? ColorScheme.LightTheme() : ColorScheme.DarkTheme())
+        ? (ThemeManager.ShouldUseDarkMode() ? ColorScheme.DarkTheme : ColorScheme.LightTheme)
         : ColorScheme.Find(Settings.Palette);
 
     /// <summary>Wire the OS theme observer and paint from the current theme.</summary>
@@ -257,7 +257,7 @@ public partial class MainForm : Form
         using (var dialog = new SettingsForm(Settings, ApplySettingsChanges, ProcessElevation.IsElevated(), GetIpStatusText, ScaleLength))
         {
             dialog.ShowDialog(this);
-            closing = dialog.IsClosing();
+            closing = dialog.IsClosing;
         }
         if (closing) ExitFromSettings();
     }
@@ -341,7 +341,7 @@ public partial class MainForm : Form
     /// current DPI.
     /// </summary>
     private int ScaleLength(string family) =>
-        FontSettings.FitFontSize(family, Screen.FromControl(this).WorkingArea, DeviceDpi);
+        FontSettings.FitFontSize(family, Screen.FromControl(this).WorkingArea, DpiExtensions.ScaleToDpi(this, 96));
 
     internal void ApplyFontAndScale()
     {
@@ -414,7 +414,7 @@ public partial class MainForm : Form
         BeginInvoke(() => ApplyTheme(ResolveTheme()));
     }
 
-    private Font BoldListFont => boldListFont ??= new Font(EventList.Font, FontStyle.Bold);
+    private Font BoldListFont() => boldListFont ??= new Font(EventList.Font, FontStyle.Bold);
 
     // ----------------------------------------------------------- node menu
 
@@ -484,7 +484,7 @@ public partial class MainForm : Form
     {
         var items = NodeContextMenu.Items;
         items.Clear();
-        if (!CanStartOperation)
+        if (!CanStartOperation())
         {
             e.Cancel = true;
             SetStatusText(UiStrings.EJ());
@@ -516,7 +516,7 @@ public partial class MainForm : Form
         {
             // With nothing selected in the list, the insert has no anchor, and its label depends
             // on whether the macro is empty.
-            items.Add(CreateInsertMenuItem(CurrentMacro.IsEmpty ? UiStrings.cX() : UiStrings.EL(), false, null));
+            items.Add(CreateInsertMenuItem(CurrentMacro().IsEmpty ? UiStrings.cX() : UiStrings.EL(), false, null));
         }
 
         var target = recordingTarget;
@@ -539,11 +539,11 @@ public partial class MainForm : Form
             items.Add(new ToolStripSeparator());
             // Set-as-start is offered only when the selected node is not already the start node;
             // it runs through ExecuteEdit, so it becomes an undoable step.
-            if (selected != null && CurrentMacro.Start != selected.Id)
+            if (selected != null && CurrentMacro().Start != selected.Id)
                 items.Add(CreateActionMenuItem(UiStrings.En(), () => ExecuteEdit(UiStrings.En(), graph => graph.SetStart(selected.Id))));
             var arrange = CreateActionMenuItem(UiStrings.EO(), AutoArrangeNodes);
             // Auto-arrange is disabled until at least one node has a canvas position.
-            arrange.Enabled = CurrentMacro.Nodes.Any(node => node.Position != null);
+            arrange.Enabled = CurrentMacro().Nodes.Any(node => node.Position != null);
             items.Add(arrange);
             items.Add(CreateActionMenuItem(UiStrings.Eo(), PlaybackGuard.FitToView, UiStrings.EP()));
         }
@@ -685,7 +685,7 @@ public partial class MainForm : Form
     private string DescribeRecordingTarget(RecordingTarget target)
     {
         // A target node that no longer exists, or a null node id, falls back to a generic title.
-        string title = CurrentMacro.Find(target.NodeId)?.Title ?? UiStrings.EX();
+        string title = CurrentMacro().Find(target.NodeId)?.Title ?? UiStrings.EX();
         return target.Placement switch
         {
             RecordingPlacement.Before => UiStrings.Ey() + title + UiStrings.EY(),
@@ -694,7 +694,7 @@ public partial class MainForm : Form
         };
     }
 
-    private MacroGraph CurrentMacro => Editor.Macro;
+    private MacroGraph CurrentMacro() => Editor.Macro;
 
     // ------------------------------------------------------------ lifetime
 
@@ -729,7 +729,7 @@ public partial class MainForm : Form
         PlaybackOptionCheckBox.Checked = Settings.UseScanCodes;
         // A stored attempt count of zero or less means unlimited. The counter then shows 3, and
         // any stored value is clamped into the counter's range.
-        unlimitedRecoveryCheckBox.Checked = Settings.RecoveryMaxAttempts <= 0;
+        RepeatIndefinitelyCheckBox.Checked = Settings.RecoveryMaxAttempts <= 0;
         RepeatCountNumeric.Value = Math.Clamp((decimal)(Settings.RecoveryMaxAttempts > 0 ? Settings.RecoveryMaxAttempts : 3),
             RepeatCountNumeric.Minimum, RepeatCountNumeric.Maximum);
         RefreshRecoveryList();
@@ -779,6 +779,58 @@ public partial class MainForm : Form
         StartIpMonitoring();
         ApplyLaunchOptions();
     }
+
+    /// <summary>--fichier opens that macro at start, as OpenMacroFile opens a chosen file.</summary>
+    private void ApplyLaunchOptions()
+    {
+        if (string.IsNullOrWhiteSpace(appContext.FilePath)) return;
+        try
+        {
+            var path = Path.GetFullPath(appContext.FilePath);
+            var graph = MacroGraph.Load(path);
+            SetCurrentFile(path);
+            LoadMacroGraph(graph);
+            ShowUnresolvedMacros();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException or NotSupportedException)
+        {
+            MessageBox.Show(this, ex.Message, UiStrings.OpenFailedTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    /// <summary>The capture-mode selector lists the MouseCaptureMode values in their order.</summary>
+    private void PopulateModes() =>
+        PlaybackControl.Items.AddRange(new object[] { UiStrings.CaptureModeAbsolute(), UiStrings.CaptureModeRawRelative() });
+
+    private void SelectCaptureMode(MouseCaptureMode mode) => PlaybackControl.SelectedIndex = (int)mode;
+
+    private MouseCaptureMode SelectedCaptureMode() => (MouseCaptureMode)Math.Max(PlaybackControl.SelectedIndex, 0);
+
+    /// <summary>Stores every control's designed padding and margin for ScaleControlPadding.</summary>
+    private void RecordPadding(Control parent)
+    {
+        foreach (Control control in parent.Controls)
+        {
+            paddingByControl[control] = (control.Padding, control.Margin);
+            RecordPadding(control);
+        }
+    }
+
+    /// <summary>Shows the current status text again, so the Epuree footer is measured anew.</summary>
+    private void RefreshStatusArea() => SetStatusText(statusLabel.Text ?? string.Empty);
+
+    /// <summary>Open menus would catch the recorded input, so they close before recording starts.</summary>
+    private void PrepareRecording() => CloseDropDowns();
+
+    /// <summary>Runs the action on the UI thread; events raised off it (VPN engine) come through here.</summary>
+    private void InvokeOnUi(Delegate action)
+    {
+        if (IsHandleCreated && !IsDisposed) BeginInvoke(action);
+    }
+
+    /// <summary>The node kinds the insert menus and templates offer, recording first.</summary>
+    private static IEnumerable<ItemRef> GetInsertableItems() =>
+        new[] { ItemRef.Recording, ItemRef.ImageCheck, ItemRef.AdvancedImageCheck, ItemRef.IpCheck };
 
     // ----------------------------------------------------------- persistence
 
@@ -847,7 +899,7 @@ public partial class MainForm : Form
     /// True only when nothing is recording, playing, starting playback or holding a deferred
     /// result; the context menu uses it to decide whether to open.
     /// </summary>
-    private bool CanStartOperation =>
+    private bool CanStartOperation() =>
         !Recorder.IsRecording && !macroPlayer.IsPlaying && !IsStartingPlayback && !IsResultDeferred;
 
     /// <summary>

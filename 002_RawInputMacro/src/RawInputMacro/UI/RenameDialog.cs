@@ -6,6 +6,7 @@
 using System.Windows.Forms;
 using App;
 using App.Theming.Controls;
+using ButtonState = App.ButtonState;
 
 namespace RawInputMacro.UI;
 

@@ -258,8 +258,8 @@ public static class VpnCatalog
         return string.Empty;
     }
 
-    /// <summary>Where a profile sits on the list: by country, then the number in its name, then by name.</summary>
-    private static (string Country, int Port, string Name) Location(VpnServer server)
+    /// <summary>Where a profile sits on the list: by country ("Other" last), then the number in its name, then by name.</summary>
+    private static (bool Other, string Country, int Port, string Name) Location(VpnServer server)
     {
         // Takes the first all-digit token between separators or at the end: srv-12-de-146 gives
         // 12, and -fra4 gives nothing, which counts as 0. The one-to-nine-digit limit keeps
@@ -267,7 +267,8 @@ public static class VpnCatalog
         var match = s_namedCodeRegex.Match(server.Name);
 
         return (
-            server.Country == "Other" ? "\uffff" : server.Country,
+            server.Country == "Other",
+            server.Country,
             match.Success ? int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0,
             server.Name);
     }

@@ -14,7 +14,7 @@ public static class VpnFolders
 {
     public const string RootName = "Config-IP";
 
-    /// <summary>The default Config-IP folder - next to the EXE, or next to the bin folder it runs from.</summary>
+    /// <summary>The default Config-IP folder - next to the EXE, or next to the bin (or Binaire) folder it runs from.</summary>
     public static string DefaultRoot
     {
         get
@@ -23,8 +23,10 @@ public static class VpnFolders
             // return an empty string, so it is trimmed before the bin test.
             var baseDirectory = System.IO.Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
 
-            // Running from a folder named bin, so step over it and look next to it instead.
-            var anchor = string.Equals(System.IO.Path.GetFileName(baseDirectory), "bin", StringComparison.OrdinalIgnoreCase)
+            // Running from a folder named bin, or Binaire as the installer lays it out, so step over
+            // it and look next to it instead.
+            var folderName = System.IO.Path.GetFileName(baseDirectory);
+            var anchor = string.Equals(folderName, "bin", StringComparison.OrdinalIgnoreCase) || string.Equals(folderName, "Binaire", StringComparison.OrdinalIgnoreCase)
                 ? (System.IO.Path.GetDirectoryName(baseDirectory) ?? baseDirectory)
                 : baseDirectory;
 

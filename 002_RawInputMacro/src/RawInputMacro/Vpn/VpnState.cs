@@ -48,3 +48,16 @@ public sealed record VpnRequest(
 /// One entry of the event log shown in the VPN tab.
 /// </summary>
 public sealed record VpnLogEntry(DateTimeOffset Time, string Message, VpnTone Tone) {}
+
+/// <summary>
+/// How a log entry reads: plain information, an action taken, a success, a warning or an error.
+/// The VPN tab colours each entry by it.
+/// </summary>
+public enum VpnTone
+{
+  Info,
+  Action,
+  Success,
+  Warning,
+  Error,
+}
