@@ -65,13 +65,13 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
 
         // Where log lines go; the console unless the host points it elsewhere.
         public static Action<string> Listener = Console.WriteLine;
 
-        void Log(string level, object data) => Listener($"[{level,-7}:{SourceName,10}] {data}");
+        void Log(string level, object data) => Listener($"[{level,-7}:{source,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
@@ -124,12 +124,11 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly Dictionary<ConfigDefinition, string> stored = new Dictionary<ConfigDefinition, string>();
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        readonly string path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
+            path = configPath;
             if (File.Exists(configPath))
             {
                 string section = "";
@@ -158,12 +157,12 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void Changed() { if (SaveOnConfigSet) Save(); }
+        internal void Changed() => Save();
 
         public void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            using (var w = new StreamWriter(ConfigFilePath))
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var w = new StreamWriter(path))
                 foreach (var group in entries.Values.GroupBy(e => e.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
                 {
                     w.WriteLine($"[{group.Key}]");

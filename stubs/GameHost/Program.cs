@@ -3,6 +3,7 @@
 // the test setting) and runs the level, printing what happens. A second level runs the
 // Mimic as an exploder. Start: dotnet run --project stubs/GameHost
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -20,6 +21,7 @@ namespace GameHost
         public static void Main()
         {
             Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+            Host.Print = line => { Console.WriteLine(line); lines.Add(line); };
             ManualLogSource.Listener = line => Host.Print($"[{Time.time,6:0.0}] {line}");
             PhotonNetwork.InRoom = true;
             UnityEngine.Random.InitState(7);
@@ -43,11 +45,11 @@ namespace GameHost
             monster.Despawn();
             monster.DespawnedTimerSet(9999f, false);
 
-            Host.Frames(3f);
+            Until("Lauscht jetzt Bob");
             Host.Talk(bob, 3f);
             Host.Frames(5f);
             Host.Talk(bob, 2f);
-            Host.Frames(8f);
+            Until("state -> Tarnen");
 
             Say("Alice looks at the disguised Mimic");
             PhysGrabber.instance.currentlyLookingAtPhysGrabObject = mimic.GetComponentInChildren<PhysGrabObject>();
@@ -55,13 +57,7 @@ namespace GameHost
             Say($"item info shows \"{level.ItemInfo.text}\"{(level.ItemInfo.enemyText ? " as an enemy hint" : "")}");
             PhysGrabber.instance.currentlyLookingAtPhysGrabObject = null;
 
-            Host.Frames(6f);
-            Say("Cara crouches");
-            cara.isCrouching = true;
-            Host.Frames(4f);
-            cara.isCrouching = false;
-            Host.Talk(cara, 2f);
-            Host.Frames(4f);
+            Host.Frames(2f);
             Say("a monster comes near");
             monster.DespawnedTimerSet(0f, false);
             Host.Frames(0.2f);
@@ -70,16 +66,25 @@ namespace GameHost
             monster.Despawn();
             monster.DespawnedTimerSet(9999f, false);
             Say("the monster is gone");
-            Host.Frames(40f);
+
+            Until("Sieht Cara");
+            Say("Cara crawls up to it");
+            cara.isCrawling = true;
+            cara.transform.position = mimic.Enemy.transform.position + (cara.transform.position - mimic.Enemy.transform.position).normalized * 3f;
+            Host.Frames(3f);
+            var model = Resources.FindObjectsOfTypeAll<Animator>().First(a => a.gameObject.name == "MimicAussehen");
+            Say($"its model stands at {model.transform.position} by its body at {mimic.Enemy.transform.position}, crawling: {model.GetBool("Crawling")}");
+            cara.isCrawling = false;
+            Host.Talk(cara, 2f);
+            Until("Sticht");
             Say("Alice and Cara run away");
             alice.transform.position = new Vector3(36f, 0f, 36f);
             cara.transform.position = new Vector3(36f, 0f, 32f);
-            Host.Frames(30f);
-
+            Until("state -> Tarnen");
             Say("Alice and Cara come back");
             alice.transform.position = new Vector3(6f, 0f, 6f);
             cara.transform.position = new Vector3(8f, 0f, 10f);
-            Host.Frames(40f);
+            Until("Sieht ");
             Say("Alice stuns the Mimic and hits it");
             mimic.Enemy.GetComponent<EnemyStateStunned>().Set(2f);
             Host.Frames(0.5f);
@@ -87,7 +92,7 @@ namespace GameHost
             Host.Frames(5f);
             Say("Alice and Cara fight back");
             mimic.Enemy.Health.Hurt(200, Vector3.forward);
-            Host.Frames(30f);
+            Until("state -> Lauschen");
 
             // Level 2: the Mimic as an exploder; a new level clears the recorded voices.
             level.Unload();
@@ -96,12 +101,22 @@ namespace GameHost
             level.Director.amount = 1;
             alice = level.Player("Alice", new Vector3(6f, 0f, 6f), local: true);
             bob = level.Player("Bob", new Vector3(34f, 0f, 34f));
-            cara = level.Player("Cara", new Vector3(8f, 0f, 10f));
+            level.Player("Cara", new Vector3(8f, 0f, 10f));
             level.Start();
             level.SpawnEnemies();
-            Host.Frames(3f);
+            Until("Lauscht jetzt");
             Host.Talk(bob, 3f);
-            Host.Frames(100f);
+            Until("Nach der Explosion entfernt");
+            Host.Frames(25f);
+        }
+
+        static readonly List<string> lines = new List<string>();
+
+        // Runs frames until a printed line holds the text (two minutes at most).
+        static void Until(string text)
+        {
+            int from = lines.Count;
+            for (float t = 0f; t < 120f && !lines.Skip(from).Any(l => l.Contains(text)); t += 0.1f) Host.Frames(0.1f);
         }
 
         static void Say(string what) => Host.Print($"[{Time.time,6:0.0}] host: {what}");

@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN (PhotonUnityNetworking.dll), the game's networking: one process
 // and no network. PhotonView.RPC calls the [PunRPC] method on the view's GameObject here
-// when the target takes in this client (All, MasterClient), and sends nowhere else.
+// when the target takes in this client (All), and sends nowhere else.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +13,7 @@ namespace Photon.Pun
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
 
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All, Others }
 
     public static class PhotonNetwork
     {
@@ -42,7 +42,7 @@ namespace Photon.Pun
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.Others || target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient) return;
+            if (target == RpcTarget.Others) return;
             foreach (var mb in GetComponents<MonoBehaviour>())
             {
                 var m = mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)

@@ -8,7 +8,7 @@ namespace REPOLib.Objects.Sdk
 {
     public class EnemyContent : ScriptableObject
     {
-        [SerializeField] EnemySetup _setup;
+        [SerializeField] EnemySetup _setup = null;
         [SerializeField] List<GameObject> _spawnObjects = new List<GameObject>();
         public EnemySetup Setup => _setup;
         public IReadOnlyList<GameObject> SpawnObjects => _spawnObjects;

@@ -69,7 +69,6 @@ namespace UnityEngine
         public Color GetColor(int id) => values.TryGetValue(id, out var v) && v is Color c ? c : Color.black;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => values[id] = value;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => values[id] = value;
         public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
@@ -89,7 +88,6 @@ namespace UnityEngine
         }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 
     public class Light : Behaviour { }
 
@@ -172,7 +170,6 @@ namespace UnityEngine
         }
     }
 
-    public class AudioBehaviour : Behaviour { }
     public class AudioLowPassFilter : Behaviour { }
     public class AudioHighPassFilter : Behaviour { }
     public class AudioReverbFilter : Behaviour { }
@@ -180,7 +177,7 @@ namespace UnityEngine
     public class AudioDistortionFilter : Behaviour { }
     public class AudioChorusFilter : Behaviour { }
 
-    public class AudioSource : AudioBehaviour
+    public class AudioSource : Behaviour
     {
         public AudioClip clip;
         public Audio.AudioMixerGroup outputAudioMixerGroup;

@@ -41,7 +41,7 @@ static class Game
         UnityEngine.Random.InitState(3);
         Log.Clear();
         Level = new Level(vanilla);
-        foreach (var (name, at) in players) Level.Player(name, at, local: Level.Players.Count == 0);
+        foreach (var (name, at) in players) Level.Player(name, at, local: name == "Alice");
         return Level.Start();
     }
 

@@ -44,8 +44,10 @@ public class LoadingTests
         Assert.Contains(setup, Game.Level.Director.enemiesDifficulty3);
 
         var voice = StimmRekorder.Starten(Game.Level.Players[1]);
-        Game.NewLevel(Three);
+        var next = new GameObject("Next level").AddComponent<EnemyDirector>();
+        Host.Frames(0.1f);
         Assert.False(voice);
+        UnityEngine.Object.Destroy(next.gameObject);
     }
 
     [Fact]

@@ -26,6 +26,7 @@ public sealed class VpnTests : IDisposable
     public VpnTests()
     {
         Directory.CreateDirectory(ConfigIp);
+        Environment.SetEnvironmentVariable("MIMIC_VPN_STATE", Path.Combine(root, "tunnel"));
         echo = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), "ipecho.py") + "\" 0")
         {
             UseShellExecute = false,
@@ -33,7 +34,6 @@ public sealed class VpnTests : IDisposable
         })!;
         Environment.SetEnvironmentVariable("MIMIC_OPENVPN", Path.Combine(Stubs(), "openvpn"));
         Environment.SetEnvironmentVariable("MIMIC_IP_ECHO", "http://127.0.0.1:" + echo.StandardOutput.ReadLine() + "/");
-        Environment.SetEnvironmentVariable("MIMIC_VPN_STATE", Path.Combine(root, "tunnel"));
     }
 
     public void Dispose()
@@ -64,18 +64,17 @@ public sealed class VpnTests : IDisposable
     {
         Profile("vpn-7", "198.51.100.7");
         Profile("tg-fr-2", "198.51.100.2");
-        Profile("tg-de-146", "198.51.100.146");
+        Profile("tg-us-146", "198.51.100.146");
         Profile("tg-it-3", "198.51.100.3", mode: "server");
         engine.Load(ConfigIp);
-        using var panel = new VpnPanel { Engine2 = engine };
-
         await engine.ConnectToAsync(Server("tg-fr-2"), default);
-        panel.RefreshState();
+
+        using var panel = new VpnPanel { Engine2 = engine };
 
         var rows = panel.GetServerList().Items.Cast<ListViewItem>().Select(row => string.Join("|", row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(cell => cell.Text))).ToList();
         Assert.Equal(3, rows.Count);
         Assert.Equal("tg-fr-2|France|now", rows[0]);
-        Assert.Equal("tg-de-146|Germany|available", rows[1]);
+        Assert.Equal("tg-us-146|United States|available", rows[1]);
         Assert.Equal("vpn-7|Other|available", rows[2]);
         Assert.Equal("198.51.100.2", engine.PublicIp);
         var log = panel.GetLogList().Items.Cast<ListViewItem>().Select(row => row.Text).ToList();
@@ -204,7 +203,7 @@ public sealed class VpnTests : IDisposable
     }
 
     [Fact]
-    public async Task MainWindowChecksProfilesMonitorsTheIpAndDisconnectsOnExit()
+    public void MainWindowChecksProfilesMonitorsTheIpAndDisconnectsOnExit()
     {
         Profile("tg-de-1", "198.51.100.1");
         Profile("broken-1", "198.51.100.9", mode: "server");
@@ -222,14 +221,16 @@ public sealed class VpnTests : IDisposable
         var args = new object?[] { null };
         string report = (string)Call(form, "DescribeVpnProfiles", args)!;
         Call(form, "StartIpMonitoring");
-        for (int wait = 0; wait < 100 && mainEngine.PublicIp == null; wait++) await Task.Delay(50);
+        for (int wait = 0; wait < 100 && mainEngine.PublicIp == null; wait++) Thread.Sleep(50);
+        string? monitored = mainEngine.PublicIp;
         Call(form, "RefreshVpnPanel");
-        await mainEngine.ConnectToAsync(mainEngine.Catalog.Single(), default);
+        // The window's thread has a message loop nobody pumps here, so the test waits without it.
+        mainEngine.ConnectToAsync(mainEngine.Catalog.Single(), default).GetAwaiter().GetResult();
 
         Assert.False((bool)args[0]!);
         Assert.Contains("No VPN profile in: " + Path.Combine("Config-IP", "EU"), report);
         Assert.Contains("  skipped broken-1.ovpn - it is not a client-mode VPN config file.", report);
-        Assert.Equal(Home, mainEngine.PublicIp);
+        Assert.Equal(Home, monitored);
         Assert.Equal("tg-de-1", mainEngine.ActiveServer);
         Assert.True((bool)Call(form, "CanExitSafely")!);
         Assert.Null(mainEngine.ActiveServer);

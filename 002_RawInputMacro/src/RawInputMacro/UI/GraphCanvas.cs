@@ -443,10 +443,11 @@ internal sealed class GraphCanvas : Control
             g.FillRectangle(stripe, rect.Left, rect.Top, 6f, rect.Height);
         Color border = theme.Border;
         float width = 1f;
-        if (node.Id == scan.Failed) { border = theme.Error; width = 3f; }
-        else if (node.Id == scan.Current) { border = theme.Accent; width = 3f; }
-        else if (scan.Names.Contains(node.Id)) { border = theme.Success; width = 2f; }
+        if (scan.Names.Contains(node.Id)) { border = theme.Success; width = 2f; }
         if (node.Id == selectedNodeId) { border = theme.Focus; width = 3f; }
+        // The node playing now, or the one a playback failed at, shows through the selection.
+        if (node.Id == scan.Current) { border = theme.Accent; width = 3f; }
+        if (node.Id == scan.Failed) { border = theme.Error; width = 3f; }
         using (var pen = new Pen(border, width))
         {
             if (node.Id == recordingNodeId) pen.DashStyle = DashStyle.Dash;
