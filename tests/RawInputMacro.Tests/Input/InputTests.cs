@@ -61,6 +61,33 @@ public sealed class InputTests : IDisposable
     }
 
     [Fact]
+    public void An_armed_target_puts_the_recording_before_its_node_and_Replace_keeps_the_node_in_place()
+    {
+        var graph = new MacroGraph();
+        string anchor = graph.Add(new RecordingNode { Label = "A" });
+        using MainForm form = ShownForm();
+        Call(form, "LoadMacroGraph", graph);
+        var editor = (MacroEditor)Field(form, "Editor");
+        void RecordInto(RecordingTarget target, string script)
+        {
+            File.WriteAllText(Script, script);
+            Call(form, "StartRecording", target, null!);
+            Call(form, "ToggleRecording");
+            Pump(300);
+            Call(form, "ToggleRecording");
+        }
+
+        RecordInto(RecordingTarget.Before(anchor), "50 key down 0x41 30\n");
+        MacroNode added = editor.Macro.MainPath()[0];
+        RecordInto(RecordingTarget.Replace(added.Id), "50 key down 0x42 48\n60 key up 0x42 48\n");
+
+        Assert.Equal(new[] { added.Id, anchor }, editor.Macro.MainPath().Select(node => node.Id));
+        var replaced = Assert.IsType<RecordingNode>(editor.Macro.Find(added.Id));
+        Assert.Equal(added.Title, replaced.Title);
+        Assert.Equal(new[] { "key 66 down", "key 66 up" }, replaced.Events.Select(Describe));
+    }
+
+    [Fact]
     public void The_window_plays_a_recording_back_as_the_same_input_in_order_and_in_time()
     {
         var graph = new MacroGraph();
