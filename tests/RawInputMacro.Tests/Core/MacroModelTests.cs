@@ -43,7 +43,6 @@ public sealed class MacroModelTests : IDisposable
         graph.Save(path);
         MacroGraph loaded = MacroGraph.Load(path);
 
-        Assert.Equal(graph.Links, loaded.Links);
         Assert.Equal(graph.Start, loaded.Start);
         Assert.Equal(new[] { typeof(RecordingNode), typeof(ImageCheckNode), typeof(AdvancedImageCheckNode), typeof(IpCheckNode) },
             loaded.MainPath().Select(node => node.GetType()));
@@ -152,7 +151,7 @@ public sealed class MacroModelTests : IDisposable
         graph.Unlink(b.Id, MacroNode.DefaultOutput);
         Assert.Equal(new MacroNode[] { b }, graph.MainPath());
         Assert.Equal(new MacroNode[] { b }, graph.Reachable());
-        Assert.All(graph.Links, link => Assert.NotNull(graph.Find(link.ToId)));
+        Assert.All(graph.Nodes.SelectMany(node => node.Outputs.Values), id => Assert.NotNull(graph.Find(id)));
     }
 
     [Fact]

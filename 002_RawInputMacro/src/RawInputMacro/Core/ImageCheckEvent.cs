@@ -3,7 +3,6 @@
  * means a single look; otherwise the region is polled every PollIntervalMs until the timeout.
  */
 using System.Globalization;
-using System.Text.Json.Serialization;
 using Localization;
 
 namespace RawInputMacro.Core;
@@ -33,9 +32,6 @@ public sealed class ImageCheckEvent : MacroEvent
 	public int PollIntervalMs { get; set; } = 250;
 
 	public string Label { get; set; } = string.Empty;
-
-	[JsonIgnore]
-	public Rectangle Bounds => new(X, Y, Width, Height);
 
 	/// <summary>The same zone, image and match rule as a probe, for the shared evaluator.</summary>
 	public ImageZoneProbe ToProbe()

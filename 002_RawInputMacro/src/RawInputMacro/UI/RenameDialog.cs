@@ -37,18 +37,27 @@ public sealed class RenameDialog : Form
 
     private void ConfigureDialog()
     {
-        SuspendLayout();
-
-        nameLabel.AutoSize = true;
-        nameLabel.Location = new System.Drawing.Point(12, 14);
         nameLabel.Text = "Block name";
-
-        nameTextBox.Location = new System.Drawing.Point(12, 38);
-        nameTextBox.Size = new System.Drawing.Size(396, 23);
-        nameTextBox.TabIndex = 0;
         // Only limits typing, so a longer currentName assigned in code is kept whole.
         nameTextBox.MaxLength = MaxNameLength;
         nameTextBox.TextChanged += (_, _) => UpdateButtonState();
+        LayOut(this, nameLabel, nameTextBox, okButton, cancelButton, "Block Details");
+    }
+
+    /// <summary>
+    /// Lays out a one-field dialog: the label over the field, OK and Cancel below it. DelayDialog
+    /// shares it.
+    /// </summary>
+    internal static void LayOut(Form dialog, Label label, Control field, Button okButton, Button cancelButton, string title)
+    {
+        dialog.SuspendLayout();
+
+        label.AutoSize = true;
+        label.Location = new System.Drawing.Point(12, 14);
+
+        field.Location = new System.Drawing.Point(12, 38);
+        field.Size = new System.Drawing.Size(396, 23);
+        field.TabIndex = 0;
 
         okButton.Location = new System.Drawing.Point(184, 76);
         okButton.Size = new System.Drawing.Size(110, 30);
@@ -62,26 +71,26 @@ public sealed class RenameDialog : Form
         cancelButton.Text = "Cancel";
         cancelButton.DialogResult = DialogResult.Cancel;
 
-        AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
-        AutoScaleMode = AutoScaleMode.Font;
-        ClientSize = new System.Drawing.Size(420, 118);
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        StartPosition = FormStartPosition.CenterParent;
-        AcceptButton = okButton;
-        CancelButton = cancelButton;
-        Text = "Block Details";
-        Controls.Add(nameLabel);
-        Controls.Add(nameTextBox);
-        Controls.Add(okButton);
-        Controls.Add(cancelButton);
+        dialog.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
+        dialog.AutoScaleMode = AutoScaleMode.Font;
+        dialog.ClientSize = new System.Drawing.Size(420, 118);
+        dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+        dialog.MaximizeBox = false;
+        dialog.MinimizeBox = false;
+        dialog.ShowInTaskbar = false;
+        dialog.StartPosition = FormStartPosition.CenterParent;
+        dialog.AcceptButton = okButton;
+        dialog.CancelButton = cancelButton;
+        dialog.Text = title;
+        dialog.Controls.Add(label);
+        dialog.Controls.Add(field);
+        dialog.Controls.Add(okButton);
+        dialog.Controls.Add(cancelButton);
 
-        ResumeLayout(performLayout: false);
-        PerformLayout();
+        dialog.ResumeLayout(performLayout: false);
+        dialog.PerformLayout();
         // Runs after all controls are added so the theme reaches each of them.
-        ThemeManager.ApplyToControlTree(this);
+        ThemeManager.ApplyToControlTree(dialog);
     }
 
     private void UpdateButtonState()
