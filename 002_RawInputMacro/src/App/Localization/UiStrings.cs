@@ -231,13 +231,13 @@ public static class UiStrings
     public static string PercentSuffix() => "%.";
     public static string PlayShortcut() => "F7";
     public static string PlayText() => "Play";
-    public static string PlaybackCancelled() => "Playback cancelled after ";
-    public static string PlaybackCompleted() => "Playback completed: ";
+    public static string PlaybackCancelled() => "Playback cancelled";
+    public static string PlaybackCompleted() => "Playback completed";
     public static string PlaybackEndedUnexpectedly() => "playback ended unexpectedly";
-    public static string PlaybackFailed() => "Playback failed after ";
+    public static string PlaybackFailed() => "Playback failed";
     public static string PlaybackFailedTitle() => "Playback failed";
     public static string PlaybackResultDeferred() => "Playback finished; the result follows.";
-    public static string PlaybackStoppedByCheck() => "Playback stopped by a check after ";
+    public static string PlaybackStoppedByCheck() => "Playback stopped by a check";
     public static string PlaybackStopping() => "Stopping playback...";
     public static string PlayingNodePrefix() => "Playing \"";
     public static string PlayingPlainSuffix() => "...";
@@ -267,7 +267,7 @@ public static class UiStrings
     public static string RecordingTargetEventsSuffix() => " events";
     public static string RecordingTitlePrefix() => "Recording \"";
     public static string RecoveryAttemptsFrom() => " recovery attempts from \"";
-    public static string RecoveryAttemptsPrefix() => "After ";
+    public static string RecoveryAttemptsPrefix() => " after ";
     public static string RecoveryFailedPrefix() => "The recovery macro \"";
     public static string RecoveryFailedSuffix() => "\" failed.";
     public static string RecoveryFailedTitle() => "Recovery failed";

@@ -21,13 +21,13 @@ public sealed class IpCheckDialog : Form
 
     private readonly Label _folderLabel = new() { AutoSize = true, Location = new Point(12, 14), Text = UiStrings.IpCheckFolder() };
     private readonly TextBox _folderBox = new ThemedTextBox { Location = new Point(12, 38), Size = new Size(350, 23), ReadOnly = true, TabStop = false };
-    private readonly Button _browseButton = new ActionButton { Location = new Point(368, 34), Size = new Size(120, 30), TabIndex = 0, Text = UiStrings.Browse() };
-    private readonly CheckBox _timeoutCheck = new CheckInput { AutoSize = true, Location = new Point(12, 78), TabIndex = 1, Text = UiStrings.IpCheckUseTimeout() };
-    private readonly NumericUpDown _timeoutInput = new ThemedNumericUpDown { Location = new Point(230, 76), Size = new Size(110, 23), TabIndex = 2, Minimum = 1, Maximum = 3600 };
+    private readonly Button _browseButton = new ActionButton { Location = new Point(368, 34), Size = new Size(120, 30), TabIndex = 4, Text = UiStrings.Browse() };
+    private readonly CheckBox _timeoutCheck = new CheckInput { AutoSize = true, Location = new Point(12, 78), TabIndex = 0, Text = UiStrings.IpCheckUseTimeout() };
+    private readonly NumericUpDown _timeoutInput = new ThemedNumericUpDown { Location = new Point(230, 76), Size = new Size(110, 23), TabIndex = 1, Minimum = 1, Maximum = 3600 };
     private readonly Label _secondsLabel = new() { AutoSize = true, Location = new Point(346, 80), Text = UiStrings.IpCheckSeconds() };
     private readonly Label _labelLabel = new() { AutoSize = true, Location = new Point(12, 114), Text = UiStrings.IpCheckLabel() };
-    private readonly TextBox _labelInput = new ThemedTextBox { Location = new Point(230, 110), Size = new Size(258, 23), TabIndex = 3, MaxLength = 120 };
-    private readonly CheckBox _continueCheck = new CheckInput { AutoSize = true, Location = new Point(12, 146), TabIndex = 4, Text = UiStrings.IpCheckContinueOnFailure() };
+    private readonly TextBox _labelInput = new ThemedTextBox { Location = new Point(230, 110), Size = new Size(258, 23), TabIndex = 2, MaxLength = 120 };
+    private readonly CheckBox _continueCheck = new CheckInput { AutoSize = true, Location = new Point(12, 146), TabIndex = 3, Text = UiStrings.IpCheckContinueOnFailure() };
     private readonly Button _okButton = new ActionButton { State = global::App.ButtonState.Primary, Location = new Point(264, 186), Size = new Size(110, 30), TabIndex = 5 };
     private readonly Button _cancelButton = new ActionButton { Location = new Point(378, 186), Size = new Size(110, 30), TabIndex = 6, Text = UiStrings.Cancel(), DialogResult = DialogResult.Cancel };
 

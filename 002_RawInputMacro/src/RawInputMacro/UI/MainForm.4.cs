@@ -312,7 +312,7 @@ namespace RawInputMacro.UI
         private Point ScalePoint(int x, int y) => new((int)Math.Round(x * ScaleFactor.Width), (int)Math.Round(y * ScaleFactor.Height));
 
         /// <summary>The Console header takes the height its three flows need.</summary>
-        private void ArrangeToolbar() => extraToggle.Height = mainLayout.PreferredSize.Height;
+        private void ArrangeToolbar() => extraToggle.Height = sidebarFlow.PreferredSize.Height + sidebarFlow.Margin.Vertical + mainLayout.Padding.Vertical;
 
         private void ArrangeSidebar() { if (isLoadingSettings) FitSidePanelWidth(); }
 

@@ -341,7 +341,7 @@ public partial class MainForm : Form
     /// current DPI.
     /// </summary>
     private int ScaleLength(string family) =>
-        FontSettings.FitFontSize(family, Screen.FromControl(this).WorkingArea, DpiExtensions.ScaleToDpi(this, 96));
+        FontSettings.FitFontSize(family, Screen.FromControl(this).WorkingArea, this.GetDpi());
 
     internal void ApplyFontAndScale()
     {
@@ -792,7 +792,7 @@ public partial class MainForm : Form
             LoadMacroGraph(graph);
             ShowUnresolvedMacros();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             MessageBox.Show(this, ex.Message, UiStrings.OpenFailedTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
