@@ -1,11 +1,13 @@
 using App;
 using RawInputMacro.Core;
+using RawInputMacro.Tests.UI;
 
 namespace RawInputMacro.Tests.App;
 
 /// <summary>
 /// The rules the start rests on: the launch options, the saved settings and the fitted font.
 /// </summary>
+[Collection(nameof(MainWindowTests))]
 public sealed class StartRulesTests
 {
     [Fact]

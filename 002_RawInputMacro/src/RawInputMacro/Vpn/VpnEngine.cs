@@ -38,11 +38,11 @@ public sealed class VpnEngine
   Process? tunnel;
   VpnServer? active;
   TimeSpan cooldown = TimeSpan.FromMinutes(30);
+  IReadOnlyList<VpnConfigProblem> skipped = [];
 
   public event EventHandler? Changed;
 
   public IReadOnlyList<VpnServer> Catalog { get; private set; } = [];
-  public IReadOnlyList<VpnConfigProblem> Problems { get; private set; } = [];
   public string? ActiveServer => active?.Name;
   public string? PublicIp { get; private set; }
   public bool IsBusy { get; private set; }
@@ -60,9 +60,9 @@ public sealed class VpnEngine
   public void Load(string folder)
   {
     var (servers, problems) = VpnCatalog.Load(folder);
-    if (servers.SequenceEqual(Catalog) && problems.SequenceEqual(Problems)) return;
+    if (servers.SequenceEqual(Catalog) && problems.SequenceEqual(skipped)) return;
     Catalog = servers;
-    Problems = problems;
+    skipped = problems;
     foreach (var problem in problems)
       Log($"{Path.GetFileName(problem.File)} skipped: {problem.Reason}", VpnTone.Warning);
     OnChanged();
