@@ -344,7 +344,7 @@ public static class UiStrings
     public static string VpnColumnState() => "State";
     public static string VpnConnectPrefix() => "Connect to ";
     public static string VpnConnectionLog() => "Connection log";
-    public static string VpnCooldownResetByUser() => "Cooldowns reset by the user";
+    public static string VpnCooldownResetByUser() => "Asked by the user";
     public static string VpnCoolingSeparator() => " (cooling down, ";
     public static string VpnCoolingSuffix() => " left)";
     public static string VpnCurrentSuffix() => " (current)";
