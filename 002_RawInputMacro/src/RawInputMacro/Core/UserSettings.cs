@@ -17,7 +17,7 @@ public sealed class UserSettings
     /// naming policy would make properties in existing files go unmatched and fall back to
     /// defaults.
     /// </summary>
-    private static readonly JsonSerializerOptions s_options = new()
+    internal static readonly JsonSerializerOptions s_options = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
