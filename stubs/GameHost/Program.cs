@@ -104,6 +104,11 @@ namespace GameHost
             level.Player("Cara", new Vector3(8f, 0f, 10f));
             level.Start();
             level.SpawnEnemies();
+            mimic = level.Director.enemiesSpawned.First(e => e.name.StartsWith("Enemy - Mimic"));
+            monster = level.Director.enemiesSpawned.First(e => e != mimic);
+            Say("the other monster leaves for now");
+            monster.Despawn();
+            monster.DespawnedTimerSet(9999f, false);
             Until("Lauscht jetzt");
             Host.Talk(bob, 3f);
             Until("Nach der Explosion entfernt");
@@ -112,11 +117,16 @@ namespace GameHost
 
         static readonly List<string> lines = new List<string>();
 
-        // Runs frames until a printed line holds the text (two minutes at most).
+        // Runs frames until a printed line holds the text (two minutes at most, then says so).
         static void Until(string text)
         {
             int from = lines.Count;
-            for (float t = 0f; t < 120f && !lines.Skip(from).Any(l => l.Contains(text)); t += 0.1f) Host.Frames(0.1f);
+            for (float t = 0f; t < 120f; t += 0.1f)
+            {
+                if (lines.Skip(from).Any(l => l.Contains(text))) return;
+                Host.Frames(0.1f);
+            }
+            Say($"gave up waiting for \"{text}\" after 120 s");
         }
 
         static void Say(string what) => Host.Print($"[{Time.time,6:0.0}] host: {what}");
