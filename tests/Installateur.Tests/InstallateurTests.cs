@@ -213,5 +213,6 @@ public sealed class InstallateurTests : IDisposable
         Assert.Equal(1, code);
         Assert.Contains("L'installation s'est interrompue sur une erreur inattendue :", sortie);
         Assert.Contains("Rien n'a ete supprime.", sortie);
+        Assert.True(File.Exists(fichier));
     }
 }

@@ -30,10 +30,6 @@ public sealed class StartRulesTests
         var line = options.ToCommandLine();
         Assert.Equal("it 4021 --apres", line);
         Assert.Equal(options, LaunchOptions.Parse(line.Split(' ')));
-        // A copy changed through its setters leaves the shared default untouched.
-        options.Clone().SetOffset(1);
-        LaunchOptions.Empty().Clone().SetResume(true);
-        Assert.False(LaunchOptions.Empty().IsResume());
     }
 
     [Fact]

@@ -729,7 +729,7 @@ public partial class MainForm : Form
         PlaybackOptionCheckBox.Checked = Settings.UseScanCodes;
         // A stored attempt count of zero or less means unlimited. The counter then shows 3, and
         // any stored value is clamped into the counter's range.
-        RepeatIndefinitelyCheckBox.Checked = Settings.RecoveryMaxAttempts <= 0;
+        unlimitedRecoveryCheckBox.Checked = Settings.RecoveryMaxAttempts <= 0;
         RepeatCountNumeric.Value = Math.Clamp((decimal)(Settings.RecoveryMaxAttempts > 0 ? Settings.RecoveryMaxAttempts : 3),
             RepeatCountNumeric.Minimum, RepeatCountNumeric.Maximum);
         RefreshRecoveryList();
