@@ -281,7 +281,7 @@ internal static class Program
 
     private static void Extraire(ZipArchive archive, string bureau)
     {
-        int total = archive.Entries.Count;
+        int total = archive.Entries.Count(e => !e.FullName.EndsWith('/'));
         int traites = 0;
 
         foreach (ZipArchiveEntry entree in archive.Entries)
