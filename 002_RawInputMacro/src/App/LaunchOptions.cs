@@ -147,6 +147,12 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
                 copie.SetResume(true);
                 commande = copie;
             }
+            else if (argument == ArgReprendre)
+            {
+                var copie = commande.Clone();
+                copie.SetRestart(true);
+                commande = copie;
+            }
         }
 
         return commande;

@@ -195,7 +195,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
 
   internal TextBox VpnFolderBox => vpnFolderBox;
 
-  internal string CooldownCaptionText => vpnServerSummary.Text;
+  internal string CooldownCaptionText => cooldownCaption.Text;
 
   internal NumericUpDown CooldownNumeric => cooldownBox;
 

@@ -31,6 +31,7 @@ namespace Mimic
         internal AudioSource stimme;
         internal UnityEngine.Audio.AudioMixerGroup mixer;
         private AudioSource verwandlungsTon;
+        private Coroutine tonAusblenden;
         internal float tempo;
         private Vector3 letztePos;
         private Quaternion ruheDrehung = Quaternion.identity;
@@ -88,6 +89,7 @@ namespace Mimic
             mitte = Vector3.zero;
             bool gefunden = false;
             float unterste = float.MaxValue, oberste = float.MinValue;
+            Vector3 kleinste = Vector3.one * float.MaxValue, groesste = Vector3.one * float.MinValue;
             foreach (Collider c in rb.GetComponentsInChildren<Collider>(true))
             {
                 if (c.isTrigger) continue;
@@ -115,7 +117,10 @@ namespace Mimic
                 Vector3 u = rb.InverseTransformPoint(ct.TransformPoint(lokal - Vector3.up * halb));
                 unterste = Mathf.Min(unterste, Mathf.Min(o.y, u.y));
                 oberste = Mathf.Max(oberste, Mathf.Max(o.y, u.y));
-                mitte = rb.InverseTransformPoint(ct.TransformPoint(lokal));
+                // Die Mitte ist die der gemeinsamen Grenzen aller Collider.
+                kleinste = Vector3.Min(kleinste, Vector3.Min(o, u));
+                groesste = Vector3.Max(groesste, Vector3.Max(o, u));
+                mitte = (kleinste + groesste) * 0.5f;
                 gefunden = true;
             }
             if (gefunden && oberste - unterste > 0.2f)
@@ -689,10 +694,12 @@ namespace Mimic
             if (!an)
             {
                 if (verwandlungsTon != null && verwandlungsTon.isPlaying)
-                    StartCoroutine(TonAusblenden(verwandlungsTon, 1.2f));
+                    tonAusblenden = StartCoroutine(TonAusblenden(verwandlungsTon, 1.2f));
                 return;
             }
             if (!neu) return;
+            // Ein noch laufendes Ausblenden würde den neuen Klang leiser machen und stoppen.
+            if (tonAusblenden != null) StopCoroutine(tonAusblenden);
             if (verwandlungsTon == null)
             {
                 var o = new GameObject("MimicVerwandlungTon");

@@ -38,8 +38,7 @@ public partial class MimicEnemy
         };
 
         // Null lists and invalid references are dropped. An empty size list falls back to the
-        // small, medium and tiny lists, and then to the big ones, which are taken without the
-        // validity check.
+        // small, medium and tiny lists, and then to the big ones.
         var pool = (wanted != null ? new[] { wanted } : new[] { lib.smallValuables, lib.mediumValuables, lib.tinyValuables })
             .Where(l => l != null)
             .SelectMany(l => l)
@@ -55,7 +54,7 @@ public partial class MimicEnemy
         }
         if (pool.Count == 0)
         {
-            pool = new[] { lib.bigValuables }.Where(l => l != null).SelectMany(l => l).ToList();
+            pool = new[] { lib.bigValuables }.Where(l => l != null).SelectMany(l => l).Where(r => r != null && r.IsValid()).ToList();
         }
         if (pool.Count == 0)
         {

@@ -561,8 +561,6 @@ public partial class MimicEnemy : MonoBehaviour
             }
         }
 
-        if (mode == Mode.Investigate) investigateTime += dt;
-
         Vector3 velocity = nav.AgentVelocity;
         velocity.y = 0f;
         // Priority: the direction of travel, then the target, then whoever is being noticed, then

@@ -369,8 +369,9 @@ namespace Mimic
             bool grabbed = enemy && enemy.Rigidbody && enemy.Rigidbody.grabbed;
 
             // Uses the position Place smoothed in the previous LateUpdate, so speed follows the
-            // smoothed motion; vertical movement is ignored.
-            Vector3 samplePos = smoothPos;
+            // smoothed motion; vertical movement is ignored. Before the first Place it is the
+            // skin's own position, so no movement is measured from the origin.
+            Vector3 samplePos = placed ? smoothPos : skinRoot.position;
             Vector3 delta = samplePos - lastPos;
             delta.y = 0f;
             lastPos = samplePos;

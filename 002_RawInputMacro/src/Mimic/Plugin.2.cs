@@ -104,16 +104,17 @@ public class Plugin : BaseUnityPlugin
 
         MorphSoundVolume = Config.Bind("Stimme", "MorphSoundVolume", 0.8f, "Lautstärke des Geräuschs beim Verwandeln (0–1).");
 
-        // Alte Vorgaben einmalig auf die neuen umstellen.
-        if (Mathf.Approximately(AttackSpeed.Value, 4.4f))
+        // Alte Vorgaben einmalig auf die neuen umstellen; der Eintrag merkt sich, dass es geschehen ist.
+        var umgestellt = Config.Bind("Erweitert", "DefaultsMigrated", false, "Intern: alte Vorgaben wurden schon auf die neuen umgestellt.");
+        if (!umgestellt.Value && Mathf.Approximately(AttackSpeed.Value, 4.4f))
         {
             AttackSpeed.Value = 3.7f;
         }
-        if (Mathf.Approximately(EscapeDistance.Value, 22f))
+        if (!umgestellt.Value && Mathf.Approximately(EscapeDistance.Value, 22f))
         {
             EscapeDistance.Value = 16f;
         }
-        if (Mathf.Approximately(GiveUpTime.Value, 8f))
+        if (!umgestellt.Value && Mathf.Approximately(GiveUpTime.Value, 8f))
         {
             GiveUpTime.Value = 5f;
         }
@@ -147,14 +148,15 @@ public class Plugin : BaseUnityPlugin
         WatchMaxDistance = Config.Bind("Tarnen", "WatchMaxDistance", 8f, "Ab diesem Abstand geht er dem beobachteten Spieler nach.");
 
         // Alte Vorgabe (5 / 10 m) einmalig aufholen.
-        if (Mathf.Approximately(WatchDistance.Value, 5f))
+        if (!umgestellt.Value && Mathf.Approximately(WatchDistance.Value, 5f))
         {
             WatchDistance.Value = 4.5f;
         }
-        if (Mathf.Approximately(WatchMaxDistance.Value, 10f))
+        if (!umgestellt.Value && Mathf.Approximately(WatchMaxDistance.Value, 10f))
         {
             WatchMaxDistance.Value = 8f;
         }
+        umgestellt.Value = true;
 
         ActionsPerMinute = Config.Bind("Tarnen", "ActionsPerMinute", 5f,
             "Wie oft er im Schnitt pro Minute etwas Spielertypisches macht (ducken, springen, aufheben, ein paar Schritte). Zeitpunkte sind zufällig, manchmal macht er länger nichts.");

@@ -58,6 +58,8 @@ public sealed class SettingsDialogTests : IDisposable
         // Following the Windows theme disables the palette tiles.
         dialog.FollowWindowsThemeBox.Checked = true;
         Assert.True(UserSettings.Load().FollowWindowsTheme);
+        // Mono reports no dark-mode preference, so the light scheme follows it.
+        Assert.Equal(ColorScheme.LightTheme, ThemeManager.GetTheme());
         Assert.All(dialog.PaletteTileMap.Values, tile => Assert.False(tile.Enabled));
         FontSettings.ApplyFont(FontSettings.DefaultFamily, 9f, 24);
         ThemeManager.Apply(ColorScheme.Default);

@@ -14,8 +14,8 @@ public sealed class StartRulesTests
     public void Launch_options_parse_every_flag_and_skip_what_they_cannot_read()
     {
         // "it" is the wait flag's placeholder text (UiStrings.it()), shared by Parse and ToCommandLine.
-        var options = LaunchOptions.Parse(["it", "12", "--fichier", "a.json", "--eleve", "Ana", "--apres", "--inconnu"]);
-        Assert.Equal((12, "a.json", "Ana", true, false),
+        var options = LaunchOptions.Parse(["it", "12", "--fichier", "a.json", "--eleve", "Ana", "--apres", "--reprendre", "--inconnu"]);
+        Assert.Equal((12, "a.json", "Ana", true, true),
             (options.GetOffset(), options.FilePath, options.StudentName, options.IsResume(), options.IsRestart()));
 
         var skipped = LaunchOptions.Parse(["it", "-3", "--fichier", " ", "--fichier"]);

@@ -98,5 +98,8 @@ public sealed class PlayerTests : IDisposable
 
         Assert.Equal(PlaybackOutcome.Cancelled, result.Outcome);
         Assert.InRange(clock.ElapsedMilliseconds, 0, 5000);
+        // A Stop before the playback thread has begun still ends the run (a few tries, as it is a race).
+        for (int i = 0; i < 5; i++)
+            Assert.Equal(PlaybackOutcome.Cancelled, Play(Chain(new RecordingNode()), new PlaybackOptions(0, 10000, false), afterStart: player => player.Stop()).Outcome);
     }
 }

@@ -2,6 +2,7 @@ using System.Reflection;
 using App;
 using App.Theming.Controls;
 using Localization;
+using Microsoft.Win32;
 using RawInputMacro.Core;
 using RawInputMacro.UI;
 
@@ -63,6 +64,14 @@ public sealed class MainWindowTests : IDisposable
         Assert.True(form.GetEditor().Macro.IsEmpty);
         // The device stand-in refuses RegisterHotKey, so the status line names both failed keys.
         Assert.Equal(UiStrings.eD() + UiStrings.eC() + UiStrings.ed() + UiStrings.ec() + UiStrings.eE(), Field<ToolStripStatusLabel>(form, "statusLabel").Text);
+
+        // Following the Windows theme, a light/dark switch (a General preference change) repaints it.
+        Field<UserSettings>(form, "Settings").FollowWindowsTheme = true;
+        ThemeManager.Apply(ColorScheme.DarkTheme);
+        typeof(MainForm).GetMethod("OnUserPreferenceChanged", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, new object?[] { null, new UserPreferenceChangedEventArgs(UserPreferenceCategory.General) });
+        Application.DoEvents();
+        Assert.Same(ColorScheme.LightTheme, ThemeManager.GetTheme());
     }
 
     [Fact]

@@ -64,7 +64,8 @@ public sealed class VpnTests : IDisposable
     {
         Profile("vpn-7", "198.51.100.7");
         Profile("tg-fr-2", "198.51.100.2");
-        Profile("tg-us-146", "198.51.100.146");
+        // Saved on Windows (CRLF), with the protocol after the port.
+        File.WriteAllText(Path.Combine(ConfigIp, "tg-us-146.ovpn"), $"client\r\ndev tun\r\nremote 198.51.100.146 1194 udp\r\n<ca>\r\n{Certificate}</ca>\r\n");
         Profile("tg-it-3", "198.51.100.3", mode: "server");
         engine.Load(ConfigIp);
         await engine.ConnectToAsync(Server("tg-fr-2"), default);
@@ -155,7 +156,7 @@ public sealed class VpnTests : IDisposable
 
         Assert.Equal((1m, 1440m), (form.CooldownNumeric.Minimum, form.CooldownNumeric.Maximum));
         Assert.Equal((true, 1440, ConfigIp, 3), (settings.IpControlEnabled, settings.VpnCooldownMinutes, settings.VpnConfigRoot, saved));
-        Assert.StartsWith("1", form.CooldownCaptionText);
+        Assert.StartsWith("1", ((Control)typeof(SettingsForm).GetField("vpnServerSummary", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!).Text);
         Assert.False(form.ConnectButton.Enabled);
     }
 

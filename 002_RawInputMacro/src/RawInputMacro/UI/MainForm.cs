@@ -405,9 +405,10 @@ public partial class MainForm : Form
 
     private void OnUserPreferenceChanged(object? sender, UserPreferenceChangedEventArgs e)
     {
-        // Only Desktop preference changes are handled, and only while the form follows the Windows
-        // theme and still has a live handle; otherwise BeginInvoke would fail.
-        if (e.Category != UserPreferenceCategory.Desktop || !Settings.FollowWindowsTheme
+        // Only General preference changes (where the light/dark switch arrives) are handled, and
+        // only while the form follows the Windows theme and still has a live handle; otherwise
+        // BeginInvoke would fail.
+        if (e.Category != UserPreferenceCategory.General || !Settings.FollowWindowsTheme
             || IsDisposed || !IsHandleCreated) return;
         // BeginInvoke queues the theme switch onto the form's UI thread instead of running it
         // inside the system event.

@@ -20,11 +20,11 @@ public static class VpnCatalog
 
     /// <summary>
     /// The connection target OpenVPN actually uses: the <c>remote</c> directive. It can name a
-    /// hostname rather than an IP, and some servers carry several - the first wins, as OpenVPN
-    /// itself tries them in order.
+    /// hostname rather than an IP, may name its protocol after the port, and some servers carry
+    /// several - the first wins, as OpenVPN itself tries them in order.
     /// </summary>
     private static readonly Regex s_remoteRegex = new(
-        @"^\s*remote\s+(?!random-)(\S+)\s+(\d{1,5})\s*(?:#.*)?$",
+        @"^\s*remote\s+(?!random-)(\S+)\s+(\d{1,5})(?:\s+(?:udp|tcp)\S*)?\s*(?:#.*)?$",
         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
     /// <summary>
@@ -33,7 +33,7 @@ public static class VpnCatalog
     /// harmlessly next to the profiles.
     /// </summary>
     private static readonly Regex s_clientModeRegex = new(
-        @"^\s*client(?:\s*#.*)?$",
+        @"^\s*client(?:\s*#.*)?\r?$",
         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -25,10 +25,11 @@ public sealed record VpnServer(string Name, string File, string CountryCode, str
     {
         get
         {
-            // The last colon splits off a port, so abc:443 yields abc. When there is no colon, or
-            // the colon sits at index 0, the endpoint is returned whole.
+            // The last colon splits off a port, so abc:443 yields abc. When there is no colon, the
+            // colon sits at index 0, or there are several (an IPv6 address), the endpoint is
+            // returned whole.
             var colon = Endpoint.LastIndexOf(':');
-            return colon <= 0 ? Endpoint : Endpoint[..colon];
+            return colon <= 0 || Endpoint.IndexOf(':') != colon ? Endpoint : Endpoint[..colon];
         }
     }
 
