@@ -73,7 +73,7 @@ internal static class MigrationIpSwitcher
         if (Directory.Exists(configIp)
             && Directory.EnumerateFiles(configIp, "*.conf", SearchOption.AllDirectories).Any())
         {
-            Oui($"Config-IP contient deja des configurations : celles d'IP-switcher n'y sont pas copiees");
+            Oui("Config-IP contient deja des configurations : celles d'IP-switcher n'y sont pas copiees");
             return;
         }
         Console.Write($"  Copier les {trouvees.Length} configurations WireGuard d'IP-switcher dans Config-IP ? (O/n) ");
@@ -160,10 +160,10 @@ internal static class MigrationIpSwitcher
         }
         if (!courant.ContainsKey("vpnDisconnectOnExit")
             && ancien["couper_en_quittant"] is JsonValue couper
-            && couper.TryGetValue<bool>(out bool coupler))
+            && couper.TryGetValue<bool>(out bool couperEnQuittant))
         {
-            courant["vpnDisconnectOnExit"] = coupler;
-            reprises.Add(coupler
+            courant["vpnDisconnectOnExit"] = couperEnQuittant;
+            reprises.Add(couperEnQuittant
                 ? "VPN coupe en quittant"
                 : "VPN garde en quittant");
         }

@@ -70,7 +70,7 @@ internal static class Noms
             raccourci.TargetPath = cible;
             raccourci.WorkingDirectory = Path.GetDirectoryName(cible)!;
             raccourci.Save();
-            Oui($"Raccourci « Mimic » dans le menu Demarrer");
+            Oui("Raccourci « Mimic » dans le menu Demarrer");
         }
         catch (Exception erreur) when (erreur is System.Runtime.InteropServices.COMException
             || erreur is UnauthorizedAccessException || erreur is IOException
@@ -145,10 +145,10 @@ internal static class Noms
             {
                 continue;
             }
-            string chemin2 = texte.Trim();
-            if (EstDans(chemin2, ancien))
+            string cheminLu = texte.Trim();
+            if (EstDans(cheminLu, ancien))
             {
-                racine[cle] = nouveau + chemin2[ancien.Length..];
+                racine[cle] = nouveau + cheminLu[ancien.Length..];
                 repointes++;
             }
         }

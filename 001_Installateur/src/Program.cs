@@ -78,7 +78,7 @@ internal static class Program
 
         Directory.CreateDirectory(bureau);
 
-        string dossierMacro = Path.Combine(bureau, "Mimic");
+        string dossierMacro = Path.Combine(bureau, Noms.Dossier);
 
         Console.WriteLine("L'application sera installee ici :");
         Console.WriteLine("  " + dossierMacro);
@@ -102,7 +102,7 @@ internal static class Program
             // rejoue l'installation sur un poste déjà configuré, ses macros passent
             // en `Mimic.avant-installation-20250115-141522` au lieu de disparaître.
             EcarterSiPresent(dossierMacro),
-            EcarterSiPresent(Path.Combine(bureau, "Raw input Macro")),
+            EcarterSiPresent(Path.Combine(bureau, Noms.AncienDossier)),
         ];
 
         Extraire(archive, bureau);
@@ -112,7 +112,7 @@ internal static class Program
         Noms.PoserRaccourci(MenuDemarrer, dossierMacro);
 
         MigrationIpSwitcher.Executer(
-            Path.Combine(bureau, "IP-switcher"),
+            Path.Combine(bureau, MigrationIpSwitcher.NomDossier),
             Path.Combine(dossierMacro, "Config-IP"),
             NomTache,
             EtapesManuelles);
@@ -226,13 +226,13 @@ internal static class Program
         foreach (Environment.SpecialFolder racine in
                  new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
         {
-            string racinePlein = Environment.GetFolderPath(racine);
-            if (string.IsNullOrEmpty(racinePlein))
+            string cheminRacine = Environment.GetFolderPath(racine);
+            if (string.IsNullOrEmpty(cheminRacine))
             {
                 continue;
             }
 
-            string candidat = Path.Combine(racinePlein, "WireGuard", "wireguard.exe");
+            string candidat = Path.Combine(cheminRacine, "WireGuard", "wireguard.exe");
             if (File.Exists(candidat))
             {
                 return candidat;
@@ -266,12 +266,12 @@ internal static class Program
         }
 
         string marque = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
-        string racine = dossier + ".avant-installation-" + marque;
+        string ecarte = dossier + ".avant-installation-" + marque;
 
-        Directory.Move(dossier, racine);
+        Directory.Move(dossier, ecarte);
         Manque(Path.GetFileName(dossier) + " existait deja.");
-        Info("Conserve sous : " + Path.GetFileName(racine));
-        return racine;
+        Info("Conserve sous : " + Path.GetFileName(ecarte));
+        return ecarte;
     }
 
     private static Stream OuvrirCharge() =>
