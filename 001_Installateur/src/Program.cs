@@ -46,9 +46,9 @@ internal static class Program
         }
         catch (Exception erreur)
         {
-            //  * catch générique volontaire : une fenêtre d'installation qui se ferme
-            //  * en silence ne laisse aucune piste à l'utilisateur. On montre
-            //  * l'erreur, rien n'a été supprimé, et la fenêtre attend qu'on l'ait lue.
+            // catch générique volontaire : une fenêtre d'installation qui se ferme
+            // en silence ne laisse aucune piste à l'utilisateur. On montre
+            // l'erreur, rien n'a été supprimé, et la fenêtre attend qu'on l'ait lue.
             Console.WriteLine();
             Ecrire("L'installation s'est interrompue sur une erreur inattendue :", ConsoleColor.Red);
             Console.WriteLine("  " + erreur.Message);
@@ -69,9 +69,9 @@ internal static class Program
 
         Avertissement(CompterConfigurations(archive));
 
-        //  * L'installation se fait sur le Bureau de l'utilisateur. INSTALLATEUR_CIBLE
-        //  * est réservé aux essais : il permet de dérouler tout le processus sans
-        //  * toucher au vrai Bureau.
+        // L'installation se fait sur le Bureau de l'utilisateur. INSTALLATEUR_CIBLE
+        // est réservé aux essais : il permet de dérouler tout le processus sans
+        // toucher au vrai Bureau.
         string bureau = Environment.GetEnvironmentVariable("INSTALLATEUR_CIBLE") is { Length: > 0 } cible
             ? cible
             : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
@@ -107,8 +107,8 @@ internal static class Program
 
         Extraire(archive, bureau);
 
-        //  * Raccourci dans Démarrer plutôt que sur le Bureau : Mimic s'y trouve déjà
-        //  * (extrait ci-dessus), un second raccourci ferait doublon à l'écran.
+        // Raccourci dans Démarrer plutôt que sur le Bureau : Mimic s'y trouve déjà
+        // (extrait ci-dessus), un second raccourci ferait doublon à l'écran.
         Noms.PoserRaccourci(MenuDemarrer, dossierMacro);
 
         MigrationIpSwitcher.Executer(
@@ -290,8 +290,8 @@ internal static class Program
 
             if (!destination.StartsWith(Path.GetFullPath(bureau), StringComparison.OrdinalIgnoreCase))
             {
-                //  * Garde-fou : une entrée `../../...` ne doit jamais écrire hors du
-                //  * dossier cible.
+                // Garde-fou : une entrée `../../...` ne doit jamais écrire hors du
+                // dossier cible.
                 throw new InvalidOperationException(
                     "Entree d'archive hors du dossier cible : " + entree.FullName);
             }
@@ -308,8 +308,8 @@ internal static class Program
             traites++;
             if (traites % 50 == 0 || traites == total)
             {
-                //  * Un compteur plutôt qu'une ligne par fichier : le défilement
-                //  * cachait le résultat.
+                // Un compteur plutôt qu'une ligne par fichier : le défilement
+                // cachait le résultat.
                 Console.Write($"\r  Copie de {traites} / {total} fichiers...   ");
             }
         }
