@@ -344,7 +344,7 @@ namespace Mimic
 
             if (!sieht)
             {
-                var neu = SichtbarerNaechster(out float nf, ohneOriginal: true);
+                var neu = SichtbarerNaechster(out _, ohneOriginal: true);
                 if (neu != null && (begleiter == null || Time.time - begleiterGesehen > 4f))
                 {
                     if (begleiter != neu) Log($"Hat {SemiFunc.PlayerGetName(neu)} gefunden – bleibt stehen und beobachtet ihn.");
@@ -434,10 +434,10 @@ namespace Mimic
                     suchTimer = Random.Range(6f, 10f);
                     Vector3 ziel = default;
 
-                    var busen = Time.time - begleiterGesehen < 40f && begleiterGesehen > 0f
+                    var punkte = Time.time - begleiterGesehen < 40f && begleiterGesehen > 0f
                         ? SemiFunc.LevelPointGetWithinDistance(begleiterPos, 3f, 12f) : null;
-                    if (busen != null && busen.Count > 0)
-                        ziel = busen[Random.Range(0, busen.Count)].transform.position;
+                    if (punkte != null && punkte.Count > 0)
+                        ziel = punkte[Random.Range(0, punkte.Count)].transform.position;
                     else if (!SemiFunc.EnemyRoamPoint(enemy, ref ziel))
                         ziel = transform.position;
 
