@@ -344,9 +344,9 @@ namespace Mimic
                 aussehen.animator.speed = 1f;
                 aussehen.animator.Rebind();
                 aussehen.parameter = aussehen.animator.parameters.ToList();
-                aussehen.animatorGeht = aussehen.parameter.Any(p0 =>
+                aussehen.animatorGeht = aussehen.parameter.Any(p =>
                 {
-                    string n = p0.name.ToLowerInvariant();
+                    string n = p.name.ToLowerInvariant();
                     return n.Contains("mov") || n.Contains("walk") || n.Contains("speed");
                 });
                 try
@@ -365,7 +365,7 @@ namespace Mimic
                 if (Plugin.DebugLog.Value)
                     Plugin.Log.LogInfo("[Mimic] Animator: Controller "
                         + (aussehen.animator.runtimeAnimatorController != null ? aussehen.animator.runtimeAnimatorController.name : "keiner")
-                        + ", Parameter: " + string.Join(", ", aussehen.parameter.Select(p0 => p0.name + "(" + p0.type + ")")));
+                        + ", Parameter: " + string.Join(", ", aussehen.parameter.Select(p => p.name + "(" + p.type + ")")));
             }
 
             Transform armR = armPfad != null ? kopie.transform.Find(armPfad) : null;
@@ -628,13 +628,13 @@ namespace Mimic
                 if (!da) continue;
                 float winkel = Mathf.Lerp(-150f, 150f, i / (float)(ZahnAnzahl - 1)) * Mathf.Deg2Rad;
                 Vector3 richtung = (vorn * Mathf.Cos(winkel) + rechts * Mathf.Sin(winkel)) * breite;
-                float hoahe = (0.09f + 0.05f * Mathf.Abs(Mathf.Sin(i * 2.3f))) * groesse * reihe;
-                zaehneUnten[i].position = mundUnten + richtung + oben * hoahe * 0.45f;
+                float hoehe = (0.09f + 0.05f * Mathf.Abs(Mathf.Sin(i * 2.3f))) * groesse * reihe;
+                zaehneUnten[i].position = mundUnten + richtung + oben * hoehe * 0.45f;
                 zaehneUnten[i].rotation = Quaternion.LookRotation(vorn, oben);
-                zaehneUnten[i].localScale = new Vector3(0.035f * groesse * reihe, hoahe, 0.035f * groesse * reihe);
-                zaehneOben[i].position = mundOben + richtung * 0.95f - oben * hoahe * 0.45f;
+                zaehneUnten[i].localScale = new Vector3(0.035f * groesse * reihe, hoehe, 0.035f * groesse * reihe);
+                zaehneOben[i].position = mundOben + richtung * 0.95f - oben * hoehe * 0.45f;
                 zaehneOben[i].rotation = Quaternion.LookRotation(vorn, oben);
-                zaehneOben[i].localScale = new Vector3(0.035f * groesse * reihe, hoahe, 0.035f * groesse * reihe);
+                zaehneOben[i].localScale = new Vector3(0.035f * groesse * reihe, hoehe, 0.035f * groesse * reihe);
             }
             float z = Time.time - zungenStart;
             float ausfahren = z < 0.12f ? z / 0.12f : z < 0.26f ? 1f : z < 0.56f ? 1f - (z - 0.26f) / 0.30f : 0f;
@@ -1035,9 +1035,9 @@ namespace Mimic
             t.rotation = Quaternion.FromToRotation(Vector3.up, (oben - unten).sqrMagnitude > 0.0001f
                 ? (oben - unten).normalized : transform.up);
             float puls = 1f + Mathf.Sin(Time.time * 5f) * 0.08f;
-            Vector3 baum = transform.lossyScale;
-            t.localScale = new Vector3(dicke * puls * Mathf.Lerp(0.6f, 1f, v) / baum.x,
-                (laenge * 0.5f + 0.06f) / baum.y, dicke * puls * Mathf.Lerp(0.6f, 1f, v) / baum.z);
+            Vector3 skala = transform.lossyScale;
+            t.localScale = new Vector3(dicke * puls * Mathf.Lerp(0.6f, 1f, v) / skala.x,
+                (laenge * 0.5f + 0.06f) / skala.y, dicke * puls * Mathf.Lerp(0.6f, 1f, v) / skala.z);
         }
 
         /// <summary>Startet die Stichbewegung.</summary>
@@ -1256,7 +1256,7 @@ namespace Mimic
             int farbe = gedunkelt.Count > 0 ? gedunkelt[rnd.Next(gedunkelt.Count)] : -1;
             if (farbe >= 0)
             {
-                int feld = Shader.PropertyToID("_AlbedoColor"), dbg = Shader.PropertyToID("_MimicUnbenutzt");
+                int feld = Shader.PropertyToID("_AlbedoColor"), unbenutzt = Shader.PropertyToID("_MimicUnbenutzt");
                 foreach (var pm in kopie.GetComponentsInChildren<PlayerMaterial>(true))
                 {
                     try
@@ -1267,7 +1267,7 @@ namespace Mimic
                         if (pm.tintType == PlayerMaterial.TintType.NONE) continue;
                         var altFr = pm.tintFresnel;
                         pm.tintType = PlayerMaterial.TintType.BASIC; pm.tintFresnel = false;
-                        pm.ColorSet(feld, dbg, dbg, farbe);
+                        pm.ColorSet(feld, unbenutzt, unbenutzt, farbe);
                         pm.tintType = alt; pm.tintFresnel = altFr;
                     }
                     catch { }
@@ -1372,7 +1372,7 @@ namespace Mimic
                 {
                     blickPruefen = Time.time + 0.3f;
                     blickSpieler = null;
-                    float a = 14f;
+                    float abstand = 14f;
                     foreach (PlayerAvatar s in SemiFunc.PlayerGetList())
                     {
                         if (s == null || s.isDisabled) continue;
@@ -1380,19 +1380,19 @@ namespace Mimic
                             ? s.PlayerVisionTarget.VisionTransform.position
                             : s.transform.position + Vector3.up * 1.3f;
                         float n = Vector3.Distance(kopfS, kopfMim);
-                        if (n < a)
+                        if (n < abstand)
                         {
                             if (Vector3.Dot(transform.forward, (kopfS - kopfMim).normalized) > -0.3f
-                                && FreieSicht(kopfMim, kopfS, s)) { a = n; blickSpieler = s; }
+                                && FreieSicht(kopfMim, kopfS, s)) { abstand = n; blickSpieler = s; }
                         }
                     }
                 }
-                PlayerAvatar spp = blickSpieler;
-                if (spp != null && !spp.isDisabled)
+                PlayerAvatar p = blickSpieler;
+                if (p != null && !p.isDisabled)
                 {
-                    Vector3 kopfS = spp.PlayerVisionTarget != null && spp.PlayerVisionTarget.VisionTransform != null
-                        ? spp.PlayerVisionTarget.VisionTransform.position
-                        : spp.transform.position + Vector3.up * 1.3f;
+                    Vector3 kopfS = p.PlayerVisionTarget != null && p.PlayerVisionTarget.VisionTransform != null
+                        ? p.PlayerVisionTarget.VisionTransform.position
+                        : p.transform.position + Vector3.up * 1.3f;
                     float n = Vector3.Distance(kopfS, kopfMim);
                     if (n < naechste) { naechste = n; punkt = kopfS; }
                 }
