@@ -287,12 +287,12 @@ internal static class MimicBuilder
                     {
                         if (config == null || config.objectsToActivate == null)
                             continue;
-                        foreach (var obj in config.objectsToActivate)
+                        foreach (var deko in config.objectsToActivate)
                         {
-                            if (obj != null && obj.transform.IsChildOf(prefab.transform))
+                            if (deko != null && deko.transform.IsChildOf(prefab.transform))
                             {
-                                entfernt.Add(obj.name);
-                                UnityEngine.Object.DestroyImmediate(obj);
+                                entfernt.Add(deko.name);
+                                UnityEngine.Object.DestroyImmediate(deko);
                             }
                         }
                     }
