@@ -386,7 +386,7 @@ internal static class TestSpawn
             : System.Math.Max(director.totalAmount + 1, director.enemyListCurrent.Count);
         director.enemyListIndex = 0;
 
-        Plugin.Log.LogInfo($"[Test] ({"Mimic"}) Gegner in diesem Level ({director.totalAmount}): "
+        Plugin.Log.LogInfo($"[Test] ({Plugin.Name}) Gegner in diesem Level ({director.totalAmount}): "
                           + string.Join(", ", System.Linq.Enumerable.Select(director.enemyListCurrent, e => e != null ? e.name : "?")));
     }
 
