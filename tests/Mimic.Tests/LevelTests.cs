@@ -4,7 +4,7 @@ using static Mimic.Tests.Game;
 
 namespace Mimic.Tests;
 
-// Issue 9: the Mimic in a level, through the host.
+// The Mimic in a level, through the host.
 public class LevelTests
 {
     static MimicController Disguised(bool exploder = false, bool near = true)

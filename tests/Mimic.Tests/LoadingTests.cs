@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Mimic.Tests;
 
-// Issue 8: the plug-in builds and loads in its host.
+// The plug-in builds and loads in its host.
 public class LoadingTests
 {
     static readonly (string, Vector3)[] Three = Game.Three;
