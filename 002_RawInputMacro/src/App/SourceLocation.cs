@@ -1,5 +1,5 @@
 /*
- * Pairs a path with a kind of type H as a mutable value, with value equality and a readable text
+ * Pairs a path with a SourceKind as a mutable value, with value equality and a readable text
  * form. Because it is a struct, SetPath and SetKind change only the copy they are called on. A
  * value held in a collection or returned from a method must have its modified copy stored back.
  */
@@ -10,9 +10,9 @@ namespace App;
 internal struct SourceLocation : IEquatable<SourceLocation>
 {
     private string path;
-    private H kind;
+    private SourceKind kind;
 
-    public SourceLocation(string path, H kind)
+    public SourceLocation(string path, SourceKind kind)
     {
         this.path = path;
         this.kind = kind;
@@ -28,12 +28,12 @@ internal struct SourceLocation : IEquatable<SourceLocation>
         path = value;
     }
 
-    public readonly H GetKind()
+    public readonly SourceKind GetKind()
     {
         return kind;
     }
 
-    public void SetKind(H value)
+    public void SetKind(SourceKind value)
     {
         kind = value;
     }
@@ -77,7 +77,7 @@ internal struct SourceLocation : IEquatable<SourceLocation>
     {
         // A default instance has a null path, which hashes to zero here and equals only another
         // null path in Equals.
-        return EqualityComparer<string>.Default.GetHashCode(path!) * -1521134295 + EqualityComparer<H>.Default.GetHashCode(kind);
+        return EqualityComparer<string>.Default.GetHashCode(path!) * -1521134295 + EqualityComparer<SourceKind>.Default.GetHashCode(kind);
     }
 
     public override readonly bool Equals(object? obj)
@@ -87,13 +87,13 @@ internal struct SourceLocation : IEquatable<SourceLocation>
 
     public readonly bool Equals(SourceLocation other)
     {
-        return EqualityComparer<string>.Default.Equals(path, other.path) && EqualityComparer<H>.Default.Equals(kind, other.kind);
+        return EqualityComparer<string>.Default.Equals(path, other.path) && EqualityComparer<SourceKind>.Default.Equals(kind, other.kind);
     }
 
     /// <summary>
     /// Outputs the path, then the kind, matching the constructor's parameter order.
     /// </summary>
-    public readonly void Deconstruct(out string path, out H kind)
+    public readonly void Deconstruct(out string path, out SourceKind kind)
     {
         path = GetPath();
         kind = GetKind();
