@@ -75,82 +75,82 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   private readonly ActionButton ipTab = new ActionButton();
   private readonly ActionButton vpnTab = new ActionButton();
   private readonly ThemedPanel bottomBar = new ThemedPanel();
-  private readonly ActionButton2 bottomHint = new ActionButton2();
+  private readonly InfoLabel bottomHint = new InfoLabel();
   private readonly ActionButton closeButton = new ActionButton();
 
   // ---- Layout ----
   private readonly Panel layoutPage = new Panel();
-  private readonly ActionButton2 layoutHeading = new ActionButton2();
-  private readonly ActionButton2 layoutDescription = new ActionButton2();
+  private readonly InfoLabel layoutHeading = new InfoLabel();
+  private readonly InfoLabel layoutDescription = new InfoLabel();
   /// <summary>
   /// Keyed by layout so RefreshAll can mark the tile matching settings.Layout as Selected.
   /// </summary>
   private readonly Dictionary<InterfaceLayout, ThemedButton> layoutTiles = new Dictionary<InterfaceLayout, ThemedButton>();
-  private readonly ActionButton2 layoutNote = new ActionButton2();
+  private readonly InfoLabel layoutNote = new InfoLabel();
 
   // ---- Font ----
   private readonly Panel fontPage = new Panel();
-  private readonly ActionButton2 fontHeading = new ActionButton2();
-  private readonly ActionButton2 fontDescription = new ActionButton2();
-  private readonly ActionButton2 fontFamilyCaption = new ActionButton2 { Style = LabelStyle.Strong };
+  private readonly InfoLabel fontHeading = new InfoLabel();
+  private readonly InfoLabel fontDescription = new InfoLabel();
+  private readonly InfoLabel fontFamilyCaption = new InfoLabel { Style = LabelStyle.Strong };
   /// <summary>
   /// Case-insensitive keys match the OrdinalIgnoreCase comparisons in SelectFontFamily and
   /// RefreshFontPage.
   /// </summary>
   private readonly Dictionary<string, ThemedButton> fontTiles = new Dictionary<string, ThemedButton>(StringComparer.OrdinalIgnoreCase);
-  private readonly ActionButton2 fontFamilyName = new ActionButton2();
-  private readonly ActionButton2 fontSizeCaption = new ActionButton2 { Style = LabelStyle.Strong };
-  private readonly ActionButton2 fontSizeValue = new ActionButton2();
-  private readonly ActionButton2 smallSizeGlyph = new ActionButton2();
+  private readonly InfoLabel fontFamilyName = new InfoLabel();
+  private readonly InfoLabel fontSizeCaption = new InfoLabel { Style = LabelStyle.Strong };
+  private readonly InfoLabel fontSizeValue = new InfoLabel();
+  private readonly InfoLabel smallSizeGlyph = new InfoLabel();
   private readonly RangeSlider fontSizeSlider = new RangeSlider();
-  private readonly ActionButton2 largeSizeGlyph = new ActionButton2();
-  private readonly ActionButton2 fontSizeRange = new ActionButton2();
-  private readonly ActionButton2 previewCaption = new ActionButton2 { Style = LabelStyle.Strong };
-  private readonly ActionButton2 previewLabel = new ActionButton2 { OwnFont = true };
+  private readonly InfoLabel largeSizeGlyph = new InfoLabel();
+  private readonly InfoLabel fontSizeRange = new InfoLabel();
+  private readonly InfoLabel previewCaption = new InfoLabel { Style = LabelStyle.Strong };
+  private readonly InfoLabel previewLabel = new InfoLabel { OwnFont = true };
 
   // ---- Palette ----
   private readonly Panel palettePage = new Panel();
-  private readonly ActionButton2 paletteHeading = new ActionButton2();
-  private readonly ActionButton2 paletteDescription = new ActionButton2();
+  private readonly InfoLabel paletteHeading = new InfoLabel();
+  private readonly InfoLabel paletteDescription = new InfoLabel();
   /// <summary>
   /// Keyed by the palette's Name, case-sensitively. RefreshAll compares these keys with the active
   /// theme's Name using ordinal ==.
   /// </summary>
   private readonly Dictionary<string, ThemedButton> paletteTiles = new Dictionary<string, ThemedButton>(StringComparer.Ordinal);
   private readonly CheckInput followWindowsTheme = new CheckInput();
-  private readonly ActionButton2 followWindowsThemeNote = new ActionButton2();
+  private readonly InfoLabel followWindowsThemeNote = new InfoLabel();
 
   // ---- Virtual IP ----
   private readonly Panel ipPage = new Panel();
   private readonly FlowLayoutPanel ipFlow = new FlowLayoutPanel();
-  private readonly ActionButton2 ipHeading = new ActionButton2();
-  private readonly ActionButton2 ipDescription = new ActionButton2();
+  private readonly InfoLabel ipHeading = new InfoLabel();
+  private readonly InfoLabel ipDescription = new InfoLabel();
   private readonly ThemedCheckBox ipControl = new ThemedCheckBox();
-  private readonly ActionButton2 ipControlNote = new ActionButton2();
+  private readonly InfoLabel ipControlNote = new InfoLabel();
   private readonly AutoSizeLabel ipStatus = new AutoSizeLabel();
-  private readonly ActionButton2 ipModeText = new ActionButton2();
+  private readonly InfoLabel ipModeText = new InfoLabel();
   private readonly FlowLayoutPanel connectRow = new FlowLayoutPanel();
   private readonly ActionButton connectButton = new ActionButton();
-  private readonly ActionButton2 connectHint = new ActionButton2();
+  private readonly InfoLabel connectHint = new InfoLabel();
 
   // ---- VPN ----
   private readonly Panel vpnPage = new Panel();
   private readonly FlowLayoutPanel vpnFlow = new FlowLayoutPanel();
-  private readonly ActionButton2 vpnHeading = new ActionButton2();
-  private readonly ActionButton2 vpnDescription = new ActionButton2();
-  private readonly ActionButton2 vpnFolderCaption = new ActionButton2();
+  private readonly InfoLabel vpnHeading = new InfoLabel();
+  private readonly InfoLabel vpnDescription = new InfoLabel();
+  private readonly InfoLabel vpnFolderCaption = new InfoLabel();
   private readonly FlowLayoutPanel vpnFolderRow = new FlowLayoutPanel();
   private readonly ThemedTextBox vpnFolderBox = new ThemedTextBox();
   private readonly ActionButton browseButton = new ActionButton();
   private readonly ActionButton resetFolderButton = new ActionButton();
-  private readonly ActionButton2 vpnServerSummary = new ActionButton2();
+  private readonly InfoLabel vpnServerSummary = new InfoLabel();
   private readonly FlowLayoutPanel cooldownRow = new FlowLayoutPanel();
-  private readonly ActionButton2 cooldownCaption = new ActionButton2();
+  private readonly InfoLabel cooldownCaption = new InfoLabel();
   private readonly ThemedNumericUpDown cooldownBox = new ThemedNumericUpDown();
-  private readonly ActionButton2 cooldownUnit = new ActionButton2();
-  private readonly ActionButton2 cooldownNote = new ActionButton2();
+  private readonly InfoLabel cooldownUnit = new InfoLabel();
+  private readonly InfoLabel cooldownNote = new InfoLabel();
   private readonly CheckInput disconnectOnExit = new CheckInput();
-  private readonly ActionButton2 disconnectNote = new ActionButton2();
+  private readonly InfoLabel disconnectNote = new InfoLabel();
 
   /// <summary>
   /// The Font is assigned first. With AutoScaleMode.Font set in BuildLayout, Windows Forms scales
@@ -782,7 +782,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   // Shared helpers
   // ------------------------------------------------------------------
 
-  private static void Wrapping(ActionButton2 label) {
+  private static void Wrapping(InfoLabel label) {
     label.AutoSize = true;
     label.MaximumSize = new Size(540, 0);
   }
@@ -797,7 +797,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     tab.Text = text;
   }
 
-  private static void Heading(ActionButton2 label, string text) {
+  private static void Heading(InfoLabel label, string text) {
     label.AutoSize = true;
     label.Location = new Point(20, 20);
     // Each call creates a new Font, and the form disposes all five heading fonts itself in
@@ -806,7 +806,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     label.Text = text;
   }
 
-  private static void Description(ActionButton2 label, string text) {
+  private static void Description(InfoLabel label, string text) {
     label.Location = new Point(20, 50);
     label.Size = new Size(540, 40);
     label.Style = LabelStyle.Muted;

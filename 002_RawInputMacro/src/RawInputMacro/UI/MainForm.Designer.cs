@@ -61,7 +61,7 @@ public partial class MainForm
         RecordButton = Add(new ActionButton { Size = new Size(150, 34) }, sidebarFlow);
         PlaybackControl = Add(new SelectorControl { DropDownStyle = ComboBoxStyle.DropDownList }, sidebarFlow);
         PlayButton = Add(new ActionButton { Size = new Size(130, 34) }, sidebarFlow);
-        primaryActionButton = Add(new ActionButton2 { AutoSize = true }, sidebarFlow);
+        primaryActionButton = Add(new InfoLabel { AutoSize = true }, sidebarFlow);
         DelayNumeric = Add(new ThemedNumericUpDown { Width = 70, Maximum = 100000, Value = 1 }, sidebarFlow);
         hoverColorSwatch = Add(new ActionButton { AutoSize = true, Text = UiStrings.SettingsItem() }, footerFlow);
         RedoButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.RedoWord() }, footerFlow);
@@ -82,16 +82,16 @@ public partial class MainForm
 
         // Options panel: repeat delay, scan codes, recovery macro and its attempts (LayoutFooterControls places the last row).
         topPanel = new Panel { Size = new Size(300, 196) };
-        saveActionButton = At(new ActionButton2 { AutoSize = true, Text = UiStrings.RepeatDelayLabel() }, topPanel, 0, 12);
+        saveActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.RepeatDelayLabel() }, topPanel, 0, 12);
         RepeatIntervalNumeric = At(new ThemedNumericUpDown { Width = 100, Maximum = 3600000, Increment = 100 }, topPanel, 182, 10);
         PlaybackOptionCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.ScanCodesOption() }, topPanel, 0, 42);
-        playActionButton = At(new ActionButton2 { AutoSize = true, Text = UiStrings.RecoveryMacroLabel() }, topPanel, 0, 72);
+        playActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.RecoveryMacroLabel() }, topPanel, 0, 72);
         RecoveryMacroCombo = At(new SelectorControl { Width = 174, DropDownStyle = ComboBoxStyle.DropDownList }, topPanel, 0, 92);
         MacroFolderButton = At(new ActionButton { Size = new Size(100, 26), Text = UiStrings.Browse() }, topPanel, 182, 91);
-        deleteActionButton = At(new ActionButton2 { AutoSize = true, Text = UiStrings.AttemptsLabel() }, topPanel, 0, 124);
+        deleteActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.AttemptsLabel() }, topPanel, 0, 124);
         RepeatCountNumeric = At(new ThemedNumericUpDown { Width = 60, Minimum = 1, Maximum = 99 }, topPanel, 110, 122);
         RepeatIndefinitelyCheckBox = unlimitedRecoveryCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.UnlimitedOption() }, topPanel, 176, 124);
-        RecoveryStatusLabel = At(new ActionButton2 { AutoSize = true }, topPanel, 0, 156);
+        RecoveryStatusLabel = At(new InfoLabel { AutoSize = true }, topPanel, 0, 156);
 
         // Mode panels: details of the selected node, the options panel (Atelier) and the VPN panel.
         startToggle = new ThemedPanel { Dock = DockStyle.Left, Width = 340 };
@@ -99,14 +99,14 @@ public partial class MainForm
         splitPanel = new Panel { Dock = DockStyle.Fill };
         gridControl = new VpnPanel { Dock = DockStyle.Fill };
         startToggle.Controls.AddRange(new Control[] { bottomPanel, splitPanel, gridControl });
-        bottomAnchorButton = At(new ActionButton2 { AutoSize = true, Text = UiStrings.SelectedStepTitle() }, bottomPanel, 14, 14);
+        bottomAnchorButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.SelectedStepTitle() }, bottomPanel, 14, 14);
         topAnchor = At(new ThemedTextBox { Multiline = true, ReadOnly = true, Size = new Size(310, 240), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }, bottomPanel, 14, 62);
-        undoActionButton = At(new ActionButton2 { AutoSize = true, Text = UiStrings.PlaybackOptionsTitle() }, splitPanel, 14, 14);
+        undoActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.PlaybackOptionsTitle() }, splitPanel, 14, 14);
 
         // Console column: insert buttons tinted with their node colours, delete, then the options panel.
         itemToggle = new ThemedPanel { Dock = DockStyle.Left, Width = 328 };
         statusFlow = At(new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Size = new Size(300, 300) }, itemToggle, 14, 14);
-        recordActionButton = Add(new ActionButton2 { AutoSize = true, Text = UiStrings.InsertTitle() }, statusFlow);
+        recordActionButton = Add(new InfoLabel { AutoSize = true, Text = UiStrings.InsertTitle() }, statusFlow);
         CutButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.Recording) }, statusFlow);
         CopyButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.ImageCheck) }, statusFlow);
         DeleteButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.AdvancedImageCheck) }, statusFlow);
@@ -121,7 +121,7 @@ public partial class MainForm
         EventList.Columns.Add(UiStrings.ColumnDelay(), 70);
         EventList.Columns.Add(UiStrings.ColumnKind(), 90);
         EventList.Columns.Add(UiStrings.ColumnStep(), 200);
-        redoActionButton = new ActionButton2 { Dock = DockStyle.Top, Text = UiStrings.StepsTitle() };
+        redoActionButton = new InfoLabel { Dock = DockStyle.Top, Text = UiStrings.StepsTitle() };
         snapToggle.Controls.Add(EventList);
         snapToggle.Controls.Add(redoActionButton);
         mainSplitter = new Splitter { Dock = DockStyle.Left, Width = 4 };
@@ -140,7 +140,7 @@ public partial class MainForm
         shadowColorSwatch = Add(new ActionButton { AutoSize = true, Text = UiStrings.SidePanelItem() }, secondStepBox);
         statusSwatch = Add(new ActionButton { AutoSize = true, Text = UiStrings.VpnMode() }, secondStepBox);
         mutedBorderSwatch = Add(new ActionButton { Size = new Size(32, 28) }, fourthStepBox);
-        displayControl = Add(new ActionButton2 { AutoEllipsis = true }, fifthStepBox);
+        displayControl = Add(new InfoLabel { AutoEllipsis = true }, fifthStepBox);
 
         // Controls no layout shows.
         copyActionButton = new(); pasteActionButton = new(); renameActionButton = new(); moveActionButton = new();
