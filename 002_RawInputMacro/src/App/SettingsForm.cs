@@ -125,7 +125,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   private readonly FlowLayoutPanel ipFlow = new FlowLayoutPanel();
   private readonly InfoLabel ipHeading = new InfoLabel();
   private readonly InfoLabel ipDescription = new InfoLabel();
-  private readonly ThemedCheckBox ipControl = new ThemedCheckBox();
+  private readonly CheckInput ipControl = new CheckInput();
   private readonly InfoLabel ipControlNote = new InfoLabel();
   private readonly AutoSizeLabel ipStatus = new AutoSizeLabel();
   private readonly InfoLabel ipModeText = new InfoLabel();

@@ -1,6 +1,5 @@
 /*
- * A check box in the current scheme's text colour. ThemedCheckBox is the same check box under the
- * name the settings dialog uses.
+ * A check box in the current scheme's text colour.
  */
 namespace App.Theming.Controls;
 
@@ -12,8 +11,4 @@ internal class CheckInput : CheckBox, ISkinnable
     }
 
     public void RefreshStyle() => Invalidate();
-}
-
-internal class ThemedCheckBox : CheckInput
-{
 }
