@@ -279,7 +279,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     closeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
     closeButton.Location = new Point(644, 11);
     closeButton.Size = new Size(100, 30);
-    closeButton.Style = ButtonState.Standard;
+    closeButton.State = ButtonState.Standard;
     closeButton.Text = UiStrings.IT();
     // Together with CancelButton below, Escape and this button both close the dialog with
     // DialogResult.Cancel.
@@ -435,7 +435,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     connectRow.WrapContents = false;
     connectRow.Margin = new Padding(0);
     connectButton.AutoSize = true;
-    connectButton.Style = ButtonState.Standard;
+    connectButton.State = ButtonState.Standard;
     connectButton.Text = UiStrings.ia();
     connectButton.TabIndex = 1;
     connectButton.Click += OnConnectClicked;
@@ -793,7 +793,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   private static void StyleTab(ActionButton tab, string text, int top) {
     tab.Location = new Point(8, top);
     tab.Size = new Size(164, 34);
-    tab.Style = ButtonState.Tab;
+    tab.State = ButtonState.Tab;
     tab.Text = text;
   }
 

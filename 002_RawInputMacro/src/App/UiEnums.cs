@@ -1,7 +1,7 @@
 /*
- * The style values the themed controls take. ButtonState is the style of an ActionButton
- * (written State, Role or Style) and also names the record and play faces of the main window's
- * buttons; ButtonKind is the UI's colour role of a button, and its collapse and expand faces.
+ * The style values the themed controls take. ButtonState is the style of an ActionButton (its
+ * State) and also names the record and play faces of the main window's buttons;
+ * ButtonKind is the UI's colour role of a button, and its collapse and expand faces.
  */
 namespace App;
 

@@ -44,7 +44,7 @@ sealed class VpnPanel : Panel, ISkinnable
     readonly InfoLabel problem = new() { AutoEllipsis = true };
     readonly ActionButton newIpButton = new()
     {
-        Role = ButtonState.Primary,
+        State = ButtonState.Primary,
         Text = UiStrings.VpnNewIp()
     };
     readonly ActionButton disconnectButton = new()
@@ -53,7 +53,7 @@ sealed class VpnPanel : Panel, ISkinnable
     };
     readonly ActionButton resetButton = new()
     {
-        Role = ButtonState.Secondary,
+        State = ButtonState.Secondary,
         Text = UiStrings.VpnResetCooldowns()
     };
     readonly InfoLabel cooldownNote = new()
