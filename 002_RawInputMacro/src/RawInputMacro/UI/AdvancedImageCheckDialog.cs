@@ -620,7 +620,7 @@ public sealed class AdvancedImageCheckDialog : Form
         // path as it was.
         if (_macroCombo.SelectedItem is MacroFileItem entry)
         {
-            _macroPath = entry.GetPath();
+            _macroPath = entry.Value;
         }
 
         UpdateConfirmState();

@@ -466,7 +466,7 @@ public partial class MainForm : Form
         // Only MacroFileItem selections change the stored path. Any other item leaves it as it
         // was.
         var selection = RecoveryMacroCombo.SelectedItem as MacroFileItem;
-        if (selection is not null) Settings.RecoveryMacroPath = selection.GetStoredPath();
+        if (selection is not null) Settings.RecoveryMacroPath = selection.Value;
         UpdateRecoveryLabel();
     }
     private void OnBrowseRecoveryClicked(object? sender, EventArgs e)
