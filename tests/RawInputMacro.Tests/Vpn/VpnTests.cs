@@ -70,7 +70,7 @@ public sealed class VpnTests : IDisposable
         engine.Load(ConfigIp);
         await engine.ConnectToAsync(Server("tg-fr-2"), default);
 
-        using var panel = new VpnPanel { Engine2 = engine };
+        using var panel = new VpnPanel { Engine = engine };
 
         var rows = panel.GetServerList().Items.Cast<ListViewItem>().Select(row => string.Join("|", row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(cell => cell.Text))).ToList();
         Assert.Equal(3, rows.Count);

@@ -22,7 +22,7 @@ public partial class MainForm
         vpnEngine.Changed += OnVpnChanged;
         gridControl.BlockReasonSource = GetVpnBlockReason;
         gridControl.CooldownSource = () => Settings.VpnCooldownMinutes;
-        gridControl.Engine2 = vpnEngine;
+        gridControl.Engine = vpnEngine;
         macroPlayer.IpCheckFinished += OnIpCheckFinished;
     }
 

@@ -129,7 +129,7 @@ sealed class VpnPanel : Panel, ISkinnable
 
     /// <summary>The engine being driven, set by the host once login has produced one.</summary>
     [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public VpnEngine? Engine2
+    public VpnEngine? Engine
     {
         get;
         set
@@ -182,7 +182,7 @@ sealed class VpnPanel : Panel, ISkinnable
     /// <summary>Populates the controls from the current engine snapshot.</summary>
     public void RefreshState()
     {
-        var engine = Engine2;
+        var engine = Engine;
         // Without an engine the controls keep whatever they last showed.
         if (engine is null || IsDisposed) return;
         var theme = ThemeManager.GetTheme();
@@ -335,7 +335,7 @@ sealed class VpnPanel : Panel, ISkinnable
         // Cursor.Position is in screen coordinates; converting it gives the point inside the
         // server list that GetItemAt expects.
         var screen = servers.PointToClient(Cursor.Position);
-        var engine = Engine2;
+        var engine = Engine;
         if (engine is not null && servers.GetItemAt(screen.X, screen.Y) is { Tag: VpnServer server } row)
         {
             // Selecting the row shows which location the menu applies to.
@@ -389,7 +389,7 @@ sealed class VpnPanel : Panel, ISkinnable
     /// </summary>
     async Task ConnectToAsync(Func<VpnEngine, Task> connect)
     {
-        var engine = Engine2;
+        var engine = Engine;
         // The conditions are checked again at run time because a menu item or button can be
         // clicked after the state that enabled it has changed.
         if (engine is null || BlockReasonSource?.Invoke() is not null || engine.IsBusy)
@@ -467,6 +467,6 @@ sealed class VpnPanel : Panel, ISkinnable
     {
         // Reset is refused only by a block reason; a platform problem or a busy engine does not
         // stop it.
-        if (BlockReasonSource?.Invoke() is null) Engine2?.ResetCooldowns();
+        if (BlockReasonSource?.Invoke() is null) Engine?.ResetCooldowns();
     }
 }
