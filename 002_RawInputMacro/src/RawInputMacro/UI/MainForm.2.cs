@@ -304,7 +304,7 @@ public partial class MainForm : Form
 
     // ---------- file operations ----------
 
-    private new void Controls(object? sender, EventArgs e)
+    private void SaveMacroFile(object? sender, EventArgs e)
     {
         // Saving is refused while recording or playing. After syncing, an empty macro returns
         // without any message.

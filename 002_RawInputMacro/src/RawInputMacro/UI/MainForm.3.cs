@@ -529,7 +529,7 @@ public partial class MainForm : Form
         }
         if (keyData == (Keys.Control | Keys.S))
         {
-            Controls(this, EventArgs.Empty);
+            SaveMacroFile(this, EventArgs.Empty);
             return true;
         }
         if (keyData == (Keys.Control | Keys.O))

@@ -437,7 +437,7 @@ namespace RawInputMacro.UI
         {
             fileMenuItem = new ToolStripMenuItem(UiStrings.NewMacro(), null, OnNewMacroClicked);
             editMenuItem = new ToolStripMenuItem(UiStrings.OpenMacro(), null, OpenMacroFile) { ShortcutKeyDisplayString = UiStrings.OpenShortcut() };
-            viewMenuItem = new ToolStripMenuItem(UiStrings.ControlsItem(), null, Controls) { ShortcutKeyDisplayString = UiStrings.ControlsShortcut() };
+            viewMenuItem = new ToolStripMenuItem(UiStrings.ControlsItem(), null, SaveMacroFile) { ShortcutKeyDisplayString = UiStrings.ControlsShortcut() };
             helpMenuItem = new ToolStripMenuItem(UiStrings.StartMacro(), null, OnStartClicked);
             EditorContextMenu.Items.Add(fileMenuItem);
             EditorContextMenu.Items.Add(editMenuItem);
@@ -452,7 +452,7 @@ namespace RawInputMacro.UI
 
         private void UpdateMenuState()
         {
-            // Opening a macro needs only canStart; new, controls and start also need the current
+            // Opening a macro needs only canStart; new, save and start also need the current
             // macro to have nodes.
             bool canStart = CanStartOperation(); bool hasNodes = !this.CurrentMacro().IsEmpty;
             fileMenuItem.Enabled = canStart && hasNodes;

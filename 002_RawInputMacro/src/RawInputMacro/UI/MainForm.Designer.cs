@@ -194,7 +194,7 @@ public partial class MainForm
         headerColorSwatch.Click += OnFileLabelClick;
         hoverColorSwatch.Click += OnSettingsMenuClick;
         emptySwatch.Click += OpenMacroFile;
-        accentSecondarySwatch.Click += Controls;
+        accentSecondarySwatch.Click += SaveMacroFile;
         panelSwatch.Click += (_, _) => PlaybackGuard.FitToView();
         focusSwatch.Click += OnModeOneClick;
         selectionSwatch.Click += OnModeTwoClick;
