@@ -2,7 +2,7 @@
  * The main window's side of the canvas and of the graph edits: the handlers the canvas calls when a
  * node is moved, linked, unlinked, chosen as start or right-clicked; auto-arrange; the templates of
  * the Templates menu; and the small state objects whose Apply methods are the undoable changes that
- * MainForm.3 hands to the editor. Each Apply runs on the editor's working copy of the graph and
+ * MainForm.Editing hands to the editor. Each Apply runs on the editor's working copy of the graph and
  * returns the id of the node to select afterwards.
  */
 using Localization;

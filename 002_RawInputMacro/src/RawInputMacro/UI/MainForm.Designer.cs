@@ -179,7 +179,7 @@ public partial class MainForm
         }
     }
 
-    /// <summary>Connects the buttons, list, combos and timers to the handlers of MainForm.2 to .4.</summary>
+    /// <summary>Connects the buttons, list, combos and timers to their handlers in the other MainForm files.</summary>
     private void WireToolbarEvents()
     {
         RecordButton.Click += OnCancelClicked;
