@@ -101,7 +101,7 @@ public sealed class MainWindowTests : IDisposable
     {
         var form = Open();
         Field<CheckInput>(form, "PlaybackOptionCheckBox").Checked = true;
-        Field<CheckInput>(form, "RepeatIndefinitelyCheckBox").Checked = true;
+        Field<CheckInput>(form, "unlimitedRecoveryCheckBox").Checked = true;
         form.Close();
         var saved = UserSettings.Load();
         Assert.True(saved.UseScanCodes);

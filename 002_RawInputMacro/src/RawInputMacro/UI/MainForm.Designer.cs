@@ -90,7 +90,7 @@ public partial class MainForm
         MacroFolderButton = At(new ActionButton { Size = new Size(100, 26), Text = UiStrings.Browse() }, topPanel, 182, 91);
         deleteActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.AttemptsLabel() }, topPanel, 0, 124);
         RepeatCountNumeric = At(new ThemedNumericUpDown { Width = 60, Minimum = 1, Maximum = 99 }, topPanel, 110, 122);
-        RepeatIndefinitelyCheckBox = unlimitedRecoveryCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.UnlimitedOption() }, topPanel, 176, 124);
+        unlimitedRecoveryCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.UnlimitedOption() }, topPanel, 176, 124);
         RecoveryStatusLabel = At(new InfoLabel { AutoSize = true }, topPanel, 0, 156);
 
         // Mode panels: details of the selected node, the options panel (Atelier) and the VPN panel.
@@ -207,7 +207,7 @@ public partial class MainForm
         EventList.ItemActivate += OnEditSelectedClick;
         RecoveryMacroCombo.SelectedIndexChanged += OnRecoveryMacroSelected;
         MacroFolderButton.Click += OnBrowseRecoveryClicked;
-        RepeatIndefinitelyCheckBox.CheckedChanged += OnRecoveryToggled;
+        unlimitedRecoveryCheckBox.CheckedChanged += OnRecoveryToggled;
         PlaybackTimer.Tick += UpdateStatusText;
     }
 }

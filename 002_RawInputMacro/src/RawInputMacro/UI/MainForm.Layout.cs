@@ -288,18 +288,18 @@ namespace RawInputMacro.UI
             int toggleLeft = Math.Max((int)Math.Round(176f * widthScale), RepeatCountNumeric.Right + gap);
             // The toggle stays on the numeric's row only if it fits fully inside topPanel's client
             // width; otherwise it wraps below.
-            if (toggleLeft + RepeatIndefinitelyCheckBox.Width <= topPanel.ClientSize.Width)
+            if (toggleLeft + unlimitedRecoveryCheckBox.Width <= topPanel.ClientSize.Width)
             {
                 int toggleTop = ScaleRow(124, rowScale);
-                RepeatIndefinitelyCheckBox.Location = new Point(toggleLeft, toggleTop);
+                unlimitedRecoveryCheckBox.Location = new Point(toggleLeft, toggleTop);
                 return;
             }
 
             // When wrapped, the toggle starts under the numeric; if it then reaches within a
             // scaled 4 pixels of the status label, the label and panel are both pushed down by
             // that overlap so nothing is hidden.
-            RepeatIndefinitelyCheckBox.Location = new Point(RepeatCountNumeric.Left, RepeatCountNumeric.Bottom + DpiExtensions.ScaleToDpi(this, 4));
-            int overlap = RepeatIndefinitelyCheckBox.Bottom - RecoveryStatusLabel.Top + DpiExtensions.ScaleToDpi(this, 4);
+            unlimitedRecoveryCheckBox.Location = new Point(RepeatCountNumeric.Left, RepeatCountNumeric.Bottom + DpiExtensions.ScaleToDpi(this, 4));
+            int overlap = unlimitedRecoveryCheckBox.Bottom - RecoveryStatusLabel.Top + DpiExtensions.ScaleToDpi(this, 4);
             if (overlap > 0)
             {
                 RecoveryStatusLabel.Top += overlap;

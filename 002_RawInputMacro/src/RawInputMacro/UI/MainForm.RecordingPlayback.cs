@@ -31,7 +31,7 @@ public partial class MainForm : Form
     /// When checked, GetRepeatCount returns 0, the repeat count box is disabled, and the recovery
     /// label says recovery runs until stopped.
     /// </summary>
-    private CheckInput RepeatIndefinitelyCheckBox;
+    private CheckInput unlimitedRecoveryCheckBox;
 
     /// <summary>
     /// Stops capture and turns the captured sequence into a recording node through an undoable
@@ -454,7 +454,7 @@ public partial class MainForm : Form
     /// <summary>
     /// Checked gives 0, unchecked with 5 in the box gives 5.
     /// </summary>
-    private int GetRepeatCount() => !RepeatIndefinitelyCheckBox.Checked ? (int)RepeatCountNumeric.Value : 0;
+    private int GetRepeatCount() => !unlimitedRecoveryCheckBox.Checked ? (int)RepeatCountNumeric.Value : 0;
 
     private void OnRecoveryToggled(object? sender, EventArgs e)
     {
@@ -494,7 +494,7 @@ public partial class MainForm : Form
             RecoveryStatusLabel.Text = UiStrings.NoRecoveryMacro();
             return;
         }
-        RecoveryStatusLabel.Text = RepeatIndefinitelyCheckBox.Checked
+        RecoveryStatusLabel.Text = unlimitedRecoveryCheckBox.Checked
             ? UiStrings.RecoveryUntilStopped()
             : UiStrings.RecoveryLimited();
     }
@@ -631,10 +631,10 @@ public partial class MainForm : Form
         PlaybackOptionCheckBox.Enabled = !optionsLocked;
         RecoveryMacroCombo.Enabled = !optionsLocked;
         MacroFolderButton.Enabled = !optionsLocked;
-        RepeatIndefinitelyCheckBox.Enabled = !optionsLocked;
+        unlimitedRecoveryCheckBox.Enabled = !optionsLocked;
         // The count box is also disabled when repeating indefinitely, because GetRepeatCount
         // ignores it then.
-        RepeatCountNumeric.Enabled = !optionsLocked && !RepeatIndefinitelyCheckBox.Checked;
+        RepeatCountNumeric.Enabled = !optionsLocked && !unlimitedRecoveryCheckBox.Checked;
     }
 
     /// <summary>

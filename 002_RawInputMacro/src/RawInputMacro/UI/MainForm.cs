@@ -81,7 +81,6 @@ public partial class MainForm : Form
     private ActionButton MacroFolderButton = null!;
     private InfoLabel deleteActionButton = null!;
     private ThemedNumericUpDown RepeatCountNumeric = null!;
-    private CheckInput unlimitedRecoveryCheckBox = null!;
     private InfoLabel RecoveryStatusLabel = null!;
     private Panel bottomPanel = null!;
     private InfoLabel undoActionButton = null!;
