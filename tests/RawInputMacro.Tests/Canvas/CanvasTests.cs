@@ -19,7 +19,7 @@ public sealed class CanvasTests : IDisposable
 
     public CanvasTests()
     {
-        canvas = (GraphCanvas)Field("PlaybackGuard");
+        canvas = (GraphCanvas)Field("Canvas");
         canvas.Dock = DockStyle.None;
         canvas.Bounds = new Rectangle(0, 0, 900, 500);
         var graph = new MacroGraph();

@@ -129,7 +129,7 @@ public sealed class MainWindowTests : IDisposable
         list.Items[1].Selected = true;
         Application.DoEvents();
         var farm = form.GetEditor().Macro.MainPath()[1];
-        Assert.Equal(farm.Id, Field<GraphCanvas>(form, "PlaybackGuard").SelectedNodeId);
-        Assert.Contains(farm.Describe(), Field<ThemedTextBox>(form, "topAnchor").Text);
+        Assert.Equal(farm.Id, Field<GraphCanvas>(form, "Canvas").SelectedNodeId);
+        Assert.Contains(farm.Describe(), Field<ThemedTextBox>(form, "selectedStepDetails").Text);
     }
 }

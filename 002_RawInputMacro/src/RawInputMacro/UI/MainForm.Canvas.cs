@@ -34,10 +34,10 @@ public partial class MainForm
             foreach (MacroNode node in graph.Nodes) node.Position = null;
             return focus;
         })) return;
-        PlaybackGuard.FitToView();
+        Canvas.FitToView();
     }
 
-    private IReadOnlyDictionary<string, NodePosition> CaptureNodePositions() => PlaybackGuard.CaptureLayout();
+    private IReadOnlyDictionary<string, NodePosition> CaptureNodePositions() => Canvas.CaptureLayout();
 
     /// <summary>Gives each listed node of the graph the position it was drawn at.</summary>
     private static void PinNodePositions(MacroGraph graph, IReadOnlyDictionary<string, NodePosition> positions)
@@ -53,7 +53,7 @@ public partial class MainForm
         string? focus = GetSelectedNode()?.Id;
         // A refused move puts the dragged node back where the graph has it.
         if (!ExecuteEdit(UiStrings.MoveNodesAction(), graph => { PinNodePositions(graph, positions); return focus; }))
-            PlaybackGuard.SetGraph(CurrentMacro());
+            Canvas.SetGraph(CurrentMacro());
     }
 
     private void OnNodesLinked(string fromId, string port, string toId)

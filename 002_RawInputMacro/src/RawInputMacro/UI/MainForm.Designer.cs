@@ -2,12 +2,12 @@
  * Designer part of the main window: creates the controls that MainForm's fields name, laid out at
  * 96 DPI for a 7x15 font (AutoScaleMode.Font rescales them to the current font), and wires their
  * events. The shared controls (file label, record, capture mode, play, repeat count, undo/redo,
- * settings, the options panel topPanel) start in the Console containers; ApplyLayout then moves
+ * settings, optionsPanel) start in the Console containers; ApplyLayout then moves
  * them into the Console header, the Atelier box or the Epuree boxes over the canvas.
  * Form children, docked in SortChildControls' order: the menu and the status strip, the Console
- * header (extraToggle), the activity bar (loopToggle), the mode panels (startToggle: details,
- * options, VPN), the Console insert column (itemToggle), the node list (snapToggle) with its
- * splitter, and the canvas (PlaybackGuard) holding the five floating step boxes.
+ * header (headerPanel), the activity bar (activityBar), the mode panels (modePanel: details,
+ * options, VPN), the Console insert column (insertColumn), the node list (sidePanel) with its
+ * splitter, and the canvas (Canvas) holding the five floating step boxes.
  */
 using System.ComponentModel;
 using App;
@@ -32,7 +32,7 @@ public partial class MainForm
     {
         components = new Container();
         ToolTips = new ToolTip(components);
-        PlaybackTimer = new System.Windows.Forms.Timer(components) { Interval = 200 };
+        StatusTimer = new System.Windows.Forms.Timer(components) { Interval = 200 };
         ResultTimer = new System.Windows.Forms.Timer(components) { Interval = 500 };
         hotkeyTimer = new System.Windows.Forms.Timer(components);
         SuspendLayout();
@@ -43,104 +43,104 @@ public partial class MainForm
         statusStrip.Items.Add(statusLabel);
 
         // Console header: file label on the left, record/play in the middle, undo/redo/settings on the right.
-        extraToggle = new ThemedPanel { Dock = DockStyle.Top, Height = 56 };
-        mainLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(8, 4, 8, 4) };
-        mainLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-        mainLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        mainLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-        mainLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        toolbarFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
-        sidebarFlow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Anchor = AnchorStyles.None };
-        footerFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, FlowDirection = FlowDirection.RightToLeft };
-        mainLayout.Controls.Add(toolbarFlow, 0, 0);
-        mainLayout.Controls.Add(sidebarFlow, 1, 0);
-        mainLayout.Controls.Add(footerFlow, 2, 0);
-        extraToggle.Controls.Add(mainLayout);
+        headerPanel = new ThemedPanel { Dock = DockStyle.Top, Height = 56 };
+        headerLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(8, 4, 8, 4) };
+        headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        headerLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        headerLeftFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
+        headerCentreFlow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Anchor = AnchorStyles.None };
+        headerRightFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, FlowDirection = FlowDirection.RightToLeft };
+        headerLayout.Controls.Add(headerLeftFlow, 0, 0);
+        headerLayout.Controls.Add(headerCentreFlow, 1, 0);
+        headerLayout.Controls.Add(headerRightFlow, 2, 0);
+        headerPanel.Controls.Add(headerLayout);
 
-        headerColorSwatch = Add(new ActionButton { AutoSize = true }, toolbarFlow);
-        RecordButton = Add(new ActionButton { Size = new Size(150, 34) }, sidebarFlow);
-        PlaybackControl = Add(new SelectorControl { DropDownStyle = ComboBoxStyle.DropDownList }, sidebarFlow);
-        PlayButton = Add(new ActionButton { Size = new Size(130, 34) }, sidebarFlow);
-        primaryActionButton = Add(new InfoLabel { AutoSize = true }, sidebarFlow);
-        DelayNumeric = Add(new ThemedNumericUpDown { Width = 70, Maximum = 100000, Value = 1 }, sidebarFlow);
-        hoverColorSwatch = Add(new ActionButton { AutoSize = true, Text = UiStrings.SettingsItem() }, footerFlow);
-        RedoButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.RedoWord() }, footerFlow);
-        UndoButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.UndoWord() }, footerFlow);
+        fileLabelButton = Add(new ActionButton { AutoSize = true }, headerLeftFlow);
+        RecordButton = Add(new ActionButton { Size = new Size(150, 34) }, headerCentreFlow);
+        CaptureModeCombo = Add(new SelectorControl { DropDownStyle = ComboBoxStyle.DropDownList }, headerCentreFlow);
+        PlayButton = Add(new ActionButton { Size = new Size(130, 34) }, headerCentreFlow);
+        repeatLabel = Add(new InfoLabel { AutoSize = true }, headerCentreFlow);
+        RepeatNumeric = Add(new ThemedNumericUpDown { Width = 70, Maximum = 100000, Value = 1 }, headerCentreFlow);
+        settingsButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.SettingsItem() }, headerRightFlow);
+        RedoButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.RedoWord() }, headerRightFlow);
+        UndoButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.UndoWord() }, headerRightFlow);
 
         // Activity bar: the three mode panels, the side panel, file buttons and, in Atelier, fit to view.
-        loopToggle = new ThemedPanel { Dock = DockStyle.Left, Width = 104 };
-        rightFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4) };
-        loopToggle.Controls.Add(rightFlow);
-        focusSwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.DetailsMode() }, rightFlow);
-        selectionSwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.OptionsMode() }, rightFlow);
-        gridLineSwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.VpnMode() }, rightFlow);
-        disabledSwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.SidePanelItem() }, rightFlow);
-        scaleSlider = Add(new ScaleField { Size = new Size(92, 1) }, rightFlow);
-        emptySwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.OpenMacro() }, rightFlow);
-        accentSecondarySwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.ControlsItem() }, rightFlow);
-        panelSwatch = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.FitToViewItem() }, rightFlow);
+        activityBar = new ThemedPanel { Dock = DockStyle.Left, Width = 104 };
+        activityFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4) };
+        activityBar.Controls.Add(activityFlow);
+        detailsModeButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.DetailsMode() }, activityFlow);
+        optionsModeButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.OptionsMode() }, activityFlow);
+        vpnModeButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.VpnMode() }, activityFlow);
+        sidePanelButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.SidePanelItem() }, activityFlow);
+        scaleSlider = Add(new ScaleField { Size = new Size(92, 1) }, activityFlow);
+        openFileButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.OpenMacro() }, activityFlow);
+        saveFileButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.ControlsItem() }, activityFlow);
+        fitToViewButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.FitToViewItem() }, activityFlow);
 
         // Options panel: repeat delay, scan codes, recovery macro and its attempts (LayoutFooterControls places the last row).
-        topPanel = new Panel { Size = new Size(300, 196) };
-        saveActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.RepeatDelayLabel() }, topPanel, 0, 12);
-        RepeatIntervalNumeric = At(new ThemedNumericUpDown { Width = 100, Maximum = 3600000, Increment = 100 }, topPanel, 182, 10);
-        PlaybackOptionCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.ScanCodesOption() }, topPanel, 0, 42);
-        playActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.RecoveryMacroLabel() }, topPanel, 0, 72);
-        RecoveryMacroCombo = At(new SelectorControl { Width = 174, DropDownStyle = ComboBoxStyle.DropDownList }, topPanel, 0, 92);
-        MacroFolderButton = At(new ActionButton { Size = new Size(100, 26), Text = UiStrings.Browse() }, topPanel, 182, 91);
-        deleteActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.AttemptsLabel() }, topPanel, 0, 124);
-        RepeatCountNumeric = At(new ThemedNumericUpDown { Width = 60, Minimum = 1, Maximum = 99 }, topPanel, 110, 122);
-        unlimitedRecoveryCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.UnlimitedOption() }, topPanel, 176, 124);
-        RecoveryStatusLabel = At(new InfoLabel { AutoSize = true }, topPanel, 0, 156);
+        optionsPanel = new Panel { Size = new Size(300, 196) };
+        repeatDelayLabel = At(new InfoLabel { AutoSize = true, Text = UiStrings.RepeatDelayLabel() }, optionsPanel, 0, 12);
+        RepeatIntervalNumeric = At(new ThemedNumericUpDown { Width = 100, Maximum = 3600000, Increment = 100 }, optionsPanel, 182, 10);
+        PlaybackOptionCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.ScanCodesOption() }, optionsPanel, 0, 42);
+        recoveryMacroLabel = At(new InfoLabel { AutoSize = true, Text = UiStrings.RecoveryMacroLabel() }, optionsPanel, 0, 72);
+        RecoveryMacroCombo = At(new SelectorControl { Width = 174, DropDownStyle = ComboBoxStyle.DropDownList }, optionsPanel, 0, 92);
+        BrowseRecoveryButton = At(new ActionButton { Size = new Size(100, 26), Text = UiStrings.Browse() }, optionsPanel, 182, 91);
+        attemptsLabel = At(new InfoLabel { AutoSize = true, Text = UiStrings.AttemptsLabel() }, optionsPanel, 0, 124);
+        RecoveryAttemptsNumeric = At(new ThemedNumericUpDown { Width = 60, Minimum = 1, Maximum = 99 }, optionsPanel, 110, 122);
+        unlimitedRecoveryCheckBox = At(new CheckInput { AutoSize = true, Text = UiStrings.UnlimitedOption() }, optionsPanel, 176, 124);
+        RecoveryStatusLabel = At(new InfoLabel { AutoSize = true }, optionsPanel, 0, 156);
 
         // Mode panels: details of the selected node, the options panel (Atelier) and the VPN panel.
-        startToggle = new ThemedPanel { Dock = DockStyle.Left, Width = 340 };
-        bottomPanel = new Panel { Dock = DockStyle.Fill };
-        splitPanel = new Panel { Dock = DockStyle.Fill };
-        gridControl = new VpnPanel { Dock = DockStyle.Fill };
-        startToggle.Controls.AddRange(new Control[] { bottomPanel, splitPanel, gridControl });
-        bottomAnchorButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.SelectedStepTitle() }, bottomPanel, 14, 14);
-        topAnchor = At(new ThemedTextBox { Multiline = true, ReadOnly = true, Size = new Size(310, 240), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }, bottomPanel, 14, 62);
-        undoActionButton = At(new InfoLabel { AutoSize = true, Text = UiStrings.PlaybackOptionsTitle() }, splitPanel, 14, 14);
+        modePanel = new ThemedPanel { Dock = DockStyle.Left, Width = 340 };
+        detailsPanel = new Panel { Dock = DockStyle.Fill };
+        optionsModePanel = new Panel { Dock = DockStyle.Fill };
+        vpnPanel = new VpnPanel { Dock = DockStyle.Fill };
+        modePanel.Controls.AddRange(new Control[] { detailsPanel, optionsModePanel, vpnPanel });
+        selectedStepTitle = At(new InfoLabel { AutoSize = true, Text = UiStrings.SelectedStepTitle() }, detailsPanel, 14, 14);
+        selectedStepDetails = At(new ThemedTextBox { Multiline = true, ReadOnly = true, Size = new Size(310, 240), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right }, detailsPanel, 14, 62);
+        playbackOptionsTitle = At(new InfoLabel { AutoSize = true, Text = UiStrings.PlaybackOptionsTitle() }, optionsModePanel, 14, 14);
 
         // Console column: insert buttons tinted with their node colours, delete, then the options panel.
-        itemToggle = new ThemedPanel { Dock = DockStyle.Left, Width = 328 };
-        statusFlow = At(new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Size = new Size(300, 300) }, itemToggle, 14, 14);
-        recordActionButton = Add(new InfoLabel { AutoSize = true, Text = UiStrings.InsertTitle() }, statusFlow);
-        CutButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.Recording) }, statusFlow);
-        CopyButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.ImageCheck) }, statusFlow);
-        DeleteButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.AdvancedImageCheck) }, statusFlow);
-        PasteButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.IpCheck) }, statusFlow);
-        ClearTargetButton = Add(new ActionButton { Size = new Size(220, 34), Text = UiStrings.DeleteItem() }, statusFlow);
-        itemToggle.Controls.Add(topPanel);
+        insertColumn = new ThemedPanel { Dock = DockStyle.Left, Width = 328 };
+        insertFlow = At(new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Size = new Size(300, 300) }, insertColumn, 14, 14);
+        insertTitle = Add(new InfoLabel { AutoSize = true, Text = UiStrings.InsertTitle() }, insertFlow);
+        InsertRecordingButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.Recording) }, insertFlow);
+        InsertImageCheckButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.ImageCheck) }, insertFlow);
+        InsertAdvancedImageCheckButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.AdvancedImageCheck) }, insertFlow);
+        InsertIpCheckButton = Add(new ActionButton { Size = new Size(220, 34), Text = ItemFormatter.GetSubtitle(ItemRef.IpCheck) }, insertFlow);
+        DeleteButton = Add(new ActionButton { Size = new Size(220, 34), Text = UiStrings.DeleteItem() }, insertFlow);
+        insertColumn.Controls.Add(optionsPanel);
 
         // Side panel: the node list, resized by the splitter.
-        snapToggle = new ThemedPanel { Dock = DockStyle.Left, Width = 300 };
+        sidePanel = new ThemedPanel { Dock = DockStyle.Left, Width = 300 };
         EventList = new ThemedListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
         EventList.Columns.Add(UiStrings.ColumnNumber(), 36);
         EventList.Columns.Add(UiStrings.ColumnDelay(), 70);
         EventList.Columns.Add(UiStrings.ColumnKind(), 90);
         EventList.Columns.Add(UiStrings.ColumnStep(), 200);
-        redoActionButton = new InfoLabel { Dock = DockStyle.Top, Text = UiStrings.StepsTitle() };
-        snapToggle.Controls.Add(EventList);
-        snapToggle.Controls.Add(redoActionButton);
+        stepsTitle = new InfoLabel { Dock = DockStyle.Top, Text = UiStrings.StepsTitle() };
+        sidePanel.Controls.Add(EventList);
+        sidePanel.Controls.Add(stepsTitle);
         mainSplitter = new Splitter { Dock = DockStyle.Left, Width = 4 };
 
         // Canvas with its floating boxes: Atelier actions (top right), Epuree file label (top left),
         // Epuree actions (top centre), compact options (bottom left) and status (bottom centre).
-        PlaybackGuard = new GraphCanvas { Dock = DockStyle.Fill };
-        firstStepBox = Box(FlowDirection.LeftToRight);
-        thirdStepBox = Box(FlowDirection.LeftToRight);
-        secondStepBox = Box(FlowDirection.LeftToRight);
-        fourthStepBox = Box(FlowDirection.TopDown);
-        fifthStepBox = Box(FlowDirection.LeftToRight);
-        thirdScaleField = Add(new ScaleField { Size = new Size(1, 28) }, firstStepBox);
-        firstScaleField = Add(new ScaleField { Size = new Size(1, 28) }, secondStepBox);
-        secondScaleField = Add(new ScaleField { Size = new Size(1, 28) }, secondStepBox);
-        shadowColorSwatch = Add(new ActionButton { AutoSize = true, Text = UiStrings.SidePanelItem() }, secondStepBox);
-        statusSwatch = Add(new ActionButton { AutoSize = true, Text = UiStrings.VpnMode() }, secondStepBox);
-        mutedBorderSwatch = Add(new ActionButton { Size = new Size(32, 28) }, fourthStepBox);
-        displayControl = Add(new InfoLabel { AutoEllipsis = true }, fifthStepBox);
+        Canvas = new GraphCanvas { Dock = DockStyle.Fill };
+        atelierActionsBox = Box(FlowDirection.LeftToRight);
+        epureeFileBox = Box(FlowDirection.LeftToRight);
+        epureeActionsBox = Box(FlowDirection.LeftToRight);
+        epureeOptionsBox = Box(FlowDirection.TopDown);
+        epureeStatusBox = Box(FlowDirection.LeftToRight);
+        thirdScaleField = Add(new ScaleField { Size = new Size(1, 28) }, atelierActionsBox);
+        firstScaleField = Add(new ScaleField { Size = new Size(1, 28) }, epureeActionsBox);
+        secondScaleField = Add(new ScaleField { Size = new Size(1, 28) }, epureeActionsBox);
+        epureeSidePanelButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.SidePanelItem() }, epureeActionsBox);
+        epureeVpnButton = Add(new ActionButton { AutoSize = true, Text = UiStrings.VpnMode() }, epureeActionsBox);
+        actionPanelButton = Add(new ActionButton { Size = new Size(32, 28) }, epureeOptionsBox);
+        epureeStatusLabel = Add(new InfoLabel { AutoEllipsis = true }, epureeStatusBox);
 
         // Controls no layout shows.
         copyActionButton = new(); pasteActionButton = new(); renameActionButton = new(); moveActionButton = new();
@@ -148,7 +148,7 @@ public partial class MainForm
         resetActionButton = new(); spareActionButton = new(); loadActionButton = new(); saveButton = new();
         retryDelayNumberField = new(); minimizedToggle = new();
 
-        base.Controls.AddRange(new Control[] { PlaybackGuard, mainSplitter, snapToggle, itemToggle, startToggle, loopToggle, extraToggle, MainMenu, statusStrip });
+        base.Controls.AddRange(new Control[] { Canvas, mainSplitter, sidePanel, insertColumn, modePanel, activityBar, headerPanel, MainMenu, statusStrip });
         MainMenuStrip = MainMenu;
         AutoScaleDimensions = new SizeF(7F, 15F);
         AutoScaleMode = AutoScaleMode.Font;
@@ -174,7 +174,7 @@ public partial class MainForm
         ThemedFlowPanel Box(FlowDirection direction)
         {
             var box = new ThemedFlowPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = direction, Padding = new Padding(6) };
-            PlaybackGuard.Controls.Add(box);
+            Canvas.Controls.Add(box);
             return box;
         }
     }
@@ -186,28 +186,28 @@ public partial class MainForm
         PlayButton.Click += OnPlayClicked;
         UndoButton.Click += OnUndoClick;
         RedoButton.Click += OnRedoClick;
-        CutButton.Click += OnInsertMenuClick;
-        CopyButton.Click += OnInsertImageCheckClick;
-        DeleteButton.Click += OnInsertAdvancedImageCheckClick;
-        PasteButton.Click += OnInsertIpCheckClick;
-        ClearTargetButton.Click += OnDeleteClick;
-        headerColorSwatch.Click += OnFileLabelClick;
-        hoverColorSwatch.Click += OnSettingsMenuClick;
-        emptySwatch.Click += OpenMacroFile;
-        accentSecondarySwatch.Click += SaveMacroFile;
-        panelSwatch.Click += (_, _) => PlaybackGuard.FitToView();
-        focusSwatch.Click += OnModeOneClick;
-        selectionSwatch.Click += OnModeTwoClick;
-        gridLineSwatch.Click += OnModeThreeClick;
-        statusSwatch.Click += OnModeThreeClick;
-        disabledSwatch.Click += OnSidePanelToggle;
-        shadowColorSwatch.Click += OnSidePanelToggle;
-        mutedBorderSwatch.Click += OnCompactToggle;
+        InsertRecordingButton.Click += OnInsertMenuClick;
+        InsertImageCheckButton.Click += OnInsertImageCheckClick;
+        InsertAdvancedImageCheckButton.Click += OnInsertAdvancedImageCheckClick;
+        InsertIpCheckButton.Click += OnInsertIpCheckClick;
+        DeleteButton.Click += OnDeleteClick;
+        fileLabelButton.Click += OnFileLabelClick;
+        settingsButton.Click += OnSettingsMenuClick;
+        openFileButton.Click += OpenMacroFile;
+        saveFileButton.Click += SaveMacroFile;
+        fitToViewButton.Click += (_, _) => Canvas.FitToView();
+        detailsModeButton.Click += OnModeOneClick;
+        optionsModeButton.Click += OnModeTwoClick;
+        vpnModeButton.Click += OnModeThreeClick;
+        epureeVpnButton.Click += OnModeThreeClick;
+        sidePanelButton.Click += OnSidePanelToggle;
+        epureeSidePanelButton.Click += OnSidePanelToggle;
+        actionPanelButton.Click += OnCompactToggle;
         EventList.SelectedIndexChanged += OnSelectionChanged;
         EventList.ItemActivate += OnEditSelectedClick;
         RecoveryMacroCombo.SelectedIndexChanged += OnRecoveryMacroSelected;
-        MacroFolderButton.Click += OnBrowseRecoveryClicked;
+        BrowseRecoveryButton.Click += OnBrowseRecoveryClicked;
         unlimitedRecoveryCheckBox.CheckedChanged += OnRecoveryToggled;
-        PlaybackTimer.Tick += UpdateStatusText;
+        StatusTimer.Tick += UpdateStatusText;
     }
 }

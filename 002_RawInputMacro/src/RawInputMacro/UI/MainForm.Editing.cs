@@ -42,8 +42,8 @@ public partial class MainForm : Form
         EventList.EndUpdate();
         isDirty = false;
         HighlightSelectedItem();
-        PlaybackGuard.RecordingNodeId = recordingTarget?.NodeId;
-        PlaybackGuard.SetGraph(CurrentMacro());
+        Canvas.RecordingNodeId = recordingTarget?.NodeId;
+        Canvas.SetGraph(CurrentMacro());
     }
 
     private ListViewItem CreateNodeItem(MacroNode node, string number, NodeRowKind kind)
@@ -117,7 +117,7 @@ public partial class MainForm : Form
         {
             isDirty = false;
         }
-        PlaybackGuard.SelectedNodeId = PendingLabel;
+        Canvas.SelectedNodeId = PendingLabel;
         UpdateSelectionDetails();
     }
 
@@ -157,8 +157,8 @@ public partial class MainForm : Form
     private void SetStatusText(string text)
     {
         statusLabel.Text = text;
-        displayControl.Text = text;
-        ToolTips.SetToolTip(displayControl, text);
+        epureeStatusLabel.Text = text;
+        ToolTips.SetToolTip(epureeStatusLabel, text);
         if (currentLayout == InterfaceLayout.Epuree)
         {
             ArrangeFooter();
@@ -479,7 +479,7 @@ public partial class MainForm : Form
             }
         }
         InputLock.Reset();
-        PlaybackGuard.RefreshHighlights();
+        Canvas.RefreshHighlights();
         RefreshNodeList();
         UpdateControlStates();
     }
@@ -551,7 +551,7 @@ public partial class MainForm : Form
         if (!isDirty)
         {
             PendingLabel = EventList.SelectedItems.Count > 0 ? EventList.SelectedItems[0].Tag as string : null;
-            PlaybackGuard.SelectedNodeId = PendingLabel;
+            Canvas.SelectedNodeId = PendingLabel;
             UpdateSelectionDetails();
         }
         UpdateControlStates();
@@ -574,7 +574,7 @@ public partial class MainForm : Form
     private void UpdateSelectionDetails()
     {
         MacroNode node = GetSelectedNode();
-        topAnchor.Text = node == null ? string.Empty
+        selectedStepDetails.Text = node == null ? string.Empty
             : GetNodeKindLabel(node) + UiStrings.LabelSeparator() + GetPositionLabel(node.Id) + Environment.NewLine + BuildNodeText(node);
     }
 

@@ -76,7 +76,7 @@ namespace RawInputMacro.UI
         internal void ApplyLayout(InterfaceLayout layout)
         {
             // Atelier starts in Vertical mode and the other layouts in Default; clearing
-            // isUpdatingMenu collapses the action panel, which in Epuree hides topPanel until it
+            // isUpdatingMenu collapses the action panel, which in Epuree hides optionsPanel until it
             // is expanded again.
             currentLayout = layout; scaleState = layout == InterfaceLayout.Atelier ? DragMode.Vertical : DragMode.Default; isUpdatingMenu = false; ArrangePanels(); UpdateControlStates();
         }
@@ -86,7 +86,7 @@ namespace RawInputMacro.UI
             // isClosing stays true for the whole rearrangement and is reset in the finally block
             // even if a step throws; form and canvas layout are suspended so the many reparent and
             // visibility changes cause one layout pass.
-            isClosing = true; SuspendLayout(); PlaybackGuard.SuspendLayout();
+            isClosing = true; SuspendLayout(); Canvas.SuspendLayout();
             try
             {
                 bool isConsole = currentLayout == InterfaceLayout.Console;
@@ -94,45 +94,45 @@ namespace RawInputMacro.UI
                 bool isEpuree = currentLayout == InterfaceLayout.Epuree;
                 if (isConsole)
                 {
-                    MoveControlsInto(toolbarFlow, headerColorSwatch);
-                    MoveControlsInto(sidebarFlow, RecordButton, PlaybackControl, PlayButton, primaryActionButton, DelayNumeric);
-                    MoveControlsInto(footerFlow, hoverColorSwatch, RedoButton, UndoButton);
-                    primaryActionButton.Text = UiStrings.ConsolePrimaryAction();
-                    // itemToggle becomes topPanel's parent and topPanel is positioned at
+                    MoveControlsInto(headerLeftFlow, fileLabelButton);
+                    MoveControlsInto(headerCentreFlow, RecordButton, CaptureModeCombo, PlayButton, repeatLabel, RepeatNumeric);
+                    MoveControlsInto(headerRightFlow, settingsButton, RedoButton, UndoButton);
+                    repeatLabel.Text = UiStrings.ConsolePrimaryAction();
+                    // insertColumn becomes optionsPanel's parent and optionsPanel is positioned at
                     // DPI-scaled (14, 330) inside it, then the next line assigns the location
                     // again through ScalePoint.
-                    PlaceInContainer(topPanel, itemToggle, new Point(14, 330));
-                    topPanel.Location = ScalePoint(14, 330);
+                    PlaceInContainer(optionsPanel, insertColumn, new Point(14, 330));
+                    optionsPanel.Location = ScalePoint(14, 330);
                 }
                 else if (isAtelier)
                 {
                     // Argument order becomes child order, because MoveControlsInto sets each
                     // control's index to its position in the list.
-                    MoveControlsInto(firstStepBox, RecordButton, PlaybackControl, PlayButton, thirdScaleField, primaryActionButton, DelayNumeric, UndoButton, RedoButton);
-                    primaryActionButton.Text = UiStrings.PrimaryAction();
-                    PlaceInContainer(topPanel, splitPanel, new Point(14, 44));
+                    MoveControlsInto(atelierActionsBox, RecordButton, CaptureModeCombo, PlayButton, thirdScaleField, repeatLabel, RepeatNumeric, UndoButton, RedoButton);
+                    repeatLabel.Text = UiStrings.PrimaryAction();
+                    PlaceInContainer(optionsPanel, optionsModePanel, new Point(14, 44));
                 }
                 else
                 {
-                    MoveControlsInto(thirdStepBox, headerColorSwatch);
-                    MoveControlsInto(secondStepBox, RecordButton, PlaybackControl, PlayButton, primaryActionButton, DelayNumeric, firstScaleField, UndoButton, RedoButton, secondScaleField, shadowColorSwatch, statusSwatch, hoverColorSwatch);
-                    primaryActionButton.Text = UiStrings.PrimaryAction();
-                    MoveControlsInto(fourthStepBox, mutedBorderSwatch, topPanel);
+                    MoveControlsInto(epureeFileBox, fileLabelButton);
+                    MoveControlsInto(epureeActionsBox, RecordButton, CaptureModeCombo, PlayButton, repeatLabel, RepeatNumeric, firstScaleField, UndoButton, RedoButton, secondScaleField, epureeSidePanelButton, epureeVpnButton, settingsButton);
+                    repeatLabel.Text = UiStrings.PrimaryAction();
+                    MoveControlsInto(epureeOptionsBox, actionPanelButton, optionsPanel);
                 }
                 // Shortcut hints appear only in Epuree; assigning null clears a hint left over
                 // from an earlier Epuree layout.
                 RecordButton.ShortcutHint = isEpuree ? UiStrings.RecordShortcut() : null;
                 PlayButton.ShortcutHint = isEpuree ? UiStrings.PlayShortcut() : null;
-                hoverColorSwatch.Compact = isEpuree;
+                settingsButton.Compact = isEpuree;
                 // 170 and 210 are logical widths; ScaleToDpi converts them for the form's current
                 // DPI.
-                PlaybackControl.Width = DpiExtensions.ScaleToDpi(this, isEpuree ? 170 : 210);
-                extraToggle.Visible = isConsole; MainMenu.Visible = isAtelier; loopToggle.Visible = !isEpuree; selectionSwatch.Visible = isAtelier;
+                CaptureModeCombo.Width = DpiExtensions.ScaleToDpi(this, isEpuree ? 170 : 210);
+                headerPanel.Visible = isConsole; MainMenu.Visible = isAtelier; activityBar.Visible = !isEpuree; optionsModeButton.Visible = isAtelier;
                 // The grid-related swatches follow IsGridAvailable rather than the layout, so they
                 // can appear in any layout.
-                gridLineSwatch.Visible = IsGridAvailable(); statusSwatch.Visible = IsGridAvailable(); panelSwatch.Visible = isAtelier; itemToggle.Visible = isConsole; firstStepBox.Visible = isAtelier; thirdStepBox.Visible = isEpuree;
-                secondStepBox.Visible = isEpuree; fourthStepBox.Visible = isEpuree; fifthStepBox.Visible = isEpuree; statusStrip.Visible = !isEpuree;
-                PlaybackGuard.ShowsSidebar = !isConsole; PlaybackGuard.ShowsStatus = !isEpuree;
+                vpnModeButton.Visible = IsGridAvailable(); epureeVpnButton.Visible = IsGridAvailable(); fitToViewButton.Visible = isAtelier; insertColumn.Visible = isConsole; atelierActionsBox.Visible = isAtelier; epureeFileBox.Visible = isEpuree;
+                epureeActionsBox.Visible = isEpuree; epureeOptionsBox.Visible = isEpuree; epureeStatusBox.Visible = isEpuree; statusStrip.Visible = !isEpuree;
+                Canvas.ShowsSidebar = !isConsole; Canvas.ShowsStatus = !isEpuree;
                 // Mode visibility, side panel and action buttons are refreshed after the layout
                 // flags are set because each reads currentLayout and the visibility set above.
                 UpdateModeVisibility(); UpdateSidePanel(); UpdateActionButtons();
@@ -141,10 +141,10 @@ namespace RawInputMacro.UI
                 if (isConsole) FitMinimumSize();
                 SortChildControls();
             }
-            finally { PlaybackGuard.ResumeLayout(true); ResumeLayout(true); isClosing = false; }
+            finally { Canvas.ResumeLayout(true); ResumeLayout(true); isClosing = false; }
             // ArrangeFooter runs after ResumeLayout because it reads the canvas client size and
             // the step box sizes, which are only final once layout has been performed.
-            ArrangeFooter(); PlaybackGuard.Invalidate();
+            ArrangeFooter(); Canvas.Invalidate();
         }
 
         /// <summary>
@@ -178,11 +178,11 @@ namespace RawInputMacro.UI
         private void UpdateModeVisibility()
         {
             // No mode is shown in Default; in Epuree only Both counts, so Horizontal or Vertical
-            // there hides startToggle and the swatch highlights while still setting the panel
+            // there hides modePanel and the mode button highlights while still setting the panel
             // visibility below.
             bool showsMode = scaleState != DragMode.Default && (currentLayout != InterfaceLayout.Epuree || scaleState == DragMode.Both);
-            startToggle.Visible = showsMode; bottomPanel.Visible = scaleState == DragMode.Horizontal; splitPanel.Visible = scaleState == DragMode.Vertical; gridControl.Visible = scaleState == DragMode.Both;
-            focusSwatch.Active = showsMode && scaleState == DragMode.Horizontal; selectionSwatch.Active = showsMode && scaleState == DragMode.Vertical; gridLineSwatch.Active = showsMode && scaleState == DragMode.Both; statusSwatch.Active = showsMode && scaleState == DragMode.Both;
+            modePanel.Visible = showsMode; detailsPanel.Visible = scaleState == DragMode.Horizontal; optionsModePanel.Visible = scaleState == DragMode.Vertical; vpnPanel.Visible = scaleState == DragMode.Both;
+            detailsModeButton.Active = showsMode && scaleState == DragMode.Horizontal; optionsModeButton.Active = showsMode && scaleState == DragMode.Vertical; vpnModeButton.Active = showsMode && scaleState == DragMode.Both; epureeVpnButton.Active = showsMode && scaleState == DragMode.Both;
             // The grid is refreshed only when it is actually visible.
             if (showsMode && scaleState == DragMode.Both) RefreshGrid();
         }
@@ -192,7 +192,7 @@ namespace RawInputMacro.UI
             // The width is fitted before the panel becomes visible so it does not first appear at
             // a stale size.
             if (isLoadingSettings) FitSidePanelWidth();
-            snapToggle.Visible = isLoadingSettings; mainSplitter.Visible = isLoadingSettings; disabledSwatch.Active = isLoadingSettings; shadowColorSwatch.Active = isLoadingSettings; SortChildControls();
+            sidePanel.Visible = isLoadingSettings; mainSplitter.Visible = isLoadingSettings; sidePanelButton.Active = isLoadingSettings; epureeSidePanelButton.Active = isLoadingSettings; SortChildControls();
             // Items are refreshed only while the panel is open, which keeps a closed panel from
             // doing list work.
             if (isLoadingSettings) EventList.RefreshItems();
@@ -208,10 +208,10 @@ namespace RawInputMacro.UI
         /// </summary>
         private void FitSidePanelWidth()
         {
-            int usedWidth = (loopToggle.Visible ? loopToggle.Width : 0) + (startToggle.Visible ? startToggle.Width : 0) + (itemToggle.Visible ? itemToggle.Width : 0) + mainSplitter.Width;
+            int usedWidth = (activityBar.Visible ? activityBar.Width : 0) + (modePanel.Visible ? modePanel.Width : 0) + (insertColumn.Visible ? insertColumn.Width : 0) + mainSplitter.Width;
             int available = base.ClientSize.Width - usedWidth - DpiExtensions.ScaleToDpi(this, 380);
-            int width = Math.Clamp(snapToggle.Width, DpiExtensions.ScaleToDpi(this, 300), Math.Max(DpiExtensions.ScaleToDpi(this, 300), available));
-            if (width != snapToggle.Width) snapToggle.Width = width;
+            int width = Math.Clamp(sidePanel.Width, DpiExtensions.ScaleToDpi(this, 300), Math.Max(DpiExtensions.ScaleToDpi(this, 300), available));
+            if (width != sidePanel.Width) sidePanel.Width = width;
         }
 
         private void SortChildControls()
@@ -219,7 +219,7 @@ namespace RawInputMacro.UI
             // Index 0 is the front of the z-order, and WinForms docks children from the highest
             // index down, so this array fixes both which control overlaps which and the order in
             // which docked edges are taken.
-            Control[] order = new Control[] { PlaybackGuard, mainSplitter, snapToggle, itemToggle, startToggle, loopToggle, extraToggle, MainMenu, statusStrip };
+            Control[] order = new Control[] { Canvas, mainSplitter, sidePanel, insertColumn, modePanel, activityBar, headerPanel, MainMenu, statusStrip };
             for (int index = 0; index < order.Length; index++)
             {
                 // The index is changed only when it differs, so repeated calls do not trigger
@@ -236,11 +236,11 @@ namespace RawInputMacro.UI
 
         private void UpdateActionButtons()
         {
-            // Outside Epuree topPanel is always visible; in Epuree it shows only when the action
+            // Outside Epuree optionsPanel is always visible; in Epuree it shows only when the action
             // panel is expanded (isUpdatingMenu true).
-            topPanel.Visible = currentLayout != InterfaceLayout.Epuree || isUpdatingMenu;
-            mutedBorderSwatch.Kind = isUpdatingMenu ? ButtonKind.Collapse : ButtonKind.Expand;
-            mutedBorderSwatch.Active = isUpdatingMenu;
+            optionsPanel.Visible = currentLayout != InterfaceLayout.Epuree || isUpdatingMenu;
+            actionPanelButton.Kind = isUpdatingMenu ? ButtonKind.Collapse : ButtonKind.Expand;
+            actionPanelButton.Active = isUpdatingMenu;
         }
 
         /// <summary>
@@ -251,9 +251,9 @@ namespace RawInputMacro.UI
         /// </summary>
         private void FitMinimumSize()
         {
-            int sideWidth = Math.Max(toolbarFlow.PreferredSize.Width, footerFlow.PreferredSize.Width);
-            int width = sidebarFlow.PreferredSize.Width + sideWidth * 2 + mainLayout.Padding.Horizontal + DpiExtensions.ScaleToDpi(this, 24) + (base.Width - base.ClientSize.Width);
-            int height = extraToggle.Height + topPanel.Bottom + DpiExtensions.ScaleToDpi(this, 12) + statusStrip.Height + (base.Height - base.ClientSize.Height);
+            int sideWidth = Math.Max(headerLeftFlow.PreferredSize.Width, headerRightFlow.PreferredSize.Width);
+            int width = headerCentreFlow.PreferredSize.Width + sideWidth * 2 + headerLayout.Padding.Horizontal + DpiExtensions.ScaleToDpi(this, 24) + (base.Width - base.ClientSize.Width);
+            int height = headerPanel.Height + optionsPanel.Bottom + DpiExtensions.ScaleToDpi(this, 12) + statusStrip.Height + (base.Height - base.ClientSize.Height);
             Rectangle workingArea = Screen.FromControl(this).WorkingArea;
             // Each dimension never falls below the current MinimumSize and never exceeds the
             // screen's working area, so the minimum only grows but can never make the window
@@ -274,21 +274,21 @@ namespace RawInputMacro.UI
 
             int repeatTop = ScaleRow(122, rowScale);
             // The repeat numeric sits at 110 scaled by the width factor, but is pushed right if
-            // deleteActionButton would overlap it.
-            RepeatCountNumeric.Location = new Point(Math.Max((int)Math.Round(110f * widthScale), deleteActionButton.Right + gap), repeatTop);
+            // attemptsLabel would overlap it.
+            RecoveryAttemptsNumeric.Location = new Point(Math.Max((int)Math.Round(110f * widthScale), attemptsLabel.Right + gap), repeatTop);
 
             int statusTop = ScaleRow(156, rowScale);
             RecoveryStatusLabel.Top = statusTop;
 
             int panelHeight = ScaleRow(196, rowScale);
-            topPanel.Height = panelHeight;
+            optionsPanel.Height = panelHeight;
 
             // At a width factor of 1.5 the preferred toggle left is 264, unless the numeric plus
             // gap ends further right.
-            int toggleLeft = Math.Max((int)Math.Round(176f * widthScale), RepeatCountNumeric.Right + gap);
-            // The toggle stays on the numeric's row only if it fits fully inside topPanel's client
+            int toggleLeft = Math.Max((int)Math.Round(176f * widthScale), RecoveryAttemptsNumeric.Right + gap);
+            // The toggle stays on the numeric's row only if it fits fully inside optionsPanel's client
             // width; otherwise it wraps below.
-            if (toggleLeft + unlimitedRecoveryCheckBox.Width <= topPanel.ClientSize.Width)
+            if (toggleLeft + unlimitedRecoveryCheckBox.Width <= optionsPanel.ClientSize.Width)
             {
                 int toggleTop = ScaleRow(124, rowScale);
                 unlimitedRecoveryCheckBox.Location = new Point(toggleLeft, toggleTop);
@@ -298,12 +298,12 @@ namespace RawInputMacro.UI
             // When wrapped, the toggle starts under the numeric; if it then reaches within a
             // scaled 4 pixels of the status label, the label and panel are both pushed down by
             // that overlap so nothing is hidden.
-            unlimitedRecoveryCheckBox.Location = new Point(RepeatCountNumeric.Left, RepeatCountNumeric.Bottom + DpiExtensions.ScaleToDpi(this, 4));
+            unlimitedRecoveryCheckBox.Location = new Point(RecoveryAttemptsNumeric.Left, RecoveryAttemptsNumeric.Bottom + DpiExtensions.ScaleToDpi(this, 4));
             int overlap = unlimitedRecoveryCheckBox.Bottom - RecoveryStatusLabel.Top + DpiExtensions.ScaleToDpi(this, 4);
             if (overlap > 0)
             {
                 RecoveryStatusLabel.Top += overlap;
-                topPanel.Height = topPanel.Height + overlap;
+                optionsPanel.Height = optionsPanel.Height + overlap;
             }
         }
 
@@ -312,7 +312,7 @@ namespace RawInputMacro.UI
         private Point ScalePoint(int x, int y) => new((int)Math.Round(x * ScaleFactor.Width), (int)Math.Round(y * ScaleFactor.Height));
 
         /// <summary>The Console header takes the height its three flows need.</summary>
-        private void ArrangeToolbar() => extraToggle.Height = sidebarFlow.PreferredSize.Height + sidebarFlow.Margin.Vertical + mainLayout.Padding.Vertical;
+        private void ArrangeToolbar() => headerPanel.Height = headerCentreFlow.PreferredSize.Height + headerCentreFlow.Margin.Vertical + headerLayout.Padding.Vertical;
 
         private void ArrangeSidebar() { if (isLoadingSettings) FitSidePanelWidth(); }
 
@@ -360,15 +360,15 @@ namespace RawInputMacro.UI
         {
             // Flips between expanded and collapsed actions; only the canvas layout is suspended,
             // then the footer boxes are repositioned for the new sizes.
-            isUpdatingMenu = !isUpdatingMenu; PlaybackGuard.SuspendLayout(); UpdateActionButtons(); PlaybackGuard.ResumeLayout(true); ArrangeFooter();
+            isUpdatingMenu = !isUpdatingMenu; Canvas.SuspendLayout(); UpdateActionButtons(); Canvas.ResumeLayout(true); ArrangeFooter();
         }
 
         private void SubscribeResizeHandlers()
         {
-            PlaybackGuard.Resize += OnCanvasResize;
+            Canvas.Resize += OnCanvasResize;
             // Each step box raises SizeChanged whenever its content changes size, so the handler
             // runs after the flows re-measure rather than only on window resize.
-            foreach (ThemedFlowPanel panel in new ThemedFlowPanel[5] { firstStepBox, secondStepBox, thirdStepBox, fourthStepBox, fifthStepBox })
+            foreach (ThemedFlowPanel panel in new ThemedFlowPanel[5] { atelierActionsBox, epureeActionsBox, epureeFileBox, epureeOptionsBox, epureeStatusBox })
                 panel.SizeChanged += OnStepBoxSizeChanged;
         }
 
@@ -380,45 +380,45 @@ namespace RawInputMacro.UI
         private void ArrangeFooter()
         {
             int margin = DpiExtensions.ScaleToDpi(this, 12);
-            int width = PlaybackGuard.ClientSize.Width;
-            int height = PlaybackGuard.ClientSize.Height;
+            int width = Canvas.ClientSize.Width;
+            int height = Canvas.ClientSize.Height;
             Size maximum = new(Math.Max(DpiExtensions.ScaleToDpi(this, 120), width - margin * 2), 0);
-            if (firstStepBox.Visible)
+            if (atelierActionsBox.Visible)
             {
-                SetMaximumSize(firstStepBox, maximum);
-                // firstStepBox sits at the top-right, but Math.Max keeps it from moving left of
+                SetMaximumSize(atelierActionsBox, maximum);
+                // atelierActionsBox sits at the top-right, but Math.Max keeps it from moving left of
                 // the margin on a narrow canvas.
-                firstStepBox.Location = new Point(Math.Max(margin, width - firstStepBox.Width - margin), margin);
+                atelierActionsBox.Location = new Point(Math.Max(margin, width - atelierActionsBox.Width - margin), margin);
             }
             // The remaining boxes exist only in the Epuree layout.
             if (currentLayout != InterfaceLayout.Epuree) return;
-            thirdStepBox.Location = new Point(margin, margin);
-            SetMaximumSize(secondStepBox, maximum);
-            // secondStepBox is centered but kept right of thirdStepBox. With width 1000, margin
-            // 12, thirdStepBox.Right 200 and box width 700: centered left 150 loses to 212, and
+            epureeFileBox.Location = new Point(margin, margin);
+            SetMaximumSize(epureeActionsBox, maximum);
+            // epureeActionsBox is centered but kept right of epureeFileBox. With width 1000, margin
+            // 12, epureeFileBox.Right 200 and box width 700: centered left 150 loses to 212, and
             // 212 + 700 = 912 still fits within 988.
-            int left = Math.Max((width - secondStepBox.Width) / 2, thirdStepBox.Right + margin);
+            int left = Math.Max((width - epureeActionsBox.Width) / 2, epureeFileBox.Right + margin);
             int top = margin;
             // If the box would cross the right margin, it wraps to the left edge below
-            // thirdStepBox with a scaled 8-pixel gap.
-            if (left + secondStepBox.Width > width - margin) { left = margin; top = thirdStepBox.Bottom + DpiExtensions.ScaleToDpi(this, 8); }
-            secondStepBox.Location = new Point(left, top);
-            // fourthStepBox is anchored to the bottom-left, but never moves above secondStepBox's
-            // bottom plus the margin.
-            fourthStepBox.Location = new Point(margin, Math.Max(secondStepBox.Bottom + margin, height - fourthStepBox.Height - margin));
-            int footerLeft = fourthStepBox.Right + margin;
+            // epureeFileBox with a scaled 8-pixel gap.
+            if (left + epureeActionsBox.Width > width - margin) { left = margin; top = epureeFileBox.Bottom + DpiExtensions.ScaleToDpi(this, 8); }
+            epureeActionsBox.Location = new Point(left, top);
+            // epureeOptionsBox is anchored to the bottom-left, but never moves above
+            // epureeActionsBox's bottom plus the margin.
+            epureeOptionsBox.Location = new Point(margin, Math.Max(epureeActionsBox.Bottom + margin, height - epureeOptionsBox.Height - margin));
+            int footerLeft = epureeOptionsBox.Right + margin;
             // The footer area stops short of the right edge by a scaled 170 or 150, depending on
             // whether the canvas shows its sidebar, plus 24.
-            int footerRight = width - DpiExtensions.ScaleToDpi(this, (PlaybackGuard.ShowsSidebar ? 170 : 150) + 24);
+            int footerRight = width - DpiExtensions.ScaleToDpi(this, (Canvas.ShowsSidebar ? 170 : 150) + 24);
             int footerWidth = Math.Max(DpiExtensions.ScaleToDpi(this, 120), footerRight - footerLeft);
-            Size textSize = TextRenderer.MeasureText(displayControl.Text, displayControl.Font);
+            Size textSize = TextRenderer.MeasureText(epureeStatusLabel.Text, epureeStatusLabel.Font);
             // The display label is sized to its measured text plus 2 pixels, but capped to the
             // footer width minus the box padding so long text cannot widen the box past its area.
-            Size displaySize = new(Math.Min(textSize.Width + 2, footerWidth - fifthStepBox.Padding.Horizontal), textSize.Height);
-            if (displayControl.Size != displaySize) displayControl.Size = displaySize;
-            // fifthStepBox is centered in the footer area and pinned to the bottom margin; when
+            Size displaySize = new(Math.Min(textSize.Width + 2, footerWidth - epureeStatusBox.Padding.Horizontal), textSize.Height);
+            if (epureeStatusLabel.Size != displaySize) epureeStatusLabel.Size = displaySize;
+            // epureeStatusBox is centered in the footer area and pinned to the bottom margin; when
             // the box is wider than the area, the offset is 0 and it starts at footerLeft.
-            fifthStepBox.Location = new Point(footerLeft + Math.Max(0, (footerWidth - fifthStepBox.Width) / 2), height - fifthStepBox.Height - margin);
+            epureeStatusBox.Location = new Point(footerLeft + Math.Max(0, (footerWidth - epureeStatusBox.Width) / 2), height - epureeStatusBox.Height - margin);
         }
 
         private static void SetMaximumSize(Control control, Size size)
@@ -464,7 +464,7 @@ namespace RawInputMacro.UI
         private void OnFileLabelClick(object sender, EventArgs e)
         {
             // Opens the shared menu just below the file label, offset by a scaled 2 pixels.
-            EditorContextMenu.Show(headerColorSwatch, new Point(0, headerColorSwatch.Height + DpiExtensions.ScaleToDpi(this, 2)));
+            EditorContextMenu.Show(fileLabelButton, new Point(0, fileLabelButton.Height + DpiExtensions.ScaleToDpi(this, 2)));
         }
 
         private void BuildToolbar()
@@ -542,7 +542,7 @@ namespace RawInputMacro.UI
             { ToolStripMenuItem item = CreateActionMenuItem(GetLayoutName(layout), () => ChangeInterfaceLayout(layout), null, false); item.Checked = currentLayout == layout; menu.DropDownItems.Add(item); }
             menu.DropDownItems.Add(new ToolStripSeparator());
             ToolStripMenuItem sidePanelItem = CreateActionMenuItem(UiStrings.SidePanelItem(), ToggleSidePanel, null, false); sidePanelItem.Checked = isLoadingSettings; menu.DropDownItems.Add(sidePanelItem);
-            menu.DropDownItems.Add(CreateActionMenuItem(UiStrings.FitToViewItem(), PlaybackGuard.FitToView, UiStrings.FitToViewShortcut(), false));
+            menu.DropDownItems.Add(CreateActionMenuItem(UiStrings.FitToViewItem(), Canvas.FitToView, UiStrings.FitToViewShortcut(), false));
             // The VPN check is enabled only when the current macro contains at least one IP check
             // node.
             ToolStripMenuItem vpnItem = CreateActionMenuItem(UiStrings.CheckVpnItem(), CheckVpnProfiles, null, false); vpnItem.Enabled = CanStartOperation() && this.CurrentMacro().Nodes.Any(node => node is IpCheckNode);
@@ -561,23 +561,23 @@ namespace RawInputMacro.UI
         {
             // Labels show only the file name; the full path goes in the tooltip below.
             string fileName = CurrentFilePath == null ? UiStrings.NoFile() : Path.GetFileName(CurrentFilePath);
-            headerColorSwatch.Text = fileName; statusDetailLabel.Text = fileName; ToolTips.SetToolTip(headerColorSwatch, CurrentFilePath == null ? UiStrings.NoFileTooltip() : CurrentFilePath + UiStrings.FileTooltipSuffix());
+            fileLabelButton.Text = fileName; statusDetailLabel.Text = fileName; ToolTips.SetToolTip(fileLabelButton, CurrentFilePath == null ? UiStrings.NoFileTooltip() : CurrentFilePath + UiStrings.FileTooltipSuffix());
         }
 
         private void WireCanvasEvents()
         {
-            PlaybackGuard.ContextMenuStrip = NodeContextMenu;
-            PlaybackGuard.AttachInputLock(InputLock);
+            Canvas.ContextMenuStrip = NodeContextMenu;
+            Canvas.AttachInputLock(InputLock);
             // SetHandler is overloaded by delegate type, so each call below binds a different
             // canvas callback; the start handler is shared with the Edit menu's set-as-start item.
-            PlaybackGuard.SetHandler(SelectNode);
-            PlaybackGuard.SetActivateHandler(OnNodeActivated);
-            PlaybackGuard.SetHandler(OnCanvasKeyDown);
-            PlaybackGuard.SetHandler(OnNodesMoved);
-            PlaybackGuard.SetHandler(OnNodesLinked);
-            PlaybackGuard.SetHandler(OnNodeUnlinked);
-            PlaybackGuard.SetStartHandler(OnStartNodeChosen);
-            PlaybackGuard.SetHandler(OnCanvasContextRequested);
+            Canvas.SetHandler(SelectNode);
+            Canvas.SetActivateHandler(OnNodeActivated);
+            Canvas.SetHandler(OnCanvasKeyDown);
+            Canvas.SetHandler(OnNodesMoved);
+            Canvas.SetHandler(OnNodesLinked);
+            Canvas.SetHandler(OnNodeUnlinked);
+            Canvas.SetStartHandler(OnStartNodeChosen);
+            Canvas.SetHandler(OnCanvasContextRequested);
             // Each step the player reaches is forwarded to the input lock attached to the canvas
             // above.
             macroPlayer.StepReached += InputLock.Record;

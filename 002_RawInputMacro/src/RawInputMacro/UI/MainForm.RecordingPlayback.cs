@@ -44,7 +44,7 @@ public partial class MainForm : Form
         recording.Sequence = Recorder.Stop();
         // The timer is stopped here so status updates stop even when nothing was captured and the
         // method returns early.
-        PlaybackTimer.Stop();
+        StatusTimer.Stop();
         if (recording.Sequence.IsEmpty)
         {
             UpdateControlStates();
@@ -207,7 +207,7 @@ public partial class MainForm : Form
             }
         }
         var options = new PlaybackOptions(
-            (int)DelayNumeric.Value,
+            (int)RepeatNumeric.Value,
             (int)RepeatIntervalNumeric.Value,
             PlaybackOptionCheckBox.Checked,
             needsRun ? CreateMacroRunner() : null,
@@ -216,9 +216,9 @@ public partial class MainForm : Form
         // The order matters: input is locked first, the guard sees the new state, then the player
         // starts and the timer begins.
         InputLock.Start(graph.Start, true);
-        PlaybackGuard.RefreshState();
+        Canvas.RefreshState();
         macroPlayer.Start(graph, options);
-        PlaybackTimer.Start();
+        StatusTimer.Start();
     }
 
     /// <summary>
@@ -244,12 +244,12 @@ public partial class MainForm : Form
     /// </summary>
     private void HandlePlaybackResult(PlaybackResult result)
     {
-        PlaybackTimer.Stop();
+        StatusTimer.Stop();
         UpdateControlStates();
         // A failed node id is passed only when no secondary macro name is set, so only nodes of
         // the open graph are marked. The same rule gates SelectNode below.
         InputLock.Finish(result.SecondaryMacroName is null ? result.FailedNodeId : null);
-        PlaybackGuard.RefreshState();
+        Canvas.RefreshState();
         // A deferred result is stored and handed to ResultTimer. No node selection or dialog
         // happens now.
         if (IsResultDeferred) { DeferredResult = result; SetStatusText(UiStrings.PlaybackResultDeferred()); ResultTimer.Start(); return; }
@@ -375,7 +375,7 @@ public partial class MainForm : Form
         PendingLabel = null;
         IpCheckCache.Clear();
         Editor.Reset(graph);
-        PlaybackGuard.ResetView();
+        Canvas.ResetView();
     }
 
     internal MacroEditor GetEditor() => Editor;
@@ -454,7 +454,7 @@ public partial class MainForm : Form
     /// <summary>
     /// Checked gives 0, unchecked with 5 in the box gives 5.
     /// </summary>
-    private int GetRepeatCount() => !unlimitedRecoveryCheckBox.Checked ? (int)RepeatCountNumeric.Value : 0;
+    private int GetRepeatCount() => !unlimitedRecoveryCheckBox.Checked ? (int)RecoveryAttemptsNumeric.Value : 0;
 
     private void OnRecoveryToggled(object? sender, EventArgs e)
     {
@@ -607,34 +607,34 @@ public partial class MainForm : Form
         // content.
         RecordButton.Enabled = recording || canEdit;
         PlayButton.Enabled = playing || canEdit && hasContent;
-        CutButton.Enabled = canEdit;
-        CopyButton.Enabled = canEdit;
-        PasteButton.Enabled = canEdit;
-        DeleteButton.Enabled = canEdit;
+        InsertRecordingButton.Enabled = canEdit;
+        InsertImageCheckButton.Enabled = canEdit;
+        InsertIpCheckButton.Enabled = canEdit;
+        InsertAdvancedImageCheckButton.Enabled = canEdit;
         var undoLabel = Editor.UndoLabel;
         var redoLabel = Editor.RedoLabel;
         UndoButton.Enabled = canEdit && undoLabel is not null;
         RedoButton.Enabled = canEdit && redoLabel is not null;
         ToolTips.SetToolTip(UndoButton, undoLabel is not null ? UiStrings.UndoPrefix() + undoLabel : UiStrings.NothingToUndo());
         ToolTips.SetToolTip(RedoButton, redoLabel is not null ? UiStrings.RedoPrefix() + redoLabel : UiStrings.NothingToRedo());
-        PlaybackGuard.ReadOnly = !canEdit;
+        Canvas.ReadOnly = !canEdit;
         // Open menus are closed when editing becomes disallowed, so their items cannot act on a
         // locked graph.
         if (!canEdit) CloseDropDowns();
-        ClearTargetButton.Enabled = canEdit && GetSelectedNode() is not null;
+        DeleteButton.Enabled = canEdit && GetSelectedNode() is not null;
         UpdateMenuState();
-        PlaybackControl.Enabled = canEdit;
+        CaptureModeCombo.Enabled = canEdit;
         // The options stay locked during the start phase as well as during playback, so they
         // cannot change while options are being built.
-        DelayNumeric.Enabled = !optionsLocked;
+        RepeatNumeric.Enabled = !optionsLocked;
         RepeatIntervalNumeric.Enabled = !optionsLocked;
         PlaybackOptionCheckBox.Enabled = !optionsLocked;
         RecoveryMacroCombo.Enabled = !optionsLocked;
-        MacroFolderButton.Enabled = !optionsLocked;
+        BrowseRecoveryButton.Enabled = !optionsLocked;
         unlimitedRecoveryCheckBox.Enabled = !optionsLocked;
         // The count box is also disabled when repeating indefinitely, because GetRepeatCount
         // ignores it then.
-        RepeatCountNumeric.Enabled = !optionsLocked && !unlimitedRecoveryCheckBox.Checked;
+        RecoveryAttemptsNumeric.Enabled = !optionsLocked && !unlimitedRecoveryCheckBox.Checked;
     }
 
     /// <summary>

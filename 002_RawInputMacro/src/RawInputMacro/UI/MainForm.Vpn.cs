@@ -1,5 +1,5 @@
 /*
- * The main window's IP control: one VpnEngine, created at start, drives the VPN tab (gridControl),
+ * The main window's IP control: one VpnEngine, created at start, drives the VPN tab (vpnPanel),
  * the IP-check nodes the player runs (through the IpControl that CreateMacroRunner hands it) and
  * the public-IP reading at start and after each IP check. The engine raises Changed on any thread,
  * so every repaint goes through InvokeOnUi. The IP tools need IP control switched on in the
@@ -20,9 +20,9 @@ public partial class MainForm
     {
         vpnEngine = new VpnEngine();
         vpnEngine.Changed += OnVpnChanged;
-        gridControl.BlockReasonSource = GetVpnBlockReason;
-        gridControl.CooldownSource = () => Settings.VpnCooldownMinutes;
-        gridControl.Engine = vpnEngine;
+        vpnPanel.BlockReasonSource = GetVpnBlockReason;
+        vpnPanel.CooldownSource = () => Settings.VpnCooldownMinutes;
+        vpnPanel.Engine = vpnEngine;
         macroPlayer.IpCheckFinished += OnIpCheckFinished;
     }
 
@@ -40,15 +40,15 @@ public partial class MainForm
         if (vpnEngine == null) return;
         vpnEngine.CooldownDuration = TimeSpan.FromMinutes(Settings.VpnCooldownMinutes);
         vpnEngine.Load(VpnConfigRoot());
-        gridControl.RefreshState();
+        vpnPanel.RefreshState();
     }
 
-    private void OnVpnChanged(object? sender, EventArgs e) => InvokeOnUi((MethodInvoker)gridControl.RefreshState);
+    private void OnVpnChanged(object? sender, EventArgs e) => InvokeOnUi((MethodInvoker)vpnPanel.RefreshState);
 
     /// <summary>Repaints the VPN tab and puts the engine's activity, or its latest log line, in the status bar.</summary>
     private void ShowVpnStatus(VpnEngine engine)
     {
-        gridControl.RefreshState();
+        vpnPanel.RefreshState();
         SetStatusText(engine.IsBusy ? UiStrings.VpnBusyPrefix() + engine.Activity
             : engine.LogEntries.LastOrDefault()?.Message ?? UiStrings.VpnNotConnected());
     }
@@ -116,7 +116,7 @@ public partial class MainForm
 
     private bool IsGridAvailable() => Settings.IpControlEnabled;
 
-    private void RefreshGrid() => gridControl.RefreshState();
+    private void RefreshGrid() => vpnPanel.RefreshState();
 
     /// <summary>Reads the public IP in the background; the VPN tab shows it once the engine has it.</summary>
     private void StartIpMonitoring()

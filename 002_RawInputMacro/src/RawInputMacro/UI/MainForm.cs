@@ -61,84 +61,84 @@ public partial class MainForm : Form
     private PlaybackResult? DeferredResult;
     private bool IsResultDeferred;
     private IContainer? components;
-    private ActionButton headerColorSwatch = null!;
+    private ActionButton fileLabelButton = null!;
     private ActionButton RecordButton = null!;
-    private SelectorControl PlaybackControl = null!;
+    private SelectorControl CaptureModeCombo = null!;
     private ActionButton PlayButton = null!;
-    private InfoLabel primaryActionButton = null!;
-    private ThemedNumericUpDown DelayNumeric = null!;
+    private InfoLabel repeatLabel = null!;
+    private ThemedNumericUpDown RepeatNumeric = null!;
     private ActionButton UndoButton = null!;
     private ActionButton RedoButton = null!;
-    private ActionButton hoverColorSwatch = null!;
-    private ActionButton shadowColorSwatch = null!;
-    private Panel topPanel = null!;
-    private InfoLabel saveActionButton = null!;
+    private ActionButton settingsButton = null!;
+    private ActionButton epureeSidePanelButton = null!;
+    private Panel optionsPanel = null!;
+    private InfoLabel repeatDelayLabel = null!;
     private ThemedNumericUpDown RepeatIntervalNumeric = null!;
-    private InfoLabel recordActionButton = null!;
+    private InfoLabel insertTitle = null!;
     private CheckInput PlaybackOptionCheckBox = null!;
-    private InfoLabel playActionButton = null!;
+    private InfoLabel recoveryMacroLabel = null!;
     private SelectorControl RecoveryMacroCombo = null!;
-    private ActionButton MacroFolderButton = null!;
-    private InfoLabel deleteActionButton = null!;
-    private ThemedNumericUpDown RepeatCountNumeric = null!;
+    private ActionButton BrowseRecoveryButton = null!;
+    private InfoLabel attemptsLabel = null!;
+    private ThemedNumericUpDown RecoveryAttemptsNumeric = null!;
     private InfoLabel RecoveryStatusLabel = null!;
-    private Panel bottomPanel = null!;
-    private InfoLabel undoActionButton = null!;
-    private InfoLabel redoActionButton = null!;
-    private ActionButton CutButton = null!;
+    private Panel detailsPanel = null!;
+    private InfoLabel playbackOptionsTitle = null!;
+    private InfoLabel stepsTitle = null!;
+    private ActionButton InsertRecordingButton = null!;
     private InfoLabel copyActionButton = null!;
-    private ActionButton CopyButton = null!;
-    private ActionButton PasteButton = null!;
-    private ActionButton DeleteButton = null!;
+    private ActionButton InsertImageCheckButton = null!;
+    private ActionButton InsertIpCheckButton = null!;
+    private ActionButton InsertAdvancedImageCheckButton = null!;
     private InfoLabel pasteActionButton = null!;
-    private ThemedPanel itemToggle = null!;
+    private ThemedPanel insertColumn = null!;
     private InfoLabel renameActionButton = null!;
     private InfoLabel moveActionButton = null!;
-    private InfoLabel bottomAnchorButton = null!;
+    private InfoLabel selectedStepTitle = null!;
     private InfoLabel exportActionButton = null!;
-    private ThemedTextBox topAnchor = null!;
+    private ThemedTextBox selectedStepDetails = null!;
     private InfoLabel importActionButton = null!;
     private ThemedNumericUpDown retryDelayNumberField = null!;
     private InfoLabel zoomInActionButton = null!;
     private InfoLabel zoomOutActionButton = null!;
     private InfoLabel resetActionButton = null!;
-    private ActionButton accentSecondarySwatch = null!;
-    private ActionButton ClearTargetButton = null!;
+    private ActionButton saveFileButton = null!;
+    private ActionButton DeleteButton = null!;
     private ScaleField scaleSlider = null!;
     private InfoLabel spareActionButton = null!;
-    private ThemedPanel extraToggle = null!;
-    private TableLayoutPanel mainLayout = null!;
-    private FlowLayoutPanel toolbarFlow = null!;
-    private FlowLayoutPanel sidebarFlow = null!;
-    private FlowLayoutPanel footerFlow = null!;
+    private ThemedPanel headerPanel = null!;
+    private TableLayoutPanel headerLayout = null!;
+    private FlowLayoutPanel headerLeftFlow = null!;
+    private FlowLayoutPanel headerCentreFlow = null!;
+    private FlowLayoutPanel headerRightFlow = null!;
     private MenuStrip MainMenu = null!;
-    private ThemedPanel loopToggle = null!;
-    private FlowLayoutPanel statusFlow = null!;
-    private FlowLayoutPanel rightFlow = null!;
-    private ActionButton focusSwatch = null!;
-    private ActionButton selectionSwatch = null!;
-    private ActionButton disabledSwatch = null!;
-    private ActionButton gridLineSwatch = null!;
-    private ActionButton panelSwatch = null!;
-    private ThemedPanel startToggle = null!;
-    private Panel splitPanel = null!;
+    private ThemedPanel activityBar = null!;
+    private FlowLayoutPanel insertFlow = null!;
+    private FlowLayoutPanel activityFlow = null!;
+    private ActionButton detailsModeButton = null!;
+    private ActionButton optionsModeButton = null!;
+    private ActionButton sidePanelButton = null!;
+    private ActionButton vpnModeButton = null!;
+    private ActionButton fitToViewButton = null!;
+    private ThemedPanel modePanel = null!;
+    private Panel optionsModePanel = null!;
     private InfoLabel saveButton = null!;
-    private VpnPanel gridControl = null!;
-    private ActionButton statusSwatch = null!;
-    private ThemedPanel snapToggle = null!;
+    private VpnPanel vpnPanel = null!;
+    private ActionButton epureeVpnButton = null!;
+    private ThemedPanel sidePanel = null!;
     private ThemedPanel minimizedToggle = null!;
     private InfoLabel loadActionButton = null!;
-    private ActionButton emptySwatch = null!;
+    private ActionButton openFileButton = null!;
     private ThemedListView EventList = null!;
     private Splitter mainSplitter = null!;
-    private GraphCanvas PlaybackGuard = null!;
-    private ThemedFlowPanel firstStepBox = null!;
-    private ThemedFlowPanel secondStepBox = null!;
-    private ThemedFlowPanel thirdStepBox = null!;
-    private ThemedFlowPanel fourthStepBox = null!;
-    private ActionButton mutedBorderSwatch = null!;
-    private ThemedFlowPanel fifthStepBox = null!;
-    private InfoLabel displayControl = null!;
+    private GraphCanvas Canvas = null!;
+    private ThemedFlowPanel atelierActionsBox = null!;
+    private ThemedFlowPanel epureeActionsBox = null!;
+    private ThemedFlowPanel epureeFileBox = null!;
+    private ThemedFlowPanel epureeOptionsBox = null!;
+    private ActionButton actionPanelButton = null!;
+    private ThemedFlowPanel epureeStatusBox = null!;
+    private InfoLabel epureeStatusLabel = null!;
     private ScaleField firstScaleField = null!;
     private ScaleField secondScaleField = null!;
     private ScaleField thirdScaleField = null!;
@@ -148,7 +148,7 @@ public partial class MainForm : Form
     /// <summary>
     /// Started only once Recorder.Start succeeds in StartRecordingSession.
     /// </summary>
-    private System.Windows.Forms.Timer PlaybackTimer = null!;
+    private System.Windows.Forms.Timer StatusTimer = null!;
     private System.Windows.Forms.Timer ResultTimer = null!;
     private System.Windows.Forms.Timer hotkeyTimer = null!;
     private string? pendingServerName;
@@ -228,17 +228,17 @@ public partial class MainForm : Form
         // a single layout pass.
         SuspendLayout();
         ThemeManager.ApplyToControlTree(this);
-        CutButton.AccentColor = ItemFormatter.GetColor(ItemRef.Recording, theme);
-        CopyButton.AccentColor = ItemFormatter.GetColor(ItemRef.ImageCheck, theme);
-        PasteButton.AccentColor = ItemFormatter.GetColor(ItemRef.IpCheck, theme);
-        DeleteButton.AccentColor = ItemFormatter.GetColor(ItemRef.AdvancedImageCheck, theme);
+        InsertRecordingButton.AccentColor = ItemFormatter.GetColor(ItemRef.Recording, theme);
+        InsertImageCheckButton.AccentColor = ItemFormatter.GetColor(ItemRef.ImageCheck, theme);
+        InsertIpCheckButton.AccentColor = ItemFormatter.GetColor(ItemRef.IpCheck, theme);
+        InsertAdvancedImageCheckButton.AccentColor = ItemFormatter.GetColor(ItemRef.AdvancedImageCheck, theme);
         mainSplitter.BackColor = theme.Foreground;
-        topPanel.BackColor = theme.Border;
-        bottomPanel.BackColor = theme.Border;
-        splitPanel.BackColor = theme.Border;
+        optionsPanel.BackColor = theme.Border;
+        detailsPanel.BackColor = theme.Border;
+        optionsModePanel.BackColor = theme.Border;
         ResumeLayout(true);
         RefreshNodeList();
-        PlaybackGuard.Invalidate(true);
+        Canvas.Invalidate(true);
     }
 
     private void OnSettingsMenuClick(object? sender, EventArgs e)
@@ -283,7 +283,7 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Before capture: horizontal ratio of MacroFolderButton.Left to 182 and vertical ratio of a
+    /// Before capture: horizontal ratio of BrowseRecoveryButton.Left to 182 and vertical ratio of a
     /// control gap to 48. After capture: e.g. scaledDimensions (1.5, 1.5), base (7, 15), current
     /// (14, 30) gives (3, 3).
     /// </summary>
@@ -292,7 +292,7 @@ public partial class MainForm : Form
         get
         {
             if (baseDimensions.IsEmpty)
-                return new SizeF(MacroFolderButton.Left / 182f, (topAnchor.Top - bottomAnchorButton.Top) / 48f);
+                return new SizeF(BrowseRecoveryButton.Left / 182f, (selectedStepDetails.Top - selectedStepTitle.Top) / 48f);
             var current = CurrentAutoScaleDimensions;
             return new SizeF(scaledDimensions.Width * current.Width / baseDimensions.Width,
                 scaledDimensions.Height * current.Height / baseDimensions.Height);
@@ -364,8 +364,8 @@ public partial class MainForm : Form
             boldListFont?.Dispose();
             boldListFont = null;
             ThemeManager.RefreshControlTree(this);
-            PlaybackGuard.RefreshFont();
-            gridControl.RefreshStyle();
+            Canvas.RefreshFont();
+            vpnPanel.RefreshStyle();
             var dimensions = CurrentAutoScaleDimensions;
             // The default window size is scaled by the new auto-scale dimensions relative to 7 and
             // 15. For example, dimensions (14, 30) double both sides.
@@ -388,7 +388,7 @@ public partial class MainForm : Form
         // ArrangeFooter and the list refresh run after ResumeLayout, outside the suspended block.
         ArrangeFooter();
         RefreshNodeList();
-        PlaybackGuard.Invalidate();
+        Canvas.Invalidate();
     }
 
     /// <summary>
@@ -495,8 +495,8 @@ public partial class MainForm : Form
         string? selectedId = selected?.Id;
         // The canvas and the list share this menu; SourceControl tells them apart, and only the
         // canvas supplies a drop position for new nodes.
-        bool onCanvas = NodeContextMenu.SourceControl == PlaybackGuard;
-        NodePosition? position = onCanvas ? PlaybackGuard.ContextMenuPosition() : null;
+        bool onCanvas = NodeContextMenu.SourceControl == Canvas;
+        NodePosition? position = onCanvas ? Canvas.ContextMenuPosition() : null;
 
         if (selected != null)
         {
@@ -545,7 +545,7 @@ public partial class MainForm : Form
             // Auto-arrange is disabled until at least one node has a canvas position.
             arrange.Enabled = CurrentMacro().Nodes.Any(node => node.Position != null);
             items.Add(arrange);
-            items.Add(CreateActionMenuItem(UiStrings.Eo(), PlaybackGuard.FitToView, UiStrings.EP()));
+            items.Add(CreateActionMenuItem(UiStrings.Eo(), Canvas.FitToView, UiStrings.EP()));
         }
 
         items.Add(new ToolStripSeparator());
@@ -730,8 +730,8 @@ public partial class MainForm : Form
         // A stored attempt count of zero or less means unlimited. The counter then shows 3, and
         // any stored value is clamped into the counter's range.
         unlimitedRecoveryCheckBox.Checked = Settings.RecoveryMaxAttempts <= 0;
-        RepeatCountNumeric.Value = Math.Clamp((decimal)(Settings.RecoveryMaxAttempts > 0 ? Settings.RecoveryMaxAttempts : 3),
-            RepeatCountNumeric.Minimum, RepeatCountNumeric.Maximum);
+        RecoveryAttemptsNumeric.Value = Math.Clamp((decimal)(Settings.RecoveryMaxAttempts > 0 ? Settings.RecoveryMaxAttempts : 3),
+            RecoveryAttemptsNumeric.Minimum, RecoveryAttemptsNumeric.Maximum);
         RefreshRecoveryList();
         UpdateRecoveryLabel();
         macroPlayer.Finished += InvokePlaybackResult;
@@ -800,11 +800,11 @@ public partial class MainForm : Form
 
     /// <summary>The capture-mode selector lists the MouseCaptureMode values in their order.</summary>
     private void PopulateModes() =>
-        PlaybackControl.Items.AddRange(new object[] { UiStrings.CaptureModeAbsolute(), UiStrings.CaptureModeRawRelative() });
+        CaptureModeCombo.Items.AddRange(new object[] { UiStrings.CaptureModeAbsolute(), UiStrings.CaptureModeRawRelative() });
 
-    private void SelectCaptureMode(MouseCaptureMode mode) => PlaybackControl.SelectedIndex = (int)mode;
+    private void SelectCaptureMode(MouseCaptureMode mode) => CaptureModeCombo.SelectedIndex = (int)mode;
 
-    private MouseCaptureMode SelectedCaptureMode() => (MouseCaptureMode)Math.Max(PlaybackControl.SelectedIndex, 0);
+    private MouseCaptureMode SelectedCaptureMode() => (MouseCaptureMode)Math.Max(CaptureModeCombo.SelectedIndex, 0);
 
     /// <summary>Stores every control's designed padding and margin for ScaleControlPadding.</summary>
     private void RecordPadding(Control parent)
@@ -974,7 +974,7 @@ public partial class MainForm : Form
             MessageBox.Show(this, UiStrings.ei() + ex.Message, UiStrings.eJ(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        PlaybackTimer.Start();
+        StatusTimer.Start();
         UpdateControlStates();
     }
 }
