@@ -6,7 +6,7 @@
  * onto a node (or off into empty space to unlink it), dragging the start marker onto a node, a
  * double click, a key or a right click are handed to the window's handlers, which edit the graph
  * through the editor and then give the canvas the new graph. While a playback runs, the nodes and
- * links the input lock has recorded are highlighted.
+ * links the trace recorder has recorded are highlighted.
  */
 using System.Drawing.Drawing2D;
 using App;
@@ -29,7 +29,7 @@ internal sealed class GraphCanvas : Control
     private readonly Dictionary<string, PointF> layout = new(StringComparer.Ordinal);
     private readonly System.Windows.Forms.Timer pollTimer = new() { Interval = 100 };
     private MacroGraph graph = new();
-    private PlaybackRecorder? inputLock;
+    private PlaybackRecorder? traceRecorder;
     private ScanState scan = ScanState.Empty;
     private float zoom = 1f;
     private PointF pan = new(Margin, Margin);
@@ -105,9 +105,9 @@ internal sealed class GraphCanvas : Control
     public void SetStartHandler(Action<string> start) => startHandler = start;
     public void SetHandler(Action<string?, NodePosition> contextRequested) => contextHandler = contextRequested;
 
-    public void AttachInputLock(PlaybackRecorder recorder)
+    public void AttachTraceRecorder(PlaybackRecorder recorder)
     {
-        inputLock = recorder;
+        traceRecorder = recorder;
         RefreshHighlights();
     }
 
@@ -132,7 +132,7 @@ internal sealed class GraphCanvas : Control
         Invalidate();
     }
 
-    /// <summary>Rereads the input lock; polls it while a playback holds the lock.</summary>
+    /// <summary>Rereads the trace recorder; polls it while a playback is being recorded.</summary>
     public void RefreshState()
     {
         RefreshHighlights();
@@ -141,7 +141,7 @@ internal sealed class GraphCanvas : Control
 
     public void RefreshHighlights()
     {
-        scan = inputLock?.Snapshot() ?? ScanState.Empty;
+        scan = traceRecorder?.Snapshot() ?? ScanState.Empty;
         Invalidate();
     }
 

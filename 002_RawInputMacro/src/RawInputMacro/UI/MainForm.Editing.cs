@@ -88,11 +88,11 @@ public partial class MainForm : Form
         return text;
     }
 
-    private MacroNode GetSelectedNode() => CurrentMacro().Find(PendingLabel);
+    private MacroNode GetSelectedNode() => CurrentMacro().Find(selectedNodeId);
 
     private void SelectNode(string nodeId)
     {
-        PendingLabel = nodeId;
+        selectedNodeId = nodeId;
         HighlightSelectedItem();
         UpdateControlStates();
     }
@@ -105,7 +105,7 @@ public partial class MainForm : Form
             EventList.SelectedItems.Clear();
             foreach (ListViewItem item in EventList.Items)
             {
-                if (item.Tag is string id && id == PendingLabel)
+                if (item.Tag is string id && id == selectedNodeId)
                 {
                     item.Selected = true;
                     item.EnsureVisible();
@@ -117,7 +117,7 @@ public partial class MainForm : Form
         {
             isDirty = false;
         }
-        Canvas.SelectedNodeId = PendingLabel;
+        Canvas.SelectedNodeId = selectedNodeId;
         UpdateSelectionDetails();
     }
 
@@ -478,7 +478,7 @@ public partial class MainForm : Form
                 }
             }
         }
-        InputLock.Reset();
+        TraceRecorder.Reset();
         Canvas.RefreshHighlights();
         RefreshNodeList();
         UpdateControlStates();
@@ -550,8 +550,8 @@ public partial class MainForm : Form
     {
         if (!isDirty)
         {
-            PendingLabel = EventList.SelectedItems.Count > 0 ? EventList.SelectedItems[0].Tag as string : null;
-            Canvas.SelectedNodeId = PendingLabel;
+            selectedNodeId = EventList.SelectedItems.Count > 0 ? EventList.SelectedItems[0].Tag as string : null;
+            Canvas.SelectedNodeId = selectedNodeId;
             UpdateSelectionDetails();
         }
         UpdateControlStates();

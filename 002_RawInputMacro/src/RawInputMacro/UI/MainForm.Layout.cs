@@ -3,8 +3,8 @@
  * consistent as the user toggles drag modes, the side panel and the compact action panel.
  * ApplyLayout sets the layout state and calls ArrangePanels, which reparents the shared controls,
  * sets visibility and ends with ArrangeFooter, which positions the floating step boxes over the
- * canvas. The fields isLoadingSettings, isUpdatingMenu and scaleState are shared by all of these
- * paths and hold the side panel, action panel and drag mode state. It also builds the context menu
+ * canvas. The fields isSidePanelOpen, isActionPanelExpanded and activeMode are shared by all of
+ * these paths and hold the side panel, action panel and drag mode state. It also builds the context menu
  * and main menu, whose drop-downs are rebuilt each time they open, wires the canvas node events,
  * and checks VPN profile folders before macros with IP checks run.
  */
@@ -54,10 +54,10 @@ namespace RawInputMacro.UI
 
         private void BindVpnState()
         {
-            // isVpnReconnecting acts as a once-only guard here: the Changed handler is attached at
+            // isVpnStatusBound acts as a once-only guard here: the Changed handler is attached at
             // most once, marshals to the UI thread through InvokeOnUi, and the current status is
             // shown right away rather than waiting for the first change.
-            if (vpnEngine == null || isVpnReconnecting) return; isVpnReconnecting = true; vpnEngine.Changed += (sender, e) => InvokeOnUi((MethodInvoker)delegate { ShowVpnStatus(vpnEngine); }); ShowVpnStatus(vpnEngine);
+            if (vpnEngine == null || isVpnStatusBound) return; isVpnStatusBound = true; vpnEngine.Changed += (sender, e) => InvokeOnUi((MethodInvoker)delegate { ShowVpnStatus(vpnEngine); }); ShowVpnStatus(vpnEngine);
         }
 
         private static void TryDeleteFile(string path)
@@ -68,25 +68,25 @@ namespace RawInputMacro.UI
         }
 
         /// <summary>
-        /// The side panel's open state is kept in isLoadingSettings, which ToggleSidePanel flips
+        /// The side panel's open state is kept in isSidePanelOpen, which ToggleSidePanel flips
         /// and UpdateSidePanel reads.
         /// </summary>
-        internal bool IsSidePanelOpen => isLoadingSettings;
+        internal bool IsSidePanelOpen => isSidePanelOpen;
 
         internal void ApplyLayout(InterfaceLayout layout)
         {
             // Atelier starts in Vertical mode and the other layouts in Default; clearing
-            // isUpdatingMenu collapses the action panel, which in Epuree hides optionsPanel until it
-            // is expanded again.
-            currentLayout = layout; scaleState = layout == InterfaceLayout.Atelier ? DragMode.Vertical : DragMode.Default; isUpdatingMenu = false; ArrangePanels(); UpdateControlStates();
+            // isActionPanelExpanded collapses the action panel, which in Epuree hides optionsPanel
+            // until it is expanded again.
+            currentLayout = layout; activeMode = layout == InterfaceLayout.Atelier ? DragMode.Vertical : DragMode.Default; isActionPanelExpanded = false; ArrangePanels(); UpdateControlStates();
         }
 
         private void ArrangePanels()
         {
-            // isClosing stays true for the whole rearrangement and is reset in the finally block
-            // even if a step throws; form and canvas layout are suspended so the many reparent and
+            // isArrangingPanels stays true for the whole rearrangement and is reset in the finally
+            // block even if a step throws; form and canvas layout are suspended so the many reparent and
             // visibility changes cause one layout pass.
-            isClosing = true; SuspendLayout(); Canvas.SuspendLayout();
+            isArrangingPanels = true; SuspendLayout(); Canvas.SuspendLayout();
             try
             {
                 bool isConsole = currentLayout == InterfaceLayout.Console;
@@ -141,7 +141,7 @@ namespace RawInputMacro.UI
                 if (isConsole) FitMinimumSize();
                 SortChildControls();
             }
-            finally { Canvas.ResumeLayout(true); ResumeLayout(true); isClosing = false; }
+            finally { Canvas.ResumeLayout(true); ResumeLayout(true); isArrangingPanels = false; }
             // ArrangeFooter runs after ResumeLayout because it reads the canvas client size and
             // the step box sizes, which are only final once layout has been performed.
             ArrangeFooter(); Canvas.Invalidate();
@@ -180,22 +180,22 @@ namespace RawInputMacro.UI
             // No mode is shown in Default; in Epuree only Both counts, so Horizontal or Vertical
             // there hides modePanel and the mode button highlights while still setting the panel
             // visibility below.
-            bool showsMode = scaleState != DragMode.Default && (currentLayout != InterfaceLayout.Epuree || scaleState == DragMode.Both);
-            modePanel.Visible = showsMode; detailsPanel.Visible = scaleState == DragMode.Horizontal; optionsModePanel.Visible = scaleState == DragMode.Vertical; vpnPanel.Visible = scaleState == DragMode.Both;
-            detailsModeButton.Active = showsMode && scaleState == DragMode.Horizontal; optionsModeButton.Active = showsMode && scaleState == DragMode.Vertical; vpnModeButton.Active = showsMode && scaleState == DragMode.Both; epureeVpnButton.Active = showsMode && scaleState == DragMode.Both;
+            bool showsMode = activeMode != DragMode.Default && (currentLayout != InterfaceLayout.Epuree || activeMode == DragMode.Both);
+            modePanel.Visible = showsMode; detailsPanel.Visible = activeMode == DragMode.Horizontal; optionsModePanel.Visible = activeMode == DragMode.Vertical; vpnPanel.Visible = activeMode == DragMode.Both;
+            detailsModeButton.Active = showsMode && activeMode == DragMode.Horizontal; optionsModeButton.Active = showsMode && activeMode == DragMode.Vertical; vpnModeButton.Active = showsMode && activeMode == DragMode.Both; epureeVpnButton.Active = showsMode && activeMode == DragMode.Both;
             // The grid is refreshed only when it is actually visible.
-            if (showsMode && scaleState == DragMode.Both) RefreshGrid();
+            if (showsMode && activeMode == DragMode.Both) RefreshGrid();
         }
 
         private void UpdateSidePanel()
         {
             // The width is fitted before the panel becomes visible so it does not first appear at
             // a stale size.
-            if (isLoadingSettings) FitSidePanelWidth();
-            sidePanel.Visible = isLoadingSettings; mainSplitter.Visible = isLoadingSettings; sidePanelButton.Active = isLoadingSettings; epureeSidePanelButton.Active = isLoadingSettings; SortChildControls();
+            if (isSidePanelOpen) FitSidePanelWidth();
+            sidePanel.Visible = isSidePanelOpen; mainSplitter.Visible = isSidePanelOpen; sidePanelButton.Active = isSidePanelOpen; epureeSidePanelButton.Active = isSidePanelOpen; SortChildControls();
             // Items are refreshed only while the panel is open, which keeps a closed panel from
             // doing list work.
-            if (isLoadingSettings) EventList.RefreshItems();
+            if (isSidePanelOpen) EventList.RefreshItems();
         }
 
         /// <summary>
@@ -232,15 +232,15 @@ namespace RawInputMacro.UI
         /// Skipped while minimized because the client area is then tiny and the clamp would force
         /// the panel back to its minimum, losing the user's width.
         /// </summary>
-        protected override void OnResize(EventArgs e) { base.OnResize(e); if (isLoadingSettings && WindowState != FormWindowState.Minimized) FitSidePanelWidth(); }
+        protected override void OnResize(EventArgs e) { base.OnResize(e); if (isSidePanelOpen && WindowState != FormWindowState.Minimized) FitSidePanelWidth(); }
 
         private void UpdateActionButtons()
         {
             // Outside Epuree optionsPanel is always visible; in Epuree it shows only when the action
-            // panel is expanded (isUpdatingMenu true).
-            optionsPanel.Visible = currentLayout != InterfaceLayout.Epuree || isUpdatingMenu;
-            actionPanelButton.Kind = isUpdatingMenu ? ButtonKind.Collapse : ButtonKind.Expand;
-            actionPanelButton.Active = isUpdatingMenu;
+            // panel is expanded (isActionPanelExpanded true).
+            optionsPanel.Visible = currentLayout != InterfaceLayout.Epuree || isActionPanelExpanded;
+            actionPanelButton.Kind = isActionPanelExpanded ? ButtonKind.Collapse : ButtonKind.Expand;
+            actionPanelButton.Active = isActionPanelExpanded;
         }
 
         /// <summary>
@@ -314,10 +314,11 @@ namespace RawInputMacro.UI
         /// <summary>The Console header takes the height its three flows need.</summary>
         private void ArrangeToolbar() => headerPanel.Height = headerCentreFlow.PreferredSize.Height + headerCentreFlow.Margin.Vertical + headerLayout.Padding.Vertical;
 
-        private void ArrangeSidebar() { if (isLoadingSettings) FitSidePanelWidth(); }
+        private void ArrangeSidebar() { if (isSidePanelOpen) FitSidePanelWidth(); }
 
-        // The step boxes are placed once ArrangePanels has finished (isClosing is set while it runs).
-        private void OnCanvasResize(object sender, EventArgs e) { if (!isClosing) ArrangeFooter(); }
+        // The step boxes are placed once ArrangePanels has finished (isArrangingPanels is set while
+        // it runs).
+        private void OnCanvasResize(object sender, EventArgs e) { if (!isArrangingPanels) ArrangeFooter(); }
 
         private void OnStepBoxSizeChanged(object sender, EventArgs e) => OnCanvasResize(sender, e);
 
@@ -326,14 +327,14 @@ namespace RawInputMacro.UI
             // Clicking the active mode returns to Default, clicking another switches to it: with
             // Vertical active, Vertical gives Default and Both gives Both. ArrangeFooter runs
             // after layout resumes because the canvas size may change.
-            scaleState = scaleState == mode ? DragMode.Default : mode; SuspendLayout(); UpdateModeVisibility(); ResumeLayout(true); ArrangeFooter();
+            activeMode = activeMode == mode ? DragMode.Default : mode; SuspendLayout(); UpdateModeVisibility(); ResumeLayout(true); ArrangeFooter();
         }
 
         internal void ToggleSidePanel()
         {
             // HighlightSelectedItem runs only when the panel has just opened, after layout has
             // sized its list.
-            isLoadingSettings = !isLoadingSettings; SuspendLayout(); UpdateSidePanel(); ResumeLayout(true); ArrangeFooter(); if (isLoadingSettings) HighlightSelectedItem();
+            isSidePanelOpen = !isSidePanelOpen; SuspendLayout(); UpdateSidePanel(); ResumeLayout(true); ArrangeFooter(); if (isSidePanelOpen) HighlightSelectedItem();
         }
 
         private void OnModeOneClick(object sender, EventArgs e)
@@ -360,7 +361,7 @@ namespace RawInputMacro.UI
         {
             // Flips between expanded and collapsed actions; only the canvas layout is suspended,
             // then the footer boxes are repositioned for the new sizes.
-            isUpdatingMenu = !isUpdatingMenu; Canvas.SuspendLayout(); UpdateActionButtons(); Canvas.ResumeLayout(true); ArrangeFooter();
+            isActionPanelExpanded = !isActionPanelExpanded; Canvas.SuspendLayout(); UpdateActionButtons(); Canvas.ResumeLayout(true); ArrangeFooter();
         }
 
         private void SubscribeResizeHandlers()
@@ -435,15 +436,15 @@ namespace RawInputMacro.UI
         /// </summary>
         private void BuildContextMenu()
         {
-            fileMenuItem = new ToolStripMenuItem(UiStrings.NewMacro(), null, OnNewMacroClicked);
-            editMenuItem = new ToolStripMenuItem(UiStrings.OpenMacro(), null, OpenMacroFile) { ShortcutKeyDisplayString = UiStrings.OpenShortcut() };
-            viewMenuItem = new ToolStripMenuItem(UiStrings.ControlsItem(), null, SaveMacroFile) { ShortcutKeyDisplayString = UiStrings.ControlsShortcut() };
-            helpMenuItem = new ToolStripMenuItem(UiStrings.StartMacro(), null, OnStartClicked);
-            EditorContextMenu.Items.Add(fileMenuItem);
-            EditorContextMenu.Items.Add(editMenuItem);
-            EditorContextMenu.Items.Add(viewMenuItem);
+            newMenuItem = new ToolStripMenuItem(UiStrings.NewMacro(), null, OnNewMacroClicked);
+            openMenuItem = new ToolStripMenuItem(UiStrings.OpenMacro(), null, OpenMacroFile) { ShortcutKeyDisplayString = UiStrings.OpenShortcut() };
+            saveMenuItem = new ToolStripMenuItem(UiStrings.ControlsItem(), null, SaveMacroFile) { ShortcutKeyDisplayString = UiStrings.ControlsShortcut() };
+            playMenuItem = new ToolStripMenuItem(UiStrings.StartMacro(), null, OnStartClicked);
+            EditorContextMenu.Items.Add(newMenuItem);
+            EditorContextMenu.Items.Add(openMenuItem);
+            EditorContextMenu.Items.Add(saveMenuItem);
             EditorContextMenu.Items.Add(new ToolStripSeparator());
-            EditorContextMenu.Items.Add(helpMenuItem);
+            EditorContextMenu.Items.Add(playMenuItem);
             EditorContextMenu.Items.Add(new ToolStripSeparator());
             EditorContextMenu.Items.Add(new ToolStripMenuItem(UiStrings.SettingsItem(), null, OnSettingsMenuClick));
             EditorContextMenu.Opening += OnContextMenuOpening;
@@ -455,10 +456,10 @@ namespace RawInputMacro.UI
             // Opening a macro needs only canStart; new, save and start also need the current
             // macro to have nodes.
             bool canStart = CanStartOperation(); bool hasNodes = !this.CurrentMacro().IsEmpty;
-            fileMenuItem.Enabled = canStart && hasNodes;
-            editMenuItem.Enabled = canStart;
-            viewMenuItem.Enabled = canStart && hasNodes;
-            helpMenuItem.Enabled = canStart && hasNodes;
+            newMenuItem.Enabled = canStart && hasNodes;
+            openMenuItem.Enabled = canStart;
+            saveMenuItem.Enabled = canStart && hasNodes;
+            playMenuItem.Enabled = canStart && hasNodes;
         }
 
         private void OnFileLabelClick(object sender, EventArgs e)
@@ -481,12 +482,12 @@ namespace RawInputMacro.UI
             ToolStripMenuItem viewMenu = new(UiStrings.ViewMenu());
             viewMenu.DropDownItems.Add(new ToolStripMenuItem(UiStrings.LoadingItem()));
             viewMenu.DropDownOpening += (sender, e) => PopulateLayoutMenu(viewMenu);
-            statusDetailLabel = new ToolStripLabel(UiStrings.NoFile()) { Alignment = ToolStripItemAlignment.Right };
+            menuFileLabel = new ToolStripLabel(UiStrings.NoFile()) { Alignment = ToolStripItemAlignment.Right };
             MainMenu.Items.Add(fileMenu);
             MainMenu.Items.Add(editMenu);
             MainMenu.Items.Add(templatesMenu);
             MainMenu.Items.Add(viewMenu);
-            MainMenu.Items.Add(statusDetailLabel);
+            MainMenu.Items.Add(menuFileLabel);
         }
 
         private void PopulateEditMenu(ToolStripMenuItem menu)
@@ -541,7 +542,7 @@ namespace RawInputMacro.UI
             foreach (InterfaceLayout layout in Enum.GetValues<InterfaceLayout>())
             { ToolStripMenuItem item = CreateActionMenuItem(GetLayoutName(layout), () => ChangeInterfaceLayout(layout), null, false); item.Checked = currentLayout == layout; menu.DropDownItems.Add(item); }
             menu.DropDownItems.Add(new ToolStripSeparator());
-            ToolStripMenuItem sidePanelItem = CreateActionMenuItem(UiStrings.SidePanelItem(), ToggleSidePanel, null, false); sidePanelItem.Checked = isLoadingSettings; menu.DropDownItems.Add(sidePanelItem);
+            ToolStripMenuItem sidePanelItem = CreateActionMenuItem(UiStrings.SidePanelItem(), ToggleSidePanel, null, false); sidePanelItem.Checked = isSidePanelOpen; menu.DropDownItems.Add(sidePanelItem);
             menu.DropDownItems.Add(CreateActionMenuItem(UiStrings.FitToViewItem(), Canvas.FitToView, UiStrings.FitToViewShortcut(), false));
             // The VPN check is enabled only when the current macro contains at least one IP check
             // node.
@@ -561,13 +562,13 @@ namespace RawInputMacro.UI
         {
             // Labels show only the file name; the full path goes in the tooltip below.
             string fileName = CurrentFilePath == null ? UiStrings.NoFile() : Path.GetFileName(CurrentFilePath);
-            fileLabelButton.Text = fileName; statusDetailLabel.Text = fileName; ToolTips.SetToolTip(fileLabelButton, CurrentFilePath == null ? UiStrings.NoFileTooltip() : CurrentFilePath + UiStrings.FileTooltipSuffix());
+            fileLabelButton.Text = fileName; menuFileLabel.Text = fileName; ToolTips.SetToolTip(fileLabelButton, CurrentFilePath == null ? UiStrings.NoFileTooltip() : CurrentFilePath + UiStrings.FileTooltipSuffix());
         }
 
         private void WireCanvasEvents()
         {
             Canvas.ContextMenuStrip = NodeContextMenu;
-            Canvas.AttachInputLock(InputLock);
+            Canvas.AttachTraceRecorder(TraceRecorder);
             // SetHandler is overloaded by delegate type, so each call below binds a different
             // canvas callback; the start handler is shared with the Edit menu's set-as-start item.
             Canvas.SetHandler(SelectNode);
@@ -578,9 +579,9 @@ namespace RawInputMacro.UI
             Canvas.SetHandler(OnNodeUnlinked);
             Canvas.SetStartHandler(OnStartNodeChosen);
             Canvas.SetHandler(OnCanvasContextRequested);
-            // Each step the player reaches is forwarded to the input lock attached to the canvas
+            // Each step the player reaches is forwarded to the trace recorder attached to the canvas
             // above.
-            macroPlayer.StepReached += InputLock.Record;
+            macroPlayer.StepReached += TraceRecorder.Record;
         }
 
         private void OnNodeActivated(string nodeId)

@@ -160,7 +160,7 @@ public partial class MainForm : Form
 
     /// <summary>
     /// Validates everything playback needs before touching input. A failure at any stage returns
-    /// before InputLock.Start, so no input is locked for a run that never starts.
+    /// before TraceRecorder.Start, so no trace is started for a run that never starts.
     /// </summary>
     private void RunPlayback()
     {
@@ -213,9 +213,9 @@ public partial class MainForm : Form
             needsRun ? CreateMacroRunner() : null,
             macros,
             recovery);
-        // The order matters: input is locked first, the guard sees the new state, then the player
+        // The order matters: the trace starts first, the canvas sees the new state, then the player
         // starts and the timer begins.
-        InputLock.Start(graph.Start, true);
+        TraceRecorder.Start(graph.Start, true);
         Canvas.RefreshState();
         macroPlayer.Start(graph, options);
         StatusTimer.Start();
@@ -239,7 +239,7 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Restores the idle UI first and releases the input lock. It then reports the outcome, or
+    /// Restores the idle UI first and finishes the trace. It then reports the outcome, or
     /// defers it while IsResultDeferred is set.
     /// </summary>
     private void HandlePlaybackResult(PlaybackResult result)
@@ -248,7 +248,7 @@ public partial class MainForm : Form
         UpdateControlStates();
         // A failed node id is passed only when no secondary macro name is set, so only nodes of
         // the open graph are marked. The same rule gates SelectNode below.
-        InputLock.Finish(result.SecondaryMacroName is null ? result.FailedNodeId : null);
+        TraceRecorder.Finish(result.SecondaryMacroName is null ? result.FailedNodeId : null);
         Canvas.RefreshState();
         // A deferred result is stored and handed to ResultTimer. No node selection or dialog
         // happens now.
@@ -372,7 +372,7 @@ public partial class MainForm : Form
     internal void LoadMacroGraph(MacroGraph graph)
     {
         recordingTarget = null;
-        PendingLabel = null;
+        selectedNodeId = null;
         IpCheckCache.Clear();
         Editor.Reset(graph);
         Canvas.ResetView();

@@ -93,7 +93,7 @@ public partial class MainForm
     /// </summary>
     private void ExitFromSettings()
     {
-        var options = appContext.Clone();
+        var options = launchOptions.Clone();
         options.SetOffset(Environment.ProcessId);
         if (ProcessElevation.RestartElevated(options) is { } reason) SetStatusText(reason);
         else Close();

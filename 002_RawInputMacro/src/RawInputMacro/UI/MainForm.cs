@@ -51,10 +51,10 @@ public partial class MainForm : Form
     /// recording is armed.
     /// </summary>
     private RecordingTarget? recordingTarget;
-    private string? PendingLabel;
+    private string? selectedNodeId;
     private bool isDirty;
     private string? CurrentFilePath;
-    private readonly LaunchOptions appContext;
+    private readonly LaunchOptions launchOptions;
     private RawInputMouseCapture? mouseCapture;
     private List<(int, int)>? mousePath;
     private (int, long, long) lastMouseSample;
@@ -155,19 +155,19 @@ public partial class MainForm : Form
     private bool isVpnBusy;
     private bool? vpnConnectedState;
     private VpnEngine? vpnEngine;
-    private bool isVpnReconnecting;
+    private bool isVpnStatusBound;
     private string? vpnSelectedServer;
     private int selectedIndex;
     private InterfaceLayout currentLayout;
-    private DragMode scaleState;
-    private bool isLoadingSettings;
-    private bool isUpdatingMenu;
-    private bool isClosing;
-    private ToolStripMenuItem fileMenuItem = null!;
-    private ToolStripMenuItem editMenuItem = null!;
-    private ToolStripMenuItem viewMenuItem = null!;
-    private ToolStripMenuItem helpMenuItem = null!;
-    private ToolStripLabel statusDetailLabel = null!;
+    private DragMode activeMode;
+    private bool isSidePanelOpen;
+    private bool isActionPanelExpanded;
+    private bool isArrangingPanels;
+    private ToolStripMenuItem newMenuItem = null!;
+    private ToolStripMenuItem openMenuItem = null!;
+    private ToolStripMenuItem saveMenuItem = null!;
+    private ToolStripMenuItem playMenuItem = null!;
+    private ToolStripLabel menuFileLabel = null!;
     private CandidatePopup? FloatingPanel;
 
     // ---------------------------------------------------------------- state
@@ -179,7 +179,7 @@ public partial class MainForm : Form
     private readonly GlobalHotkeyManager hotkeyManager = new();
     private readonly UserSettings Settings = UserSettings.Load();
     private readonly MacroEditor Editor = new(null);
-    private readonly PlaybackRecorder InputLock = new();
+    private readonly PlaybackRecorder TraceRecorder = new();
     /// <summary>
     /// Keys compare ordinally, so lookups are case-sensitive, while vpnServerCache below ignores
     /// case.
@@ -708,7 +708,7 @@ public partial class MainForm : Form
     /// </summary>
     internal MainForm(LaunchOptions options)
     {
-        appContext = options ?? throw new ArgumentNullException(UiStrings.eA());
+        launchOptions = options ?? throw new ArgumentNullException(UiStrings.eA());
         ThemeManager.Apply(ResolveTheme());
         Font = FontSettings.GetCurrentFont();
         InitializeComponent();
@@ -783,10 +783,10 @@ public partial class MainForm : Form
     /// <summary>--fichier opens that macro at start, as OpenMacroFile opens a chosen file.</summary>
     private void ApplyLaunchOptions()
     {
-        if (string.IsNullOrWhiteSpace(appContext.FilePath)) return;
+        if (string.IsNullOrWhiteSpace(launchOptions.FilePath)) return;
         try
         {
-            var path = Path.GetFullPath(appContext.FilePath);
+            var path = Path.GetFullPath(launchOptions.FilePath);
             var graph = MacroGraph.Load(path);
             SetCurrentFile(path);
             LoadMacroGraph(graph);
