@@ -80,7 +80,8 @@ public partial class MainForm
         saveFileButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.ControlsItem() }, activityFlow);
         fitToViewButton = Add(new ActionButton { Size = new Size(92, 32), Text = UiStrings.FitToViewItem() }, activityFlow);
 
-        // Options panel: repeat delay, scan codes, recovery macro and its attempts (LayoutFooterControls places the last row).
+        // Options panel: repeat delay, scan codes, recovery macro and its attempts (LayoutOptionsPanel
+        // places the last row).
         optionsPanel = new Panel { Size = new Size(300, 196) };
         repeatDelayLabel = At(new InfoLabel { AutoSize = true, Text = UiStrings.RepeatDelayLabel() }, optionsPanel, 0, 12);
         RepeatIntervalNumeric = At(new ThemedNumericUpDown { Width = 100, Maximum = 3600000, Increment = 100 }, optionsPanel, 182, 10);
@@ -182,7 +183,7 @@ public partial class MainForm
     /// <summary>Connects the buttons, list, combos and timers to their handlers in the other MainForm files.</summary>
     private void WireToolbarEvents()
     {
-        RecordButton.Click += OnCancelClicked;
+        RecordButton.Click += OnRecordClicked;
         PlayButton.Click += OnPlayClicked;
         UndoButton.Click += OnUndoClick;
         RedoButton.Click += OnRedoClick;
@@ -196,10 +197,10 @@ public partial class MainForm
         openFileButton.Click += OpenMacroFile;
         saveFileButton.Click += SaveMacroFile;
         fitToViewButton.Click += (_, _) => Canvas.FitToView();
-        detailsModeButton.Click += OnModeOneClick;
-        optionsModeButton.Click += OnModeTwoClick;
-        vpnModeButton.Click += OnModeThreeClick;
-        epureeVpnButton.Click += OnModeThreeClick;
+        detailsModeButton.Click += OnDetailsModeClick;
+        optionsModeButton.Click += OnOptionsModeClick;
+        vpnModeButton.Click += OnVpnModeClick;
+        epureeVpnButton.Click += OnVpnModeClick;
         sidePanelButton.Click += OnSidePanelToggle;
         epureeSidePanelButton.Click += OnSidePanelToggle;
         actionPanelButton.Click += OnCompactToggle;

@@ -161,7 +161,7 @@ public partial class MainForm : Form
         ToolTips.SetToolTip(epureeStatusLabel, text);
         if (currentLayout == InterfaceLayout.Epuree)
         {
-            ArrangeFooter();
+            ArrangeCanvasBoxes();
         }
     }
 

@@ -2,11 +2,11 @@
  * Lays out the main window for the three interface layouts (Console, Atelier, Epuree) and keeps it
  * consistent as the user toggles drag modes, the side panel and the compact action panel.
  * ApplyLayout sets the layout state and calls ArrangePanels, which reparents the shared controls,
- * sets visibility and ends with ArrangeFooter, which positions the floating step boxes over the
- * canvas. The fields isSidePanelOpen, isActionPanelExpanded and activeMode are shared by all of
- * these paths and hold the side panel, action panel and drag mode state. It also builds the context menu
- * and main menu, whose drop-downs are rebuilt each time they open, wires the canvas node events,
- * and checks VPN profile folders before macros with IP checks run.
+ * sets visibility and ends with ArrangeCanvasBoxes, which positions the floating step boxes over
+ * the canvas. The fields isSidePanelOpen, isActionPanelExpanded and activeMode are shared by all
+ * of these paths and hold the side panel, action panel and drag mode state. It also builds the
+ * context menu and main menu, whose drop-downs are rebuilt each time they open, wires the canvas
+ * node events, and checks VPN profile folders before macros with IP checks run.
  */
 using App;
 using App.Theming.Controls;
@@ -128,9 +128,9 @@ namespace RawInputMacro.UI
                 // DPI.
                 CaptureModeCombo.Width = DpiExtensions.ScaleToDpi(this, isEpuree ? 170 : 210);
                 headerPanel.Visible = isConsole; MainMenu.Visible = isAtelier; activityBar.Visible = !isEpuree; optionsModeButton.Visible = isAtelier;
-                // The grid-related swatches follow IsGridAvailable rather than the layout, so they
+                // The VPN mode buttons follow IsVpnModeAvailable rather than the layout, so they
                 // can appear in any layout.
-                vpnModeButton.Visible = IsGridAvailable(); epureeVpnButton.Visible = IsGridAvailable(); fitToViewButton.Visible = isAtelier; insertColumn.Visible = isConsole; atelierActionsBox.Visible = isAtelier; epureeFileBox.Visible = isEpuree;
+                vpnModeButton.Visible = IsVpnModeAvailable(); epureeVpnButton.Visible = IsVpnModeAvailable(); fitToViewButton.Visible = isAtelier; insertColumn.Visible = isConsole; atelierActionsBox.Visible = isAtelier; epureeFileBox.Visible = isEpuree;
                 epureeActionsBox.Visible = isEpuree; epureeOptionsBox.Visible = isEpuree; epureeStatusBox.Visible = isEpuree; statusStrip.Visible = !isEpuree;
                 Canvas.ShowsSidebar = !isConsole; Canvas.ShowsStatus = !isEpuree;
                 // Mode visibility, side panel and action buttons are refreshed after the layout
@@ -142,9 +142,9 @@ namespace RawInputMacro.UI
                 SortChildControls();
             }
             finally { Canvas.ResumeLayout(true); ResumeLayout(true); isArrangingPanels = false; }
-            // ArrangeFooter runs after ResumeLayout because it reads the canvas client size and
+            // ArrangeCanvasBoxes runs after ResumeLayout because it reads the canvas client size and
             // the step box sizes, which are only final once layout has been performed.
-            ArrangeFooter(); Canvas.Invalidate();
+            ArrangeCanvasBoxes(); Canvas.Invalidate();
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace RawInputMacro.UI
             modePanel.Visible = showsMode; detailsPanel.Visible = activeMode == DragMode.Horizontal; optionsModePanel.Visible = activeMode == DragMode.Vertical; vpnPanel.Visible = activeMode == DragMode.Both;
             detailsModeButton.Active = showsMode && activeMode == DragMode.Horizontal; optionsModeButton.Active = showsMode && activeMode == DragMode.Vertical; vpnModeButton.Active = showsMode && activeMode == DragMode.Both; epureeVpnButton.Active = showsMode && activeMode == DragMode.Both;
             // The grid is refreshed only when it is actually visible.
-            if (showsMode && activeMode == DragMode.Both) RefreshGrid();
+            if (showsMode && activeMode == DragMode.Both) RepaintVpnPanel();
         }
 
         private void UpdateSidePanel()
@@ -266,7 +266,7 @@ namespace RawInputMacro.UI
         /// Positions the repeat count, recovery toggle and status label on DPI-scaled rows, keeping
         /// each control to the right of its neighbour with a scaled 6-pixel gap.
         /// </summary>
-        private void LayoutFooterControls()
+        private void LayoutOptionsPanel()
         {
             float rowScale = ScaleFactor.Height;
             float widthScale = ScaleFactor.Width;
@@ -312,42 +312,42 @@ namespace RawInputMacro.UI
         private Point ScalePoint(int x, int y) => new((int)Math.Round(x * ScaleFactor.Width), (int)Math.Round(y * ScaleFactor.Height));
 
         /// <summary>The Console header takes the height its three flows need.</summary>
-        private void ArrangeToolbar() => headerPanel.Height = headerCentreFlow.PreferredSize.Height + headerCentreFlow.Margin.Vertical + headerLayout.Padding.Vertical;
+        private void FitHeaderHeight() => headerPanel.Height = headerCentreFlow.PreferredSize.Height + headerCentreFlow.Margin.Vertical + headerLayout.Padding.Vertical;
 
         private void ArrangeSidebar() { if (isSidePanelOpen) FitSidePanelWidth(); }
 
         // The step boxes are placed once ArrangePanels has finished (isArrangingPanels is set while
         // it runs).
-        private void OnCanvasResize(object sender, EventArgs e) { if (!isArrangingPanels) ArrangeFooter(); }
+        private void OnCanvasResize(object sender, EventArgs e) { if (!isArrangingPanels) ArrangeCanvasBoxes(); }
 
-        private void OnStepBoxSizeChanged(object sender, EventArgs e) => OnCanvasResize(sender, e);
+        private void OnCanvasBoxSizeChanged(object sender, EventArgs e) => OnCanvasResize(sender, e);
 
         private void ToggleMode(DragMode mode)
         {
             // Clicking the active mode returns to Default, clicking another switches to it: with
-            // Vertical active, Vertical gives Default and Both gives Both. ArrangeFooter runs
+            // Vertical active, Vertical gives Default and Both gives Both. ArrangeCanvasBoxes runs
             // after layout resumes because the canvas size may change.
-            activeMode = activeMode == mode ? DragMode.Default : mode; SuspendLayout(); UpdateModeVisibility(); ResumeLayout(true); ArrangeFooter();
+            activeMode = activeMode == mode ? DragMode.Default : mode; SuspendLayout(); UpdateModeVisibility(); ResumeLayout(true); ArrangeCanvasBoxes();
         }
 
         internal void ToggleSidePanel()
         {
             // HighlightSelectedItem runs only when the panel has just opened, after layout has
             // sized its list.
-            isSidePanelOpen = !isSidePanelOpen; SuspendLayout(); UpdateSidePanel(); ResumeLayout(true); ArrangeFooter(); if (isSidePanelOpen) HighlightSelectedItem();
+            isSidePanelOpen = !isSidePanelOpen; SuspendLayout(); UpdateSidePanel(); ResumeLayout(true); ArrangeCanvasBoxes(); if (isSidePanelOpen) HighlightSelectedItem();
         }
 
-        private void OnModeOneClick(object sender, EventArgs e)
+        private void OnDetailsModeClick(object sender, EventArgs e)
         {
             ToggleMode(DragMode.Horizontal);
         }
 
-        private void OnModeTwoClick(object sender, EventArgs e)
+        private void OnOptionsModeClick(object sender, EventArgs e)
         {
             ToggleMode(DragMode.Vertical);
         }
 
-        private void OnModeThreeClick(object sender, EventArgs e)
+        private void OnVpnModeClick(object sender, EventArgs e)
         {
             ToggleMode(DragMode.Both);
         }
@@ -361,7 +361,7 @@ namespace RawInputMacro.UI
         {
             // Flips between expanded and collapsed actions; only the canvas layout is suspended,
             // then the footer boxes are repositioned for the new sizes.
-            isActionPanelExpanded = !isActionPanelExpanded; Canvas.SuspendLayout(); UpdateActionButtons(); Canvas.ResumeLayout(true); ArrangeFooter();
+            isActionPanelExpanded = !isActionPanelExpanded; Canvas.SuspendLayout(); UpdateActionButtons(); Canvas.ResumeLayout(true); ArrangeCanvasBoxes();
         }
 
         private void SubscribeResizeHandlers()
@@ -370,7 +370,7 @@ namespace RawInputMacro.UI
             // Each step box raises SizeChanged whenever its content changes size, so the handler
             // runs after the flows re-measure rather than only on window resize.
             foreach (ThemedFlowPanel panel in new ThemedFlowPanel[5] { atelierActionsBox, epureeActionsBox, epureeFileBox, epureeOptionsBox, epureeStatusBox })
-                panel.SizeChanged += OnStepBoxSizeChanged;
+                panel.SizeChanged += OnCanvasBoxSizeChanged;
         }
 
         /// <summary>
@@ -378,7 +378,7 @@ namespace RawInputMacro.UI
         /// maximum width is the canvas width minus both margins, but never below a scaled 120, and
         /// a maximum height of 0 leaves height unlimited.
         /// </summary>
-        private void ArrangeFooter()
+        private void ArrangeCanvasBoxes()
         {
             int margin = DpiExtensions.ScaleToDpi(this, 12);
             int width = Canvas.ClientSize.Width;
@@ -431,10 +431,10 @@ namespace RawInputMacro.UI
 
         /// <summary>
         /// The same menu is used as the right-click menu, as the drop-down of the header file
-        /// label, and as the File menu in BuildToolbar, so these items and their enabled state are
+        /// label, and as the File menu in BuildMainMenu, so these items and their enabled state are
         /// shared.
         /// </summary>
-        private void BuildContextMenu()
+        private void BuildFileMenu()
         {
             newMenuItem = new ToolStripMenuItem(UiStrings.NewMacro(), null, OnNewMacroClicked);
             openMenuItem = new ToolStripMenuItem(UiStrings.OpenMacro(), null, OpenMacroFile) { ShortcutKeyDisplayString = UiStrings.OpenShortcut() };
@@ -448,7 +448,7 @@ namespace RawInputMacro.UI
             EditorContextMenu.Items.Add(new ToolStripSeparator());
             EditorContextMenu.Items.Add(new ToolStripMenuItem(UiStrings.SettingsItem(), null, OnSettingsMenuClick));
             EditorContextMenu.Opening += OnContextMenuOpening;
-            BuildToolbar();
+            BuildMainMenu();
         }
 
         private void UpdateMenuState()
@@ -468,7 +468,7 @@ namespace RawInputMacro.UI
             EditorContextMenu.Show(fileLabelButton, new Point(0, fileLabelButton.Height + DpiExtensions.ScaleToDpi(this, 2)));
         }
 
-        private void BuildToolbar()
+        private void BuildMainMenu()
         {
             ToolStripMenuItem fileMenu = new(UiStrings.FileMenu()) { DropDown = EditorContextMenu };
             ToolStripMenuItem editMenu = new(UiStrings.EditMenu());

@@ -28,7 +28,7 @@ namespace RawInputMacro.UI;
 public partial class MainForm : Form
 {
     /// <summary>
-    /// When checked, GetRepeatCount returns 0, the repeat count box is disabled, and the recovery
+    /// When checked, GetRecoveryAttempts returns 0, the attempts box is disabled, and the recovery
     /// label says recovery runs until stopped.
     /// </summary>
     private CheckInput unlimitedRecoveryCheckBox;
@@ -181,17 +181,17 @@ public partial class MainForm : Form
         // declined false just means no recovery macro is configured.
         var recovery = ResolveRecoveryPlan(macros, out var declined);
         if (declined) return;
-        // The current graph goes first, followed by every macro the resolver loaded. The runner
+        // The current graph goes first, followed by every macro the resolver loaded. The IP control
         // and VPN checks then cover sub-macros too, not only the open graph.
         var availableMacros = macros.LoadedMacros.Prepend(graph).ToList();
-        var needsRun = availableMacros.Any(HasMacroNodes);
-        if (needsRun && !CanRunMacroNodes())
+        var needsRun = availableMacros.Any(HasIpCheckNodes);
+        if (needsRun && !CanRunIpChecks())
         {
             SetStatusText(UiStrings.MacroNodesUnavailable());
             return;
         }
-        // The VPN configuration is checked only when some macro has macro nodes. Without them no
-        // runner is created and the check is skipped.
+        // The VPN configuration is checked only when some macro has IP-check nodes. Without them no
+        // IP control is created and the check is skipped.
         if (needsRun)
         {
             var vpnProblem = GetVpnConfigProblem(availableMacros);
@@ -210,7 +210,7 @@ public partial class MainForm : Form
             (int)RepeatNumeric.Value,
             (int)RepeatIntervalNumeric.Value,
             PlaybackOptionCheckBox.Checked,
-            needsRun ? CreateMacroRunner() : null,
+            needsRun ? CreateIpControl() : null,
             macros,
             recovery);
         // The order matters: the trace starts first, the canvas sees the new state, then the player
@@ -430,7 +430,7 @@ public partial class MainForm : Form
             return null;
         }
         // The repeat count goes into the plan, where 0 stands for repeating indefinitely.
-        return new RecoveryPlan(recovery.Macro, recovery.Name, GetRepeatCount());
+        return new RecoveryPlan(recovery.Macro, recovery.Name, GetRecoveryAttempts());
     }
 
     private void ShowMessage(string why, string details)
@@ -454,7 +454,7 @@ public partial class MainForm : Form
     /// <summary>
     /// Checked gives 0, unchecked with 5 in the box gives 5.
     /// </summary>
-    private int GetRepeatCount() => !unlimitedRecoveryCheckBox.Checked ? (int)RecoveryAttemptsNumeric.Value : 0;
+    private int GetRecoveryAttempts() => !unlimitedRecoveryCheckBox.Checked ? (int)RecoveryAttemptsNumeric.Value : 0;
 
     private void OnRecoveryToggled(object? sender, EventArgs e)
     {
@@ -513,7 +513,7 @@ public partial class MainForm : Form
             UiStrings.UnresolvedMacrosTitle(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
-    private void OnCancelClicked(object? sender, EventArgs e) => ToggleRecording();
+    private void OnRecordClicked(object? sender, EventArgs e) => ToggleRecording();
 
     private void OnStartClicked(object? sender, EventArgs e) => TogglePlayback();
 
@@ -632,7 +632,7 @@ public partial class MainForm : Form
         RecoveryMacroCombo.Enabled = !optionsLocked;
         BrowseRecoveryButton.Enabled = !optionsLocked;
         unlimitedRecoveryCheckBox.Enabled = !optionsLocked;
-        // The count box is also disabled when repeating indefinitely, because GetRepeatCount
+        // The count box is also disabled when repeating indefinitely, because GetRecoveryAttempts
         // ignores it then.
         RecoveryAttemptsNumeric.Enabled = !optionsLocked && !unlimitedRecoveryCheckBox.Checked;
     }

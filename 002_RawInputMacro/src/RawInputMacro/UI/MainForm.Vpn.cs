@@ -1,9 +1,9 @@
 /*
  * The main window's IP control: one VpnEngine, created at start, drives the VPN tab (vpnPanel),
- * the IP-check nodes the player runs (through the IpControl that CreateMacroRunner hands it) and
+ * the IP-check nodes the player runs (through the IpControl that CreateIpControl hands it) and
  * the public-IP reading at start and after each IP check. The engine raises Changed on any thread,
  * so every repaint goes through InvokeOnUi. The IP tools need IP control switched on in the
- * settings and an elevated process, which the settings dialog relaunches through ExitFromSettings.
+ * settings and an elevated process, which the settings dialog relaunches through RelaunchElevated.
  */
 using App;
 using Localization;
@@ -81,7 +81,7 @@ public partial class MainForm
     }
 
     /// <summary>The settings dialog's relaunch check: null when the elevated relaunch may go ahead, else why not.</summary>
-    private string? GetIpStatusText()
+    private string? GetRelaunchBlockReason()
     {
         if (!CanStartOperation()) return UiStrings.BusyStatus();
         return isDirty ? UiStrings.VpnRelaunchUnsaved() : null;
@@ -91,7 +91,7 @@ public partial class MainForm
     /// The settings dialog's connect button: starts the elevated copy, which waits for this one to
     /// end, and closes; when it could not start, the status bar says why and the window stays.
     /// </summary>
-    private void ExitFromSettings()
+    private void RelaunchElevated()
     {
         var options = launchOptions.Clone();
         options.SetOffset(Environment.ProcessId);
@@ -107,16 +107,16 @@ public partial class MainForm
 
     private VpnEngine VpnPlatform() => vpnEngine!;
 
-    private static bool HasMacroNodes(MacroGraph graph) => graph.Nodes.Any(node => node is IpCheckNode);
+    private static bool HasIpCheckNodes(MacroGraph graph) => graph.Nodes.Any(node => node is IpCheckNode);
 
-    private bool CanRunMacroNodes() => Settings.IpControlEnabled && ProcessElevation.IsElevated();
+    private bool CanRunIpChecks() => Settings.IpControlEnabled && ProcessElevation.IsElevated();
 
     /// <summary>What IP-check nodes play through: this window's engine and Config-IP root.</summary>
-    private IpControl CreateMacroRunner() => new(VpnPlatform(), VpnConfigRoot());
+    private IpControl CreateIpControl() => new(VpnPlatform(), VpnConfigRoot());
 
-    private bool IsGridAvailable() => Settings.IpControlEnabled;
+    private bool IsVpnModeAvailable() => Settings.IpControlEnabled;
 
-    private void RefreshGrid() => vpnPanel.RefreshState();
+    private void RepaintVpnPanel() => vpnPanel.RefreshState();
 
     /// <summary>Reads the public IP in the background; the VPN tab shows it once the engine has it.</summary>
     private void StartIpMonitoring()

@@ -247,18 +247,18 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// The closing flag is read before the dialog is disposed, and ExitFromSettings runs only after
+    /// The closing flag is read before the dialog is disposed, and RelaunchElevated runs only after
     /// disposal, so the dialog is gone before the form begins to exit.
     /// </summary>
     private void ShowSettingsDialog()
     {
         bool closing;
-        using (var dialog = new SettingsForm(Settings, ApplySettingsChanges, ProcessElevation.IsElevated(), GetIpStatusText, ScaleLength))
+        using (var dialog = new SettingsForm(Settings, ApplySettingsChanges, ProcessElevation.IsElevated(), GetRelaunchBlockReason, ScaleLength))
         {
             dialog.ShowDialog(this);
             closing = dialog.IsClosing;
         }
-        if (closing) ExitFromSettings();
+        if (closing) RelaunchElevated();
     }
 
     /// <summary>
@@ -377,16 +377,16 @@ public partial class MainForm : Form
             // force the window beyond the screen.
             MinimumSize = new Size(Math.Min(MinimumSize.Width, workingArea.Width), Math.Min(MinimumSize.Height, workingArea.Height));
             ArrangePanels();
-            ArrangeToolbar();
-            LayoutFooterControls();
+            FitHeaderHeight();
+            LayoutOptionsPanel();
             ArrangeSidebar();
         }
         finally
         {
             ResumeLayout(true);
         }
-        // ArrangeFooter and the list refresh run after ResumeLayout, outside the suspended block.
-        ArrangeFooter();
+        // ArrangeCanvasBoxes and the list refresh run after ResumeLayout, outside the suspended block.
+        ArrangeCanvasBoxes();
         RefreshNodeList();
         Canvas.Invalidate();
     }
@@ -721,7 +721,7 @@ public partial class MainForm : Form
         }
         foreach (ToolStrip strip in new ToolStrip[] { MainMenu, statusStrip, NodeContextMenu, EditorContextMenu })
             strip.Font = FontSettings.GetCurrentFont();
-        LayoutFooterControls();
+        LayoutOptionsPanel();
         if (ProcessElevation.IsElevated())
             Text += UiStrings.eB();
         PopulateModes();
@@ -740,7 +740,7 @@ public partial class MainForm : Form
         Editor.Changed += OnRecordingChanged;
         WireContextMenuEvents();
         WireCanvasEvents();
-        BuildContextMenu();
+        BuildFileMenu();
         SubscribeResizeHandlers();
         WireToolbarEvents();
         SubscribeThemeChanges();
@@ -854,7 +854,7 @@ public partial class MainForm : Form
         // close goes ahead.
         Settings.MouseMode = SelectedCaptureMode();
         Settings.UseScanCodes = PlaybackOptionCheckBox.Checked;
-        Settings.RecoveryMaxAttempts = GetRepeatCount();
+        Settings.RecoveryMaxAttempts = GetRecoveryAttempts();
         Settings.Save();
         base.OnFormClosing(e);
     }
