@@ -439,7 +439,7 @@ namespace RawInputMacro.UI
             newMenuItem = new ToolStripMenuItem(UiStrings.NewMacro(), null, OnNewMacroClicked);
             openMenuItem = new ToolStripMenuItem(UiStrings.OpenMacro(), null, OpenMacroFile) { ShortcutKeyDisplayString = UiStrings.OpenShortcut() };
             saveMenuItem = new ToolStripMenuItem(UiStrings.ControlsItem(), null, SaveMacroFile) { ShortcutKeyDisplayString = UiStrings.ControlsShortcut() };
-            playMenuItem = new ToolStripMenuItem(UiStrings.StartMacro(), null, OnStartClicked);
+            playMenuItem = new ToolStripMenuItem(UiStrings.StartMacro(), null, OnPlayClicked);
             EditorContextMenu.Items.Add(newMenuItem);
             EditorContextMenu.Items.Add(openMenuItem);
             EditorContextMenu.Items.Add(saveMenuItem);

@@ -515,8 +515,6 @@ public partial class MainForm : Form
 
     private void OnRecordClicked(object? sender, EventArgs e) => ToggleRecording();
 
-    private void OnStartClicked(object? sender, EventArgs e) => TogglePlayback();
-
     private static string? ClearMacroGraph(MacroGraph graph) => graph.Clear();
 
     /// <summary>Redraws the list and the canvas from the editor's graph.</summary>
