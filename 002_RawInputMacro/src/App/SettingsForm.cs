@@ -2,7 +2,7 @@
  * Provides a modal settings dialog that edits a shared UserSettings object in place while it is
  * open. Five pages (layout, font, palette, IP, VPN) share one side rail, and ShowPanel keeps
  * exactly one page visible. Every user change follows the same path: compare with the stored
- * value, write the setting, call onThemeChanged, then refresh the affected page or the whole
+ * value, write the setting, call onSettingsChanged, then refresh the affected page or the whole
  * dialog. The refresh methods assign control values, which raises the same change events. The
  * equality checks and the updatingFont and updatingVpn flags stop those echoes from writing back.
  * The connect button is the only path that closes with DialogResult.OK and sets IsClosing.
@@ -29,10 +29,10 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   /// </summary>
   private readonly RawInputMacro.Core.UserSettings settings;
   /// <summary>
-  /// Called after every stored change, including layout, font, IP and VPN fields, not only palette
-  /// changes. It carries no hint of which field changed.
+  /// Called after every stored change: layout, font, palette, IP and VPN fields. It carries no hint
+  /// of which field changed.
   /// </summary>
-  private readonly System.Action onThemeChanged;
+  private readonly System.Action onSettingsChanged;
   /// <summary>
   /// Picks which of four IP mode texts is shown, and hides the connect row when true.
   /// </summary>
@@ -156,13 +156,13 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   /// The Font is assigned first. With AutoScaleMode.Font set in BuildLayout, Windows Forms scales
   /// the fixed pixel coordinates by comparing this font with the 7x15 design dimensions.
   /// </summary>
-  public SettingsForm(RawInputMacro.Core.UserSettings settings, System.Action onThemeChanged, bool elevated = false,
+  public SettingsForm(RawInputMacro.Core.UserSettings settings, System.Action onSettingsChanged, bool elevated = false,
     System.Func<string?>? whyCannotRelaunch = null, System.Func<string, int>? largestSize = null) {
     Font = FontSettings.GetCurrentFont();
     // Both callbacks and the settings object are required. A null argument throws before any
     // control is built.
     this.settings = settings ?? throw new System.ArgumentNullException(UiStrings.cp());
-    this.onThemeChanged = onThemeChanged ?? throw new System.ArgumentNullException(UiStrings.Iq());
+    this.onSettingsChanged = onSettingsChanged ?? throw new System.ArgumentNullException(UiStrings.Iq());
     this.elevated = elevated;
     // With no callback given, relaunch is always treated as possible.
     this.whyCannotRelaunch = whyCannotRelaunch ?? (() => null);
@@ -226,18 +226,18 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     string stored = string.Equals(full, Path.TrimEndingDirectorySeparator(VpnFolders.DefaultRoot), StringComparison.OrdinalIgnoreCase) ? string.Empty : full;
     if (!string.Equals(settings.VpnConfigRoot, stored, StringComparison.OrdinalIgnoreCase)) {
       settings.VpnConfigRoot = stored;
-      onThemeChanged();
+      onSettingsChanged();
     }
     RefreshVpnPage();
   }
 
   /// <summary>Shows the page whose tab title is given; unknown titles show the layout page.</summary>
-  internal void ShowPage(string p) {
+  internal void ShowPage(string title) {
     // Matches the string with exact ordinal == against the same strings given to the tabs as their
     // text. Any other string, including the layout tab's own text, falls through to the layout
     // page.
-    Panel e = p == UiStrings.IR() ? fontPage : (p == UiStrings.Ir() ? palettePage : (p == UiStrings.DT() ? ipPage : (p == UiStrings.IS() ? vpnPage : layoutPage)));
-    ShowPanel(e);
+    Panel page = title == UiStrings.IR() ? fontPage : (title == UiStrings.Ir() ? palettePage : (title == UiStrings.DT() ? ipPage : (title == UiStrings.IS() ? vpnPage : layoutPage)));
+    ShowPanel(page);
   }
 
   private void BuildLayout() {
@@ -565,18 +565,18 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     if (string.Equals(settings.FontFamily, family, StringComparison.OrdinalIgnoreCase)) return;
     settings.FontFamily = family;
     settings.FontSize = Math.Min(settings.FontSize, (float)largestSize(family));
-    onThemeChanged();
+    onSettingsChanged();
     RefreshFontPage();
   }
 
   /// <summary>
   /// Skips echoes raised during RefreshFontPage, and slider values equal to the stored size, so
-  /// onThemeChanged runs only for a real user change.
+  /// onSettingsChanged runs only for a real user change.
   /// </summary>
   private void OnFontSizeChanged(object? sender, EventArgs e) {
     if (updatingFont || settings.FontSize == fontSizeSlider.Value) return;
     settings.FontSize = fontSizeSlider.Value;
-    onThemeChanged();
+    onSettingsChanged();
     RefreshFontPage();
   }
 
@@ -733,13 +733,13 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     int minutes = (int)cooldownBox.Value;
     if (updatingVpn || settings.VpnCooldownMinutes == minutes) return;
     settings.VpnCooldownMinutes = minutes;
-    onThemeChanged();
+    onSettingsChanged();
   }
 
   private void OnDisconnectOnExitChanged(object? sender, EventArgs e) {
     if (updatingVpn || settings.VpnDisconnectOnExit == disconnectOnExit.Checked) return;
     settings.VpnDisconnectOnExit = disconnectOnExit.Checked;
-    onThemeChanged();
+    onSettingsChanged();
   }
 
   /// <summary>
@@ -836,7 +836,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
   private void SelectLayout(InterfaceLayout layout) {
     if (settings.Layout == layout) return;
     settings.Layout = layout;
-    onThemeChanged();
+    onSettingsChanged();
     RefreshAll(false);
   }
 
@@ -845,7 +845,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     // state.
     if (settings.FollowWindowsTheme || string.Equals(settings.Palette, palette.Name, StringComparison.Ordinal)) return;
     settings.Palette = palette.Name;
-    onThemeChanged();
+    onSettingsChanged();
     // A palette change recolours the dialog, so the theme is reapplied to every control.
     RefreshAll(true);
   }
@@ -854,7 +854,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     // RefreshAll assigns Checked, which raises this event again. This check ends that loop.
     if (settings.FollowWindowsTheme == followWindowsTheme.Checked) return;
     settings.FollowWindowsTheme = followWindowsTheme.Checked;
-    onThemeChanged();
+    onSettingsChanged();
     RefreshAll(true);
   }
 
@@ -862,7 +862,7 @@ internal sealed class SettingsForm : System.Windows.Forms.Form {
     // The same echo check applies, because RefreshIpPage assigns ipControl.Checked.
     if (settings.IpControlEnabled == ipControl.Checked) return;
     settings.IpControlEnabled = ipControl.Checked;
-    onThemeChanged();
+    onSettingsChanged();
     RefreshAll(false);
   }
 
