@@ -209,9 +209,9 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
         // missing value leaves nothing between its labels.
         builder.Append(GetOffset().ToString());
         builder.Append(UiStrings.ix());
-        builder.Append((object?)FilePath);
+        builder.Append(FilePath);
         builder.Append(UiStrings.iY());
-        builder.Append((object?)StudentName);
+        builder.Append(StudentName);
         builder.Append(UiStrings.iy());
         builder.Append(IsResume().ToString());
         builder.Append(UiStrings.iZ());

@@ -57,7 +57,7 @@ internal struct SourceLocation : IEquatable<SourceLocation>
     private readonly bool AjouterDescriptionTo(System.Text.StringBuilder builder)
     {
         builder.Append(UiStrings.JA());
-        builder.Append((object?)GetPath());
+        builder.Append(GetPath());
         builder.Append(UiStrings.J());
         builder.Append(GetKind().ToString());
         return true;
