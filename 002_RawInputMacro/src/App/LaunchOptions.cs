@@ -11,7 +11,7 @@ namespace App;
 
 internal sealed class LaunchOptions : IEquatable<LaunchOptions>
 {
-    private int? offset;
+    private int? waitProcessId;
     private readonly string? filePath;
     private readonly string? studentName;
     private bool resume;
@@ -23,14 +23,14 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     private const string ArgEleve = "--eleve";
 
     /// <summary>
-    /// Every Empty call returns this instance. Offset, resume and restart have public setters, so
-    /// changing it in place would alter every later Empty and Parse result.
+    /// Every Empty call returns this instance. The wait process id, resume and restart have public
+    /// setters, so changing it in place would alter every later Empty and Parse result.
     /// </summary>
     private static readonly LaunchOptions ValeurParDefaut = new LaunchOptions(null, null, null, false, false);
 
-    public LaunchOptions(int? offset = null, string? filePath = null, string? studentName = null, bool resume = false, bool restart = false)
+    public LaunchOptions(int? waitProcessId = null, string? filePath = null, string? studentName = null, bool resume = false, bool restart = false)
     {
-        this.offset = offset;
+        this.waitProcessId = waitProcessId;
         this.filePath = filePath;
         this.studentName = studentName;
         this.resume = resume;
@@ -39,14 +39,14 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
 
     private Type EqualityContract => typeof(LaunchOptions);
 
-    public int? GetOffset()
+    public int? GetWaitProcessId()
     {
-        return offset;
+        return waitProcessId;
     }
 
-    public void SetOffset(int? value)
+    public void SetWaitProcessId(int? value)
     {
-        offset = value;
+        waitProcessId = value;
     }
 
     public string? FilePath
@@ -89,7 +89,7 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     /// <summary>
     /// Arguments that match no known flag are skipped, and a repeated flag overwrites the earlier
     /// value. For example, ["--fichier", "a.txt", "--apres"] yields FilePath "a.txt" and resume
-    /// true with no offset.
+    /// true with no wait process id.
     /// </summary>
     public static LaunchOptions Parse(IReadOnlyList<string> arguments)
     {
@@ -107,13 +107,13 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
                 // NumberStyles.None accepts digits only: "12" gives 12, while "-3" or " 12" fail.
                 // On failure the loop does not skip ahead, so the next token is read as an
                 // argument of its own.
-                if (!int.TryParse(suivante, NumberStyles.None, CultureInfo.InvariantCulture, out var noteSequence))
+                if (!int.TryParse(suivante, NumberStyles.None, CultureInfo.InvariantCulture, out var processId))
                 {
                     continue;
                 }
 
                 var copie = commande.Clone();
-                copie.SetOffset(noteSequence);
+                copie.SetWaitProcessId(processId);
                 commande = copie;
                 index++;
             }
@@ -161,11 +161,11 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     public string ToCommandLine()
     {
         var builder = new System.Text.StringBuilder();
-        // The offset is written as the flag, a space and the invariant-culture number. The
+        // The wait process id is written as the flag, a space and the invariant-culture number. The
         // trailing space is removed by TrimEnd when nothing follows.
-        if (GetOffset() is int noteSequence)
+        if (GetWaitProcessId() is int processId)
         {
-            builder.Append(UiStrings.it()).Append(' ').Append(noteSequence.ToString(CultureInfo.InvariantCulture)).Append(' ');
+            builder.Append(UiStrings.it()).Append(' ').Append(processId.ToString(CultureInfo.InvariantCulture)).Append(' ');
         }
 
         if (FilePath is not null)
@@ -205,9 +205,9 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     {
         System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
         builder.Append(UiStrings.iX());
-        // A null offset formats as an empty string, and a null path or name appends nothing, so a
+        // A null process id formats as an empty string, and a null path or name appends nothing, so a
         // missing value leaves nothing between its labels.
-        builder.Append(GetOffset().ToString());
+        builder.Append(GetWaitProcessId().ToString());
         builder.Append(UiStrings.ix());
         builder.Append(FilePath);
         builder.Append(UiStrings.iY());
@@ -232,9 +232,9 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     public override int GetHashCode()
     {
         // Combines the type and all five fields with one multiplier, and null strings hash to
-        // zero. Offset, resume and restart can be changed, so the hash changes with them while an
-        // instance is stored as a key.
-        return ((((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int?>.Default.GetHashCode(offset)) * -1521134295 + EqualityComparer<string?>.Default.GetHashCode(filePath!)) * -1521134295 + EqualityComparer<string?>.Default.GetHashCode(studentName!)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(resume)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(restart);
+        // zero. The process id, resume and restart can be changed, so the hash changes with them
+        // while an instance is stored as a key.
+        return ((((EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int?>.Default.GetHashCode(waitProcessId)) * -1521134295 + EqualityComparer<string?>.Default.GetHashCode(filePath!)) * -1521134295 + EqualityComparer<string?>.Default.GetHashCode(studentName!)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(resume)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(restart);
     }
 
     public override bool Equals(object? obj)
@@ -246,7 +246,7 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     {
         // EqualityContract is the same for every instance of this sealed class. Strings are
         // compared ordinally and case-sensitively.
-        return ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && EqualityComparer<int?>.Default.Equals(offset, other.offset) && EqualityComparer<string?>.Default.Equals(filePath, other.filePath) && EqualityComparer<string?>.Default.Equals(studentName, other.studentName) && EqualityComparer<bool>.Default.Equals(resume, other.resume) && EqualityComparer<bool>.Default.Equals(restart, other.restart);
+        return ReferenceEquals(this, other) || other is not null && EqualityContract == other.EqualityContract && EqualityComparer<int?>.Default.Equals(waitProcessId, other.waitProcessId) && EqualityComparer<string?>.Default.Equals(filePath, other.filePath) && EqualityComparer<string?>.Default.Equals(studentName, other.studentName) && EqualityComparer<bool>.Default.Equals(resume, other.resume) && EqualityComparer<bool>.Default.Equals(restart, other.restart);
     }
 
     /// <summary>
@@ -257,7 +257,7 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
 
     private LaunchOptions(LaunchOptions original)
     {
-        offset = original.offset;
+        waitProcessId = original.waitProcessId;
         filePath = original.filePath;
         studentName = original.studentName;
         resume = original.resume;
@@ -268,9 +268,9 @@ internal sealed class LaunchOptions : IEquatable<LaunchOptions>
     /// Outputs follow constructor order, so var (n, f, e, a, r) = options pairs with new
     /// LaunchOptions(n, f, e, a, r).
     /// </summary>
-    public void Deconstruct(out int? noteSequence, out string? fichierScript, out string? eleveCible, out bool apres, out bool reprendre)
+    public void Deconstruct(out int? processId, out string? fichierScript, out string? eleveCible, out bool apres, out bool reprendre)
     {
-        noteSequence = GetOffset();
+        processId = GetWaitProcessId();
         fichierScript = FilePath;
         eleveCible = StudentName;
         apres = IsResume();

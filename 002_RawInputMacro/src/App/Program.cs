@@ -29,7 +29,7 @@ static class Program
     DisplaySetup.ApplyDisplayDefaults();
 
     var options = LaunchOptions.Parse(args);
-    ProcessElevation.WaitForProcessExit(options.GetOffset());
+    ProcessElevation.WaitForProcessExit(options.GetWaitProcessId());
 
     var settings = RawInputMacro.Core.UserSettings.Load();
     if (ProcessElevation.AllowsLaunch(settings.IpControlEnabled, ProcessElevation.IsElevated(), options.IsResume()))
@@ -37,7 +37,7 @@ static class Program
       var elevatedOptions = options.Clone();
       // Puts this process's id in the clone, so the new instance's wait at startup blocks until
       // this one exits.
-      elevatedOptions.SetOffset(Environment.ProcessId);
+      elevatedOptions.SetWaitProcessId(Environment.ProcessId);
       // A null result ends this instance before any window opens.
       if (ProcessElevation.RestartElevated(elevatedOptions) == null) { return; }
       var restartOptions = options.Clone();

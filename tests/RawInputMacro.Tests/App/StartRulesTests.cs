@@ -16,11 +16,11 @@ public sealed class StartRulesTests
         // "it" is the wait flag's placeholder text (UiStrings.it()), shared by Parse and ToCommandLine.
         var options = LaunchOptions.Parse(["it", "12", "--fichier", "a.json", "--eleve", "Ana", "--apres", "--reprendre", "--inconnu"]);
         Assert.Equal((12, "a.json", "Ana", true, true),
-            (options.GetOffset(), options.FilePath, options.StudentName, options.IsResume(), options.IsRestart()));
+            (options.GetWaitProcessId(), options.FilePath, options.StudentName, options.IsResume(), options.IsRestart()));
 
         var skipped = LaunchOptions.Parse(["it", "-3", "--fichier", " ", "--fichier"]);
         Assert.Equal(LaunchOptions.Empty(), skipped);
-        Assert.Null(skipped.GetOffset());
+        Assert.Null(skipped.GetWaitProcessId());
     }
 
     [Fact]

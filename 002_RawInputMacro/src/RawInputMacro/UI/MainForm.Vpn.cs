@@ -94,7 +94,7 @@ public partial class MainForm
     private void RelaunchElevated()
     {
         var options = launchOptions.Clone();
-        options.SetOffset(Environment.ProcessId);
+        options.SetWaitProcessId(Environment.ProcessId);
         if (ProcessElevation.RestartElevated(options) is { } reason) SetStatusText(reason);
         else Close();
     }
