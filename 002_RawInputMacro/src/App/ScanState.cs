@@ -1,6 +1,6 @@
 /*
- * Immutable scan snapshot record with a shared starting instance, whose emptiness depends only on
- * its names and failed item.
+ * Immutable snapshot of a playback trace, with a shared starting instance, whose emptiness depends
+ * only on its visited nodes and failed node.
  */
 using System;
 using System.Collections.Generic;
@@ -8,25 +8,25 @@ using System.Collections.Generic;
 namespace App;
 
 internal sealed record ScanState(
-    string Current,
-    string Failed,
-    ISet<string> Names,
-    IReadOnlyList<PortLink> Items,
-    bool IsLocked,
-    int Depth)
+    string CurrentNode,
+    string FailedNode,
+    ISet<string> VisitedNodes,
+    IReadOnlyList<PortLink> Links,
+    bool IsRecording,
+    int Version)
 {
     /// <summary>
-    /// Current, Items, the lock flag and Depth are ignored here.
+    /// CurrentNode, Links, the recording flag and Version are ignored here.
     /// </summary>
-    public bool IsEmpty => Names.Count == 0 && Failed == null;
+    public bool IsEmpty => VisitedNodes.Count == 0 && FailedNode == null;
 
     public static readonly ScanState Empty = new(
-        Current: null,
-        Failed: null,
-        Names: new HashSet<string>(),
-        Items: Array.Empty<PortLink>(),
-        IsLocked: false,
-        Depth: 0);
+        CurrentNode: null,
+        FailedNode: null,
+        VisitedNodes: new HashSet<string>(),
+        Links: Array.Empty<PortLink>(),
+        IsRecording: false,
+        Version: 0);
 }
 
 /// <summary>One output taken during playback: the node, its port and the node it led to.</summary>

@@ -136,7 +136,7 @@ internal sealed class GraphCanvas : Control
     public void RefreshState()
     {
         RefreshHighlights();
-        pollTimer.Enabled = scan.IsLocked;
+        pollTimer.Enabled = scan.IsRecording;
     }
 
     public void RefreshHighlights()
@@ -422,7 +422,7 @@ internal sealed class GraphCanvas : Control
             string port = node.Ports[i];
             MacroNode? to = graph.Follow(node, port);
             if (to == null || !layout.ContainsKey(to.Id)) continue;
-            bool taken = scan.Items.Any(link => link.NodeId == node.Id && link.Port == port && link.NextNodeId == to.Id);
+            bool taken = scan.Links.Any(link => link.NodeId == node.Id && link.Port == port && link.NextNodeId == to.Id);
             Color color = taken ? theme.Accent : port == MacroEvent.KindImageCheckAlt ? theme.Warning : theme.Divider;
             PointF start = PortPoint(node, i);
             RectangleF target = NodeRect(to.Id);
@@ -443,11 +443,11 @@ internal sealed class GraphCanvas : Control
             g.FillRectangle(stripe, rect.Left, rect.Top, 6f, rect.Height);
         Color border = theme.Border;
         float width = 1f;
-        if (scan.Names.Contains(node.Id)) { border = theme.Success; width = 2f; }
+        if (scan.VisitedNodes.Contains(node.Id)) { border = theme.Success; width = 2f; }
         if (node.Id == selectedNodeId) { border = theme.Focus; width = 3f; }
         // The node playing now, or the one a playback failed at, shows through the selection.
-        if (node.Id == scan.Current) { border = theme.Accent; width = 3f; }
-        if (node.Id == scan.Failed) { border = theme.Error; width = 3f; }
+        if (node.Id == scan.CurrentNode) { border = theme.Accent; width = 3f; }
+        if (node.Id == scan.FailedNode) { border = theme.Error; width = 3f; }
         using (var pen = new Pen(border, width))
         {
             if (node.Id == recordingNodeId) pen.DashStyle = DashStyle.Dash;
