@@ -3,7 +3,7 @@
  * through RefreshState: it writes the status and problem labels, enables or disables the buttons,
  * and repaints the server list and the log from the engine's current properties. The server and
  * log lists reuse their existing rows when nothing has changed. The buttons and the row context
- * menu all send their actions through ConnectToAsync. That method re-checks the engine, the block
+ * menu all send their actions through RunActionAsync. That method re-checks the engine, the block
  * reason and the busy flag, then refreshes the panel once the action completes. OnLayout stacks
  * the controls from the top down and anchors the log to the bottom.
  */
@@ -334,9 +334,9 @@ sealed class VpnPanel : Panel, ISkinnable
 
         // Cursor.Position is in screen coordinates; converting it gives the point inside the
         // server list that GetItemAt expects.
-        var screen = servers.PointToClient(Cursor.Position);
+        var point = servers.PointToClient(Cursor.Position);
         var engine = Engine;
-        if (engine is not null && servers.GetItemAt(screen.X, screen.Y) is { Tag: VpnServer server } row)
+        if (engine is not null && servers.GetItemAt(point.X, point.Y) is { Tag: VpnServer server } row)
         {
             // Selecting the row shows which location the menu applies to.
             row.Selected = true;
@@ -350,11 +350,11 @@ sealed class VpnPanel : Panel, ISkinnable
                 var connect = new ToolStripMenuItem(UiStrings.VpnConnectPrefix() + server.Label +
                     (left > TimeSpan.Zero ? UiStrings.VpnCoolingSeparator() + VpnText.Duration(left) + UiStrings.VpnCoolingSuffix() : string.Empty))
                 {
-                    // This mirrors the button rules at the time the menu opens; ConnectToAsync
+                    // This mirrors the button rules at the time the menu opens; RunActionAsync
                     // checks again when the item is clicked.
                     Enabled = BlockReasonSource?.Invoke() is null && engine.PlatformProblem() is null && !engine.IsBusy
                 };
-                connect.Click += async (_, _) => await ConnectToAsync(current => current.ConnectToAsync(server, default));
+                connect.Click += async (_, _) => await RunActionAsync(current => current.ConnectToAsync(server, default));
                 contextMenu.Items.Add(connect);
             }
         }
@@ -374,20 +374,20 @@ sealed class VpnPanel : Panel, ISkinnable
     /// strings; the call cannot be cancelled.
     /// </summary>
     async void OnNewIpClicked(object? sender, EventArgs e) =>
-        await ConnectToAsync(engine => engine.RequestNewIpAsync(new VpnRequest(
+        await RunActionAsync(engine => engine.RequestNewIpAsync(new VpnRequest(
             engine.Catalog,
             null,
             UiStrings.VpnCooldownResetByUser(),
             UiStrings.VpnRequestChangeIp()), CancellationToken.None));
 
     async void OnDisconnectClicked(object? sender, EventArgs e) =>
-        await ConnectToAsync(engine => engine.DisconnectAsync(default));
+        await RunActionAsync(engine => engine.DisconnectAsync(default));
 
     /// <summary>
     /// Runs one engine action when there is an engine, nothing blocks the actions and the engine is
     /// idle, then refreshes the panel.
     /// </summary>
-    async Task ConnectToAsync(Func<VpnEngine, Task> connect)
+    async Task RunActionAsync(Func<VpnEngine, Task> action)
     {
         var engine = Engine;
         // The conditions are checked again at run time because a menu item or button can be
@@ -398,7 +398,7 @@ sealed class VpnPanel : Panel, ISkinnable
         }
         // ConfigureAwait(true) resumes on the UI thread, which RefreshState needs because it
         // touches controls.
-        await connect(engine).ConfigureAwait(true);
+        await action(engine).ConfigureAwait(true);
         RefreshState();
     }
 
