@@ -58,25 +58,6 @@ internal sealed record ColorScheme : IEquatable<ColorScheme>
     public required Color MutedText { get; init; }
 
     /// <summary>
-    /// Returns the stored Text colour unchanged, with no blending.
-    /// </summary>
-    public Color ResolveText() => Text;
-
-    /// <summary>Secondary text, notes and hints: the palette's muted text.</summary>
-    public Color TextSecondary => MutedText;
-
-    /// <summary>The backdrop of image previews: the strong background.</summary>
-    public Color SurfaceMuted => StrongBackground;
-
-    /// <summary>The face of cards and previews: the palette's surface.</summary>
-    public Color Card => Surface;
-
-    /// <summary>Text that reports a success: the palette's success colour, as GetSuccessColor.</summary>
-    public Color BadgeText => Success;
-
-    public Color GetSuccessColor() => Success;
-
-    /// <summary>
     /// Moves 8% (dark) or 6% (light) from Background toward Selection; for example, a red channel
     /// going from 0 toward 200 gives 16 in a dark palette and 12 in a light one.
     /// </summary>

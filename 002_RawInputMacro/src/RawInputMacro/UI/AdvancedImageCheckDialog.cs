@@ -107,7 +107,7 @@ public sealed class AdvancedImageCheckDialog : Form
     private readonly Button _cancel = new ActionButton();     // cancel
 
     // Colours for the reference test result.
-    private static Color MacroOk() => ThemeManager.GetTheme().GetSuccessColor();
+    private static Color MacroOk() => ThemeManager.GetTheme().Success;
     private static Color MacroWarn() => ThemeManager.GetTheme().Error;
     /// <summary>
     /// Set from the event, from the combo selection or from Browse; UpdateConfirmState uses it to
@@ -174,7 +174,7 @@ public sealed class AdvancedImageCheckDialog : Form
 
         _fallbackNoteA.Location = new Point(12, 350);
         _fallbackNoteA.Size = new Size(476, 44);
-        _fallbackNoteA.ForeColor = ThemeManager.GetTheme().TextSecondary;
+        _fallbackNoteA.ForeColor = ThemeManager.GetTheme().MutedText;
         _fallbackNoteA.Text = UiStrings.DlgAdvCheckNoteFallback();
         _groupA.Controls.Add(_fallbackNoteA);
 
@@ -245,7 +245,7 @@ public sealed class AdvancedImageCheckDialog : Form
 
         _waitSummary.Location = new Point(12, 52);
         _waitSummary.Size = new Size(988, 32);
-        _waitSummary.ForeColor = ThemeManager.GetTheme().TextSecondary;
+        _waitSummary.ForeColor = ThemeManager.GetTheme().MutedText;
 
         _waitGroup.Controls.Add(_timeoutLabel);
         _waitGroup.Controls.Add(_timeout);
@@ -324,7 +324,7 @@ public sealed class AdvancedImageCheckDialog : Form
         preview.Location = new Point(12, 62);
         preview.Size = new Size(476, 150);
         preview.BorderStyle = BorderStyle.FixedSingle;
-        preview.BackColor = ThemeManager.GetTheme().Card;
+        preview.BackColor = ThemeManager.GetTheme().Surface;
         preview.SizeMode = PictureBoxSizeMode.Zoom;
 
         confidenceLabel.AutoSize = true;
@@ -374,7 +374,7 @@ public sealed class AdvancedImageCheckDialog : Form
 
         referenceNote.Location = new Point(180, 312);
         referenceNote.Size = new Size(308, 30);
-        referenceNote.ForeColor = ThemeManager.GetTheme().TextSecondary;
+        referenceNote.ForeColor = ThemeManager.GetTheme().MutedText;
         referenceNote.Text = UiStrings.DlgAdvCheckReferenceNote();
 
         group.Controls.Add(captureButton);
@@ -742,7 +742,7 @@ public sealed class AdvancedImageCheckDialog : Form
     private void ResetReferenceNote(bool isBranchA)
     {
         Control resultLabel = isBranchA ? _referenceNoteA : _referenceNoteB;
-        resultLabel.ForeColor = ThemeManager.GetTheme().TextSecondary;
+        resultLabel.ForeColor = ThemeManager.GetTheme().MutedText;
         resultLabel.Text = UiStrings.DlgAdvCheckReferenceNote();
     }
 

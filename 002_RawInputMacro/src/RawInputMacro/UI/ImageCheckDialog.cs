@@ -27,11 +27,11 @@ public sealed class ImageCheckDialog : Form
     /// Both colors are read from the current theme on every access, so they follow the theme in
     /// effect when a test result is shown.
     /// </summary>
-    private static Color SuccessColor => ThemeManager.GetTheme().BadgeText;
+    private static Color SuccessColor => ThemeManager.GetTheme().Success;
 
     private static Color ErrorColor => ThemeManager.GetTheme().Error;
 
-    private readonly PictureBox _picture = new() { Location = new Point(12, 34), Size = new Size(476, 176), BorderStyle = BorderStyle.FixedSingle, BackColor = ThemeManager.GetTheme().SurfaceMuted, SizeMode = PictureBoxSizeMode.Zoom };
+    private readonly PictureBox _picture = new() { Location = new Point(12, 34), Size = new Size(476, 176), BorderStyle = BorderStyle.FixedSingle, BackColor = ThemeManager.GetTheme().StrongBackground, SizeMode = PictureBoxSizeMode.Zoom };
     private readonly Label _areaLabel = new() { AutoSize = true, Location = new Point(12, 12), Text = string.Empty };
     private readonly Label _thresholdLabel = new() { AutoSize = true, Location = new Point(12, 228), Text = UiStrings.ImageCheckThreshold };
     /// <summary>
@@ -49,13 +49,13 @@ public sealed class ImageCheckDialog : Form
     /// never divide by zero.
     /// </summary>
     private readonly NumericUpDown _intervalInput = new ThemedNumericUpDown { Location = new Point(230, 314), Size = new Size(110, 23), TabIndex = 3, Minimum = 20, Maximum = 60000, Increment = 100 };
-    private readonly Label _timingHint = new() { Location = new Point(32, 342), Size = new Size(456, 28), ForeColor = ThemeManager.GetTheme().TextSecondary };
+    private readonly Label _timingHint = new() { Location = new Point(32, 342), Size = new Size(456, 28), ForeColor = ThemeManager.GetTheme().MutedText };
     private readonly Label _expectLabel = new() { AutoSize = true, Location = new Point(12, 376), Text = UiStrings.ImageCheckExpect };
     private readonly ComboBox _expectCombo = new SelectorControl { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(230, 372), Size = new Size(258, 23), TabIndex = 4 };
     private readonly Label _labelLabel = new() { AutoSize = true, Location = new Point(12, 406), Text = UiStrings.ImageCheckLabel };
     private readonly TextBox _labelInput = new ThemedTextBox { Location = new Point(230, 402), Size = new Size(258, 23), TabIndex = 5, MaxLength = 120 };
     private readonly Button _testButton = new ActionButton { Location = new Point(12, 444), Size = new Size(170, 32), TabIndex = 6, Text = UiStrings.ImageCheckTest };
-    private readonly Label _testResult = new() { Location = new Point(192, 446), Size = new Size(296, 32), ForeColor = ThemeManager.GetTheme().TextSecondary, Text = UiStrings.ImageCheckTestHint };
+    private readonly Label _testResult = new() { Location = new Point(192, 446), Size = new Size(296, 32), ForeColor = ThemeManager.GetTheme().MutedText, Text = UiStrings.ImageCheckTestHint };
     private readonly Button _okButton = new ActionButton { State = global::App.ButtonState.Primary, Location = new Point(264, 490), Size = new Size(110, 30), TabIndex = 7 };
     private readonly Button _cancelButton = new ActionButton { Location = new Point(378, 490), Size = new Size(110, 30), TabIndex = 8, Text = UiStrings.Cancel(), DialogResult = DialogResult.Cancel };
 

@@ -255,7 +255,7 @@ sealed class VpnPanel : Panel, ISkinnable
                 var left = engine.Remaining(server.Name);
                 var active = string.Equals(server.Name, engine.ActiveServer, StringComparison.OrdinalIgnoreCase);
                 var state = active ? UiStrings.VpnNow() : left > TimeSpan.Zero ? VpnText.Duration(left) : UiStrings.VpnAvailable();
-                var colour = active ? theme.ResolveText() : left > TimeSpan.Zero ? theme.SelectionText : theme.Selection;
+                var colour = active ? theme.Text : left > TimeSpan.Zero ? theme.SelectionText : theme.Selection;
                 // Writing only changed text avoids needless item updates on every refresh.
                 if (item.SubItems[2].Text != state) item.SubItems[2].Text = state;
                 item.BackColor = theme.Border;
@@ -313,7 +313,7 @@ sealed class VpnPanel : Panel, ISkinnable
             // SelectionText.
             item.ForeColor = ((VpnLogEntry)item.Tag!).Tone switch
             {
-                VpnTone.Success => theme.ResolveText(),
+                VpnTone.Success => theme.Text,
                 VpnTone.Warning => theme.LinkVisited,
                 VpnTone.Error => theme.Error,
                 VpnTone.Action => theme.Hover,
