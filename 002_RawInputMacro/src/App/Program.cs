@@ -50,10 +50,10 @@ static class Program
       // Falls back to a 1920×1040 area when no primary screen is reported.
       var area = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea
         ?? new Rectangle(0, 0, 1920, 1040);
-      // The mode computed from the screen area and horizontal DPI is passed to ApplyFont together
-      // with the saved font size.
-      var mode = FontSettings.FitFontSize(settings.FontFamily, area, graphics.DpiX);
-      FontSettings.ApplyFont(settings.FontFamily, settings.FontSize, mode);
+      // The largest size computed from the screen area and horizontal DPI is passed to ApplyFont
+      // together with the saved font size.
+      var largest = FontSettings.FitFontSize(settings.FontFamily, area, graphics.DpiX);
+      FontSettings.ApplyFont(settings.FontFamily, settings.FontSize, largest);
     }
 
     Application.Run(new MainForm(options));
