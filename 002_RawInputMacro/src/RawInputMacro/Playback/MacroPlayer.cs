@@ -242,7 +242,7 @@ public sealed class MacroPlayer : IDisposable
                 CurrentRepetition = 0;
             }
 
-            result = WithResultEvent(outcome, failure, options, cancellationToken, attempt, recoveryError);
+            result = BuildResult(outcome, failure, options, cancellationToken, attempt, recoveryError);
         }
         catch (Exception threadFailure)
         {
@@ -328,7 +328,7 @@ public sealed class MacroPlayer : IDisposable
     /// check, IP check, advanced check, macro call, and finally completed. Only the recovery-failed
     /// result carries both the main play's failure data and the recovery error.
     /// </summary>
-    private static PlaybackResult WithResultEvent(
+    private static PlaybackResult BuildResult(
         StepOutcome outcome,
         Exception? failure,
         PlaybackOptions options,
@@ -837,7 +837,7 @@ public sealed class MacroPlayer : IDisposable
     /// </summary>
     private static string DescribeResult(StepOutcome outcome)
     {
-        // Checks are tried in the same order as in WithResultEvent, and the first failure found
+        // Checks are tried in the same order as in BuildResult, and the first failure found
         // becomes the text.
         ImageCheckEvent? failedCheck = outcome.ImageCheckFailure;
         if (failedCheck is not null)
